@@ -1,0 +1,17 @@
+using Repository;
+using DataBaseProcessors;
+using FileProcessingTools;
+
+namespace OfficeProcessors.Units
+{
+    /// <summary>
+    /// Holds no state or members.
+    /// </summary>
+    public class OfficeProcessors
+    {
+        public OfficeProcessors()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System.Web;
+
+namespace RequestHandling
+{
+    /// <summary>
+    /// Serves requests that need no session, because it does not implement IRequiresSessionState.
+    /// Only ReqId 1 is known here.
+    /// </summary>
+    public class SessionFreeRequestDispatcher : BaseRequestDispatcher
+    {
+        public SessionFreeRequestDispatcher()
+        {
+
+        }
+
+        protected override RequestHandler GetRequestHandler(int ReqID)
+        {
+            switch (ReqID)
+            {
+                case 1:
+                    return new AuthModeRequestHandler();
+                default:
+                    return base.GetRequestHandler(ReqID);
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace UserAccess
+{
+    /// <summary>
+    /// Access results: allow, deny, or limited access.
+    /// </summary>
+    public enum TAccTypes
+    {
+        atAllow,
+        atDeny,
+        atLimited
+    }
+}
