@@ -7,6 +7,8 @@ using System.Web.UI.WebControls;
 using ReposSession;
 
 
+namespace pelreNoEMURepos
+{
 public class ReposBasePage : System.Web.UI.Page
 {
     protected override void OnPreInit(EventArgs e)
@@ -31,4 +33,5 @@ public class ReposBasePage : System.Web.UI.Page
         this.MasterPageFile = AMasterPageFile;
         base.OnPreInit(e);
     }
+}
 }

@@ -42,7 +42,7 @@ public partial class WebUI_ReposMasterPageIcon : System.Web.UI.MasterPage
             else
                 replacefilter.replaceList.Add("LANGUAGE", " Doc_Resource.Lang=0;");
 
-            if (ReposSession.TReposSession.ReposSession().SimRep.AuthenticationMode == Repository.TAuthenticationMode.amNone || ReposSession.TReposSession.ReposSession().IsCallingFromAnonymousPath()) {
+            if (ReposSession.TReposSession.ReposSession().SimRep.AuthenticationMode == Repository.TAuthenticationMode.authWindows || ReposSession.TReposSession.ReposSession().IsCallingFromAnonymousPath()) {
                 login_td.Visible = false;
             }
             else {

@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
-using Lucene.Net.Search.Vectorhighlight;
+using Lucene.Net.Search.VectorHighlight;
 using RequestProcessor;
 using XPBroker;
 using Repository;

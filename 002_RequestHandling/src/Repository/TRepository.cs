@@ -1002,9 +1002,9 @@ namespace Repository
                         + " from _WPVWordIndex where (wpvw_DigitalObject="
                         + AFileId.ToString() + ") and (wpvw_PageNumber = "
                         + APageNumber.ToString() + ") and (wpvw_Kind = "
-                        + ((int)WPVLabel.LabelKind.wpvlblKeyWord).ToString() + ") "
+                        + (WPVLabel.WPVLabelKind_ManualLabel).ToString() + ") "
                         + " and (wpvw_DisplayKind = "
-                        + ((int)WPVLabel.LabelDisplayKind.wpvlblIcon).ToString() + ")";
+                        + (WPVLabel.WPVLabelDisplayKind_HintDisplay).ToString() + ")";
             StringBuilder LRes = new StringBuilder("");
             int LCount = 0;
             PrepareConn();
@@ -1074,7 +1074,7 @@ namespace Repository
             {
                 while (LDataReader.Read())
                 {
-                    LRes.Add(new WPVLabel(LDataReader.GetString(0), LDataReader.GetInt32(1), LDataReader.GetInt32(2), LDataReader.GetInt32(3), LDataReader.GetInt32(4), LDataReader.GetInt32(5), LDataReader.GetInt32(6), (WPVLabel.LabelDisplayKind)LDataReader.GetInt32(7)));
+                    LRes.Add(new WPVLabel(LDataReader.GetString(0), LDataReader.GetInt32(1), LDataReader.GetInt32(2), LDataReader.GetInt32(3), LDataReader.GetInt32(4), LDataReader.GetInt32(5), LDataReader.GetInt32(6), LDataReader.GetInt32(7)));
                 }
             }
             finally

@@ -356,7 +356,7 @@ namespace RequestAnalyzer
             String   vServer = ReposSession.TReposSession.ReposSession().SimRep.RealServerAddr;
             TFileProcessor.GetUnExistanceFileName(CurrentFile, vServer, true);
             TFileProcessor.SaveToFile(CurrentFile, vServer);
-            ReposSession.TReposSession.ReposSession().OnlyLogAccess(CurrentFile, TAccessKind.akPlayReal);
+            ReposSession.TReposSession.ReposSession().OnlyLogAccess(CurrentFile, LogKindConsts.PlayWithRealPlayer);
 
             RedirectResponse(ReposSession.TReposSession.ReposSession().SimRep.RealServerUrl + CurrentFile.FileName + CurrentFile.Extension);
         }

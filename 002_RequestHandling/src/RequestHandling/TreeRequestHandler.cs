@@ -85,7 +85,7 @@ namespace RequestHandling
 
                 FieldTemplateStr = TReposSession.ReposSession().SimRep.FullFields,
                 DescKind = TReposSession.ReposSession().SimRep.FullDescKind,
-                RequestKind = TReposSession.TDetailInfoRequestKind.ShowFullMetadata,
+                RequestKind = (int)SearchRequestAnalyzer.RequestIdentifier.FullSearch,
 
                 IsLangFarsi = TReposSession.ReposSession().langIsFarsi
             };

@@ -160,7 +160,7 @@ namespace RequestHandling
             int OutVSSecurityKind = 0;
             int OutVSSecurityParam=0;
 
-            if (AnAccessType == UserAccess.TAccTypes.atFullAccess)
+            if (AnAccessType == UserAccess.TAccTypes.atAllow)
                 HasLimitedAccess = true;
             else
                 if ((AnAccessType == UserAccess.TAccTypes.atLimited) && (OutDeptUserId != 0))
@@ -188,7 +188,7 @@ namespace RequestHandling
                 AKeywordQuery);
             if (string.IsNullOrEmpty(ReposSession.TReposSession.ReposSession().WPVFileInfo.FileName))
             {
-                if (AnAccessType == UserAccess.TAccTypes.atFullAccess)
+                if (AnAccessType == UserAccess.TAccTypes.atAllow)
                 {
                     ReposSession.TReposSession.ReposSession().WebApplication.Response.Redirect("GetFile.aspx?FileId=" + AFileId);
                 }

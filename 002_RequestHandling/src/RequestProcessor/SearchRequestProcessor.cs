@@ -232,20 +232,22 @@ namespace RequestProcessor
             CQTerm.Value = ReplaceFarsiChars(CQTerm.Value);
 
             Lucene.Net.Analysis.Analyzer analyzer = new Obbera.Lucene.FarsiAnalyzer();
-            Lucene.Net.Search.Query query = Lucene.Net.QueryParsers.QueryParser.Parse(CQTerm.Value, "Content", analyzer);
+            Lucene.Net.Search.Query query = new Lucene.Net.QueryParsers.Classic.QueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, "Content", analyzer) { AutoGeneratePhraseQueries = true }.Parse(CQTerm.Value);
 
-            Lucene.Net.Search.IndexSearcher searcher = new Lucene.Net.Search.IndexSearcher(IndexPath);
-            Lucene.Net.Search.Hits hits = searcher.Search(query);
+            Lucene.Net.Search.IndexSearcher searcher = new Lucene.Net.Search.IndexSearcher(Lucene.Net.Index.DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(IndexPath)));
+            Lucene.Net.Search.TopDocs hits = searcher.Search(query, Math.Max(1, searcher.IndexReader.MaxDoc));
+            float scoreNorm = hits.MaxScore > 1.0f ? 1.0f / hits.MaxScore : 1.0f; // 2.x Hits scaled scores to at most 1
 
-            System.Collections.IEnumerator hitEnum = hits.Iterator();
+            System.Collections.IEnumerator hitEnum = hits.ScoreDocs.GetEnumerator();
             hitEnum.Reset();
             while (hitEnum.MoveNext())
             {
-                Lucene.Net.Index.IndexReader ir = Lucene.Net.Index.IndexReader.Open(indexPath);
-                Lucene.Net.Search.Hit hit = (Lucene.Net.Search.Hit)hitEnum.Current;
-                Lucene.Net.Documents.Document d = ir.Document(hit.GetId());
-                keyResult.Add(new KeyResult(int.Parse(d.Get("Key")), hit.GetScore()));
+                Lucene.Net.Index.IndexReader ir = searcher.IndexReader;
+                Lucene.Net.Search.ScoreDoc hit = (Lucene.Net.Search.ScoreDoc)hitEnum.Current;
+                Lucene.Net.Documents.Document d = ir.Document(hit.Doc);
+                keyResult.Add(new KeyResult(int.Parse(d.Get("Key")), hit.Score * scoreNorm));
             }
+            searcher.IndexReader.Dispose();
             return true;
         }
         bool HasWildCard(string AQueryTerm)

@@ -258,7 +258,7 @@ namespace WebPageView
             FIsContentSearchable = TReposSession.ReposSession().SimRep.IsWebPageViewContentSearchable(Convert.ToInt32(AFileID));
             FIsKeywordSearchable = TReposSession.ReposSession().SimRep.IsWebPageViewKeywordSearchable(Convert.ToInt32(AFileID));
             
-            FBookmarkList = TReposSession.ReposSession().SimRep.SearchWPVLabels(Convert.ToInt32(AFileID), -1, (int)WebPageView.TWPVLabelTypes.Bookmark, 0);            
+            FBookmarkList = TReposSession.ReposSession().SimRep.SearchWPVLabels(Convert.ToInt32(AFileID), -1, WPVLabel.WPVLabelKind_BookMarkMask, 0);            
         }
     }
 }

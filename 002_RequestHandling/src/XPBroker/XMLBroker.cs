@@ -3,7 +3,6 @@ using System.Web;
 using System.Collections.Generic;
 using System.Configuration;
 using MSXML2;
-using RepOfficeMeta;
 using System.Runtime.InteropServices;
 using Midas;
 using ReposSession;

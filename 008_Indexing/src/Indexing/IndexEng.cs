@@ -8,7 +8,8 @@ using Lucene.Net.Index;
 using Lucene.Net.Analysis.Fa;
 using Lucene.Net.Store;
 using Lucene.Net.Search;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
+using Lucene.Net.Util;
 
 namespace Indexing
 {
@@ -16,7 +17,7 @@ namespace Indexing
     {
         private IndexWriter indexWriter;
         private const string _ContentFieldName = "Content";
-        private Lucene.Net.Analysis.Standard.StandardAnalyzer Anlzr = 
+        private Lucene.Net.Analysis.Analyzer Anlzr = 
             new Obbera.Lucene.FarsiAnalyzer();
         private FSDirectory Dir;
         
@@ -30,9 +31,8 @@ namespace Indexing
                 IndexFolder = fi.DirectoryName + "\\Index\\";
             }
             DirectoryInfo di = new DirectoryInfo(IndexFolder);
-            Dir = FSDirectory.GetDirectory(IndexFolder, !di.Exists);
-            indexWriter = new IndexWriter(Dir, Anlzr, di.GetFiles().Length == 0);
-            indexWriter.SetMaxFieldLength(10000000);
+            Dir = FSDirectory.Open(di);
+            indexWriter = new IndexWriter(Dir, new IndexWriterConfig(LuceneVersion.LUCENE_48, Anlzr) { OpenMode = OpenMode.CREATE_OR_APPEND });
         }
 
         public void AddDoc(ReposDoc AReposDoc)
@@ -47,19 +47,19 @@ namespace Indexing
 
         public void Close()
         {
-            indexWriter.Close();
+            indexWriter.Dispose();
         }
 
         public Document FindDocByKey(int AKey)
         {
-            IndexSearcher searcher = new IndexSearcher(Dir);
+            IndexSearcher searcher = new IndexSearcher(DirectoryReader.Open(Dir));
             try
             {
-                Query query = QueryParser.Parse(AKey.ToString(), "Key", Anlzr);
-                Hits hits = searcher.Search(query);
-                if (hits.Length() > 0)
+                Query query = new QueryParser(LuceneVersion.LUCENE_48, "Key", Anlzr).Parse(AKey.ToString());
+                TopDocs hits = searcher.Search(query, 1);
+                if (hits.TotalHits > 0)
                 {
-                    return hits.Doc(0);
+                    return searcher.Doc(hits.ScoreDocs[0].Doc);
                 }
                 else
                 {
@@ -68,28 +68,26 @@ namespace Indexing
             }
             finally
             {
-                searcher.Close();
+                searcher.IndexReader.Dispose();
             }
         }
 
         public void DeleteDocByKey(int AKey)
         {
-            IndexModifier im = new IndexModifier(Dir, Anlzr, false);
-            im.DeleteDocuments(new Term("Key", AKey.ToString()));
-            im.Close();
+            indexWriter.DeleteDocuments(new Term("Key", AKey.ToString()));
         }
 
-        public Hits Search(string ASearchStr)
+        public TopDocs Search(string ASearchStr)
         {
-            IndexSearcher searcher = new IndexSearcher(Dir);
+            IndexSearcher searcher = new IndexSearcher(DirectoryReader.Open(Dir));
             try
             {
-                Query query = QueryParser.Parse(ASearchStr, _ContentFieldName, Anlzr);
-                return searcher.Search(query);
+                Query query = new QueryParser(LuceneVersion.LUCENE_48, _ContentFieldName, Anlzr) { AutoGeneratePhraseQueries = true }.Parse(ASearchStr);
+                return searcher.Search(query, Math.Max(1, searcher.IndexReader.MaxDoc));
             }
             finally
             {
-                searcher.Close();
+                searcher.IndexReader.Dispose();
             }
         }
     }

@@ -20,9 +20,9 @@ namespace Indexing
         {
             Document doc = new Document();
             doc.Add(new Field("Key", AReposDoc.Key.ToString(),
-                Field.Store.YES, Field.Index.UN_TOKENIZED));
+                Field.Store.YES, Field.Index.NOT_ANALYZED));
             doc.Add(new Field("Content", AReposDoc.Content,
-                Field.Store.YES, Field.Index.TOKENIZED));
+                Field.Store.YES, Field.Index.ANALYZED));
             return doc;
         }
 

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Analysis;
+using Lucene.Net.Analysis.Core;
+using Lucene.Net.Util;
 using System.IO;
 
 namespace Obbera.Lucene
@@ -23,7 +25,7 @@ namespace Obbera.Lucene
         }
     }
 
-    public class FarsiAnalyzer : StandardAnalyzer
+    public class FarsiAnalyzer : Analyzer
     {
         private Dictionary<string, string> m_Map;
 
@@ -36,9 +38,12 @@ namespace Obbera.Lucene
             m_Map = Obbera.Lucene.FarsiMap.FarsiReplaceMap;
         }
 
-        public override TokenStream TokenStream(string fieldName, TextReader reader)
+        // The 2.x StandardAnalyzer's chain (named Classic* since 3.1), then the replacer.
+        protected override TokenStreamComponents CreateComponents(string fieldName, TextReader reader)
         {
-            return new CharReplacerFilter(base.TokenStream(fieldName, reader), m_Map);
+            Tokenizer source = new ClassicTokenizer(LuceneVersion.LUCENE_48, reader);
+            TokenStream result = new StopFilter(LuceneVersion.LUCENE_48, new LowerCaseFilter(LuceneVersion.LUCENE_48, new ClassicFilter(source)), StopAnalyzer.ENGLISH_STOP_WORDS_SET);
+            return new TokenStreamComponents(source, new CharReplacerFilter(result, m_Map));
         }
     }
 }

@@ -1,5 +1,4 @@
 using Repository;
-using DataBaseProcessors;
 using FileProcessingTools;
 
 namespace OfficeProcessors.Units

@@ -8,9 +8,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using ASP;
-using Utility;
 using ReposSession;
-using ReposServerProxy; 
 using Repository;
 using UserAccess;
 
@@ -91,7 +89,7 @@ public class Common_Controls_WebAVViewr : System.Web.UI.UserControl
 
         // Only an access level exactly equal to Read gets the download link; any other TAccTypes
         // value hides it.
-        if (TReposSession.ReposSession().WPVFileInfo.UserAcc == TAccTypes.Read)
+        if (TReposSession.ReposSession().WPVFileInfo.UserAcc == TAccTypes.atAllow)
         {
             DownloadDiv.Visible = true;
             FDODownloadURL = "GetFile.aspx?FileId=" + TReposSession.ReposSession().WPVFileInfo.FileID.ToString();
@@ -101,7 +99,7 @@ public class Common_Controls_WebAVViewr : System.Web.UI.UserControl
 
         // Under Windows authentication the identity comes from the browser login, so the
         // change-user form is hidden.
-        if (TReposSession.ReposSession().SimRep.AuthenticationMode == TAuthenticationMode.Windows)
+        if (TReposSession.ReposSession().SimRep.AuthenticationMode == TAuthenticationMode.authWindows)
             ChangeUserDiv.Visible = false;
         else
         {
