@@ -13,7 +13,6 @@ namespace UserAccess
     /// </summary>
     public class TUserAccessManager
     {
-        private Encapsulator.TEncapsulator FEncapsulator;
         private SqlConnection FConnection;
         private NameValueCollection FExtraQueryString = new NameValueCollection();
 
@@ -29,7 +28,6 @@ namespace UserAccess
 
         public void Init(Encapsulator.TEncapsulator AnEncapsulator, SqlConnection AConnection)
         {
-            FEncapsulator = AnEncapsulator;
             FConnection = AConnection;
         }
 
