@@ -1,11 +1,14 @@
 #!/usr/bin/env bash
-# Builds everything, then runs the xunit tests under Mono.
+# Builds everything, then runs the xunit tests under Mono (arguments go to the xunit console,
+# e.g. -class LibraryTests). One run at a time: the tests start servers on fixed ports.
 set -euo pipefail
 cd "$(dirname "$0")"
+exec 9>/tmp/repos-test.lock
+flock 9
 ./build.sh
 export MONO_IOMAP=all
 set +e
-mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/Repos.Tests.dll -parallel none | tee /tmp/repos-tests.log
+mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/Repos.Tests.dll -parallel none "$@" | tee /tmp/repos-tests.log
 rc=${PIPESTATUS[0]}
 set -e
 # the plain closing line: N passed, N failed
