@@ -1,1 +1,2 @@
-<%@ Application Inherits="ASP.global_asax" Language="C#" %>
+<%@ Application ClassName="ReposApplication" Inherits="ASP.global_asax" Language="C#" %>
+<%@ Assembly Name="ReposWeb" %>

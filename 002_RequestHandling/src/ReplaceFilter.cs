@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 /// <summary>
 /// Response filter of the master pages: holds the whole page and, when it is closed, replaces each
-/// key of replaceList (a placeholder in the markup) with its value before passing the page on.
+/// key of replaceList (a placeholder in the markup, as a whole word) with its value before passing
+/// the page on.
 /// The page is read and written as UTF-8, the site's response encoding.
 /// </summary>
 public class ReplaceFilter : Stream
@@ -26,10 +28,10 @@ public class ReplaceFilter : Stream
 
     public override void Close()
     {
-        StringBuilder APage = new StringBuilder(Encoding.UTF8.GetString(FPage.ToArray()));
+        string APage = Encoding.UTF8.GetString(FPage.ToArray());
         foreach (KeyValuePair<string, string> AnItem in replaceList)
-            APage.Replace(AnItem.Key, AnItem.Value);
-        byte[] AData = Encoding.UTF8.GetBytes(APage.ToString());
+            APage = Regex.Replace(APage, @"\b" + AnItem.Key + @"\b", AnItem.Value.Replace("$", "$$"));
+        byte[] AData = Encoding.UTF8.GetBytes(APage);
         FInner.Write(AData, 0, AData.Length);
         FInner.Close();
         base.Close();
