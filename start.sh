@@ -22,6 +22,7 @@ export LD_LIBRARY_PATH="$PWD/site/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 echo "Open http://127.0.0.1:8080/REPOS/"
 if [ "${1:-}" = "--background" ]; then
   mono site/bin/WebHost.exe site 8080 /REPOS > /tmp/repos-web.log 2>&1 &
+  echo "$TDS_PID $!" > /tmp/repos-site.pids
   echo "database stand-in pid $TDS_PID, web host pid $!, logs /tmp/repos-tds.log /tmp/repos-web.log"
 else
   trap 'kill "$TDS_PID"' EXIT
