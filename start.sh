@@ -9,6 +9,8 @@ if [ ! -f site/bin/ReposWeb.dll ] || [ ! -f site/bin/WebHost.exe ] || [ ! -f sit
 
 PORT=$(sed -n 's/.*Data Source=127\.0\.0\.1,\([0-9]*\).*/\1/p' site/Web.config)
 DB=/tmp/repos-site.db
+# the sample's temporary and real-server folders (nsasys_TempFolder, nsasys_RealServerAddr)
+mkdir -p /tmp/repos/temp /tmp/repos/real
 LOG=/tmp/repos-tds.log
 dotnet "$TDS" "$PORT" "$DB" --init db/schema.sql db/sample.sql > "$LOG" 2>&1 &
 TDS_PID=$!
@@ -23,6 +25,7 @@ echo "Open http://127.0.0.1:8080/REPOS/"
 if [ "${1:-}" = "--background" ]; then
   mono site/bin/WebHost.exe site 8080 /REPOS > /tmp/repos-web.log 2>&1 &
   echo "$TDS_PID $!" > /tmp/repos-site.pids
+  until grep -q "Listening" /tmp/repos-web.log; do sleep 0.5; done
   echo "database stand-in pid $TDS_PID, web host pid $!, logs /tmp/repos-tds.log /tmp/repos-web.log"
 else
   trap 'kill "$TDS_PID"' EXIT
