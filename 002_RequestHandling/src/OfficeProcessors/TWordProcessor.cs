@@ -263,13 +263,13 @@ namespace OfficeProcessors
             if (Doc != null)
             {
                 Doc.Close(ref t, ref t, ref t);
-                Marshal.ReleaseComObject(Doc);
+                if (Marshal.IsComObject(Doc)) Marshal.ReleaseComObject(Doc);
                 DeleteDoc();
             }
             if (WordApp != null)
             {
                 WordApp.Quit(ref t, ref t, ref t);
-                Marshal.ReleaseComObject(WordApp);
+                if (Marshal.IsComObject(WordApp)) Marshal.ReleaseComObject(WordApp);
             }
         }
 
@@ -361,7 +361,7 @@ namespace OfficeProcessors
             }
             finally
             {
-                Marshal.ReleaseComObject(newDoc);
+                if (Marshal.IsComObject(newDoc)) Marshal.ReleaseComObject(newDoc);
             }
         }
 
@@ -416,7 +416,7 @@ namespace OfficeProcessors
             }
             finally
             {
-                Marshal.ReleaseComObject(newDoc);
+                if (Marshal.IsComObject(newDoc)) Marshal.ReleaseComObject(newDoc);
             }
         }
 

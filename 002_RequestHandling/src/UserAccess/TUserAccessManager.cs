@@ -79,13 +79,16 @@ namespace UserAccess
 
         /// <summary>
         /// Throws the localized refusal unless the user has full access to the whole file; a guest
-        /// reaches thumbnails only.
+        /// reaches thumbnails only, and a user whose access level (the session's, AccKey is read
+        /// before sign-in) is below 1 nothing.
         /// </summary>
         public void CheckFileAccessbiltiy(int AFileID)
         {
             TReposSession ASession = TReposSession.ReposSession();
             if (ASession.IsGuest)
                 throw new Exception(String.Format(ASession.langIsFarsi ? Msgs.sGuestAccessLimited : Msgs.sEGuestAccessLimited, ASession.UserName));
+            if (ASession.UserAcc < 1)
+                throw new Exception(ASession.langIsFarsi ? Msgs.sAccDenied : Msgs.sEAccDenied);
 
             int AType = 0, AKind = 0, ADept = 0, ADetailId;
             using (SqlCommand cmd = NewCommand("select do_ContentType, do_ContentKind, do_Dept from _DigitalObjects where do_ID = @ID"))
