@@ -59,6 +59,7 @@ public class Browser
     public string Body;
     public byte[] Data;
     public string ContentType;
+    string referrer;
 
     public string Get(string APath, int ASeconds = 60) { return Send("GET", APath, null, ASeconds); }
 
@@ -77,6 +78,9 @@ public class Browser
     {
         var request = (HttpWebRequest)WebRequest.Create(APath.StartsWith("http") ? APath : SiteFixture.Url + APath);
         request.Method = AMethod;
+        // as a browser does, the page the request comes from
+        request.Referer = referrer;
+        referrer = request.RequestUri.AbsoluteUri;
         request.CookieContainer = Cookies;
         request.AllowAutoRedirect = false;
         request.Timeout = ASeconds * 1000;

@@ -80,7 +80,8 @@ namespace ASP
       {
         Container.SqlConn.Close();
         //but better we save it up there for reuse
-        XMLBroker.AddAbandonedSessionId(Container.Broker.SessionID);
+        if (Container.Broker != null && Container.Broker.SessionID > 0 && !Container.IsGuest)
+          XMLBroker.AddAbandonedSessionId(Container.Broker.SessionID);
 
       }
     }

@@ -98,7 +98,7 @@ public partial class WebUI_LogIn : pelreNoEMURepos.ReposBasePage
           }
           else
           {
-              Response.Redirect("../default.aspx");
+              Response.Redirect("../Default.aspx");
           }
       }
       else

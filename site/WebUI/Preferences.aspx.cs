@@ -72,7 +72,7 @@ public partial class WebUI_Preferences : pelreNoEMURepos.ReposBasePage
         }
         else
         {
-            Response.Redirect("../default.aspx");
+            Response.Redirect("../Default.aspx");
         }
     }
    

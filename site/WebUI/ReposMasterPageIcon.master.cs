@@ -101,14 +101,14 @@ public partial class WebUI_ReposMasterPageIcon : System.Web.UI.MasterPage
          string homePageUrl = ReposSession.TReposSession.ReposSession().HomePageUrl;
          bool hideMenu = ReposSession.TReposSession.ReposSession().HideMenu;
          Session.Abandon();        
-         string redirectUrl = "LogIn.aspx?lang=" + lang + "&_HPURL=" + homePageUrl;
+         string redirectUrl = "Login.aspx?lang=" + lang + "&_HPURL=" + homePageUrl;
          if (hideMenu)
              redirectUrl += "&_HideMenu=1";
          Response.Redirect(redirectUrl );
     }
     protected void lnk_preferences_Click(object sender, EventArgs e)
     {
-        Response.Redirect(GetCompleteUrl("preferences.aspx"));
+        Response.Redirect(GetCompleteUrl("Preferences.aspx"));
     }
     protected void lnk_lang_Click(object sender, EventArgs e)
     {

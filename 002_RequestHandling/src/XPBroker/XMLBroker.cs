@@ -246,6 +246,7 @@ namespace XPBroker
             _RQST.setAttribute("Sid", SessionID);
 
             DoXMLRequest(10, XMLDOM);
+            SessionID = 0;
 
             return true;
         }
