@@ -468,11 +468,13 @@ namespace RequestProcessor
 
             try
             {
+                List<KeyResult> contentResult = new List<KeyResult>(keyResult);
                 keyResult.Clear();
                 while (sqlDataReader.Read())
                 {
                     int key = sqlDataReader.GetInt32(0);
-                    keyResult.Add(new KeyResult(key, 0));
+                    KeyResult item = contentResult.Find(delegate (KeyResult p) { return p.Key == key; });
+                    keyResult.Add(new KeyResult(key, item == null ? 0 : item.Score));
                 }
             }
             finally
@@ -1214,7 +1216,7 @@ namespace RequestProcessor
                             searchterm.Value = calendar.ToDateTime(int.Parse(searchterm.Value.Substring(0, searchterm.Value.IndexOf("-"))),
                                 int.Parse(searchterm.Value.Substring(searchterm.Value.IndexOf("-") + 1, searchterm.Value.LastIndexOf("-")
                                 - searchterm.Value.IndexOf("-") - 1)), int.Parse(searchterm.Value.Substring(searchterm.Value.LastIndexOf("-") + 1, searchterm.Value.Length
-                                - searchterm.Value.LastIndexOf("-") - 1)), 0, 0, 0, 0).ToShortDateString();
+                                - searchterm.Value.LastIndexOf("-") - 1)), 0, 0, 0, 0).ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
                             effectiveSQL = "{0} {1} '{2}'";
                         }
                         else
