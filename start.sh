@@ -21,6 +21,9 @@ done
 
 # Mono finds the native stand-ins (site/bin/lib*.so) through the library path.
 export LD_LIBRARY_PATH="$PWD/site/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+# The page renderer and MP4 header builder stand-ins find the viewer's files (written from
+# do_wpvBin into the real-server folder) there, since the names reach them protected.
+export REPOS_VIEWER_FILES=/tmp/repos/real/
 echo "Open http://127.0.0.1:8080/REPOS/"
 if [ "${1:-}" = "--background" ]; then
   mono site/bin/WebHost.exe site 8080 /REPOS > /tmp/repos-web.log 2>&1 &

@@ -202,7 +202,7 @@ namespace RequestHandling
                 ReposSession.TReposSession.ReposSession().SimRep.LogAccess(ReposSession.TReposSession.ReposSession().UserId, Convert.ToInt32(AFileId),
                 DateTime.Now, ReposSession.TReposSession.ReposSession().WebApplication.Request.UserHostAddress, 0,
                 ReposSession.TReposSession.ReposSession().IsGuest, 4);
-                ReposSession.TReposSession.ReposSession().WebApplication.Response.Redirect("~/WebUI/WebAVViewer.aspx");
+                ReposSession.TReposSession.ReposSession().WebApplication.Response.Redirect("~/WebUI/WebAVViewr.aspx");
             }
             else
             {

@@ -80,11 +80,13 @@ namespace UserAccess
         /// <summary>
         /// Throws the localized refusal unless the user has full access to the whole file; a guest
         /// reaches thumbnails only, and a user whose access level (the session's, AccKey is read
-        /// before sign-in) is below 1 nothing.
+        /// before sign-in) is below 1 nothing. With limited access the request is turned to the page
+        /// viewer (cmd=WPV, which the analyzer then runs alone), whose handler applies the limits.
         /// </summary>
         public void CheckFileAccessbiltiy(int AFileID)
         {
             TReposSession ASession = TReposSession.ReposSession();
+            FExtraQueryString.Clear();
             if (ASession.IsGuest)
                 throw new Exception(String.Format(ASession.langIsFarsi ? Msgs.sGuestAccessLimited : Msgs.sEGuestAccessLimited, ASession.UserName));
             if (ASession.UserAcc < 1)
@@ -102,7 +104,10 @@ namespace UserAccess
                         if (!SDR.IsDBNull(2)) ADept = SDR.GetInt32(2);
                     }
             }
-            if (RequestFileAccess(AType, AKind, ADept, AFileID, out ADetailId) != TAccTypes.atAllow)
+            TAccTypes AnAccess = RequestFileAccess(AType, AKind, ADept, AFileID, out ADetailId);
+            if (AnAccess == TAccTypes.atLimited)
+                FExtraQueryString["cmd"] = "WPV";
+            else if (AnAccess != TAccTypes.atAllow)
                 throw new Exception(ASession.langIsFarsi ? Msgs.sAccDenied : Msgs.sEAccDenied);
         }
 
