@@ -142,7 +142,9 @@ public class SearchTests
             Service(dir, "");
             try
             {
-                for (DateTime end = DateTime.Now.AddMinutes(3); Pending() > 0; Thread.Sleep(500))
+                // the rows are marked done before the pass closes (commits) the index
+                for (DateTime end = DateTime.Now.AddMinutes(3); Pending() > 0 ||
+                    !Lucene.Net.Index.DirectoryReader.IndexExists(Lucene.Net.Store.FSDirectory.Open(Path.Combine(dir, "index"))); Thread.Sleep(500))
                     Assert.True(DateTime.Now < end, "the service did not index the sample");
             }
             finally { Service(dir, "stop"); }
