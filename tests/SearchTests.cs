@@ -139,7 +139,7 @@ public class SearchTests
         try
         {
             // the indexing service indexes the sample's pending objects into the repository's index path
-            Service(dir, "");
+            Servers.Service("", 14330, 14547, Path.Combine(dir, "service"));
             try
             {
                 // the rows are marked done before the pass closes (commits) the index
@@ -147,7 +147,7 @@ public class SearchTests
                     !Lucene.Net.Index.DirectoryReader.IndexExists(Lucene.Net.Store.FSDirectory.Open(Path.Combine(dir, "index"))); Thread.Sleep(500))
                     Assert.True(DateTime.Now < end, "the service did not index the sample");
             }
-            finally { Service(dir, "stop"); }
+            finally { Servers.Service("stop", 14330, 14547, Path.Combine(dir, "service")); }
 
             Browser root = Root();
             // "belongs" is only in the read-me's text, "Important" is a label of the PDF's page viewer
@@ -170,19 +170,6 @@ public class SearchTests
         {
             connection.Open();
             return Convert.ToInt32(new SqlCommand("select count(*) from _DigitalObjectsIndex where doi_ErrorDesc is null", connection).ExecuteScalar());
-        }
-    }
-
-    // service.sh against the site's database, its listener on a port of its own
-    static void Service(string ADir, string AnArg)
-    {
-        var info = new ProcessStartInfo("bash", "service.sh " + AnArg) { UseShellExecute = false, WorkingDirectory = Servers.Root };
-        info.EnvironmentVariables["REPOS_SERVICE_PORT"] = "14547";
-        info.EnvironmentVariables["REPOS_SERVICE_DIR"] = Path.Combine(ADir, "service");
-        using (var process = Process.Start(info))
-        {
-            process.WaitForExit();
-            Assert.Equal(0, process.ExitCode);
         }
     }
 

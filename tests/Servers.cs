@@ -56,6 +56,24 @@ public static class Servers
             " --init db/schema.sql db/sample.sql", "listening");
     }
 
+    /// <summary>
+    /// Runs service.sh (start, or "stop") against the database on ADbPort, its listener on
+    /// AListenerPort and its files in ADir.
+    /// </summary>
+    public static void Service(string AnArg, int ADbPort, int AListenerPort, string ADir)
+    {
+        var info = new ProcessStartInfo("bash", "service.sh " + AnArg) { UseShellExecute = false, WorkingDirectory = Root };
+        info.EnvironmentVariables["REPOS_DB_PORT"] = ADbPort.ToString();
+        info.EnvironmentVariables["REPOS_SERVICE_PORT"] = AListenerPort.ToString();
+        info.EnvironmentVariables["REPOS_SERVICE_DIR"] = ADir;
+        using (var process = Process.Start(info))
+        {
+            process.WaitForExit();
+            if (process.ExitCode != 0)
+                throw new Exception("service.sh " + AnArg + " exited with " + process.ExitCode);
+        }
+    }
+
     public static string ConnectionString(int APort)
     {
         return "Data Source=127.0.0.1," + APort + ";Initial Catalog=Repos;User ID=sa;Password=repos";

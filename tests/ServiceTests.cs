@@ -54,15 +54,7 @@ public class ServiceFixture : IDisposable
 
     static void Script(string AnArg)
     {
-        var info = new ProcessStartInfo("bash", "service.sh " + AnArg) { UseShellExecute = false, WorkingDirectory = Servers.Root };
-        info.EnvironmentVariables["REPOS_DB_PORT"] = DbPort.ToString();
-        info.EnvironmentVariables["REPOS_SERVICE_PORT"] = ListenerPort.ToString();
-        info.EnvironmentVariables["REPOS_SERVICE_DIR"] = Path.Combine(Dir, "service");
-        using (var process = Process.Start(info))
-        {
-            process.WaitForExit();
-            Assert.Equal(0, process.ExitCode);
-        }
+        Servers.Service(AnArg, DbPort, ListenerPort, Path.Combine(Dir, "service"));
     }
 
     public static object Sql(string ASql, params object[] AValues)
