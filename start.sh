@@ -9,8 +9,9 @@ if [ ! -f site/bin/ReposWeb.dll ] || [ ! -f site/bin/WebHost.exe ] || [ ! -f sit
 
 PORT=$(sed -n 's/.*Data Source=127\.0\.0\.1,\([0-9]*\).*/\1/p' site/Web.config)
 DB=/tmp/repos-site.db
-# the sample's temporary and real-server folders (nsasys_TempFolder, nsasys_RealServerAddr)
-mkdir -p /tmp/repos/temp /tmp/repos/real
+# the sample's folders: temporary, real-server, index and page viewer (nsasys_TempFolder,
+# nsasys_RealServerAddr, nsasys_IndexPath, nsasys_WPVPath)
+mkdir -p /tmp/repos/temp /tmp/repos/real /tmp/repos/index /tmp/repos/wpv
 LOG=/tmp/repos-tds.log
 dotnet "$TDS" "$PORT" "$DB" --init db/schema.sql db/sample.sql > "$LOG" 2>&1 &
 TDS_PID=$!

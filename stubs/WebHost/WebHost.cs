@@ -37,15 +37,24 @@ public class WebHost : MarshalByRefObject
         WebHost AHost = Host();
         try
         {
-            AHost.Process(AContext);
+            try
+            {
+                AHost.Process(AContext);
+            }
+            catch (AppDomainUnloadedException)
+            {
+                // ASP.NET unloads the domain when the site's bin or Web.config changes: start a new one.
+                lock (FRoot)
+                    if (FHost == AHost)
+                        FHost = null;
+                Host().Process(AContext);
+            }
         }
-        catch (AppDomainUnloadedException)
+        catch (Exception AnException)
         {
-            // ASP.NET unloads the domain when the site's bin or Web.config changes: start a new one.
-            lock (FRoot)
-                if (FHost == AHost)
-                    FHost = null;
-            Host().Process(AContext);
+            // A request that fails ends with an error answer; the host goes on serving.
+            Console.WriteLine(AnException);
+            try { AContext.SetStatus(500, "Internal Server Error"); AContext.Close(); } catch (Exception) { }
         }
     }
 
@@ -58,6 +67,9 @@ public class WebHost : MarshalByRefObject
             return FHost;
         }
     }
+
+    // The host lives as long as its application domain: no remoting lease ends it while the site sits idle.
+    public override object InitializeLifetimeService() { return null; }
 
     public void Process(ListenerContext AContext)
     {

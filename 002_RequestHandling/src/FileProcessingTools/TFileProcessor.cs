@@ -110,7 +110,7 @@ namespace FileProcessingTools
 
                 case ".doc":
                 case ".docx":
-                    return System.Drawing.Image.FromFile(System.Web.HttpContext.Current.Server.MapPath("~/Common/images/Word.gif"));
+                    return System.Drawing.Image.FromFile(System.Web.HttpContext.Current.Server.MapPath("~/Common/Images/Word.gif"));
 
                 case ".xls":
                 case ".csv":

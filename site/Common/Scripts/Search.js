@@ -160,7 +160,7 @@ function showResult(AResp) {
         else
             for (var a = 0; a < item.attributes.length; a++)
                 fields.push(["do_" + item.attributes[a].name.toLowerCase(), item.attributes[a].value]);
-        list.appendChild(resultItem(item.getAttribute(item.nodeName == "Item" ? "Id" : "Key"), fields));
+        list.appendChild(resultItem(item.getAttribute(item.nodeName == "Item" ? "Id" : "Key"), fields, holderKey));
     }
 
     var pages = document.getElementById("srch_pages");
@@ -182,8 +182,9 @@ function pageLink(AText, AHolderKey, AStart) {
     return link;
 }
 
-// One result: its thumbnail, its fields (a note's field is its qualifier), links to its full record and its file.
-function resultItem(AKey, AFields) {
+// One result: its thumbnail, its fields (a note's field is its qualifier), links to its full record (with the
+// search's holder key AHolderKey) and its file.
+function resultItem(AKey, AFields, AHolderKey) {
     var li = document.createElement("li");
     var table = document.createElement("table");
     var hasFile = false;
@@ -207,7 +208,7 @@ function resultItem(AKey, AFields) {
     }
     li.appendChild(table);
     var record = document.createElement("a");
-    record.href = "FullRecord.aspx?doID=" + AKey;
+    record.href = "FullRecord.aspx?doID=" + AKey + "&_hk=" + AHolderKey;
     record.textContent = label("display");
     li.appendChild(record);
     if (hasFile) {
