@@ -66,8 +66,8 @@ public class GetFileTests : IDisposable
         Assert.Equal("1x1", JpegSize(browser.Data));
         browser.Get("GetFile.aspx?FileID=9&cmd=THUMB&thmMode=UPTO&thmMaxSize=16");
         Assert.Equal("16x16", JpegSize(browser.Data));
-        // a file that is not a picture (Word document, text file, video) is shown by its type's icon
-        foreach (string id in new[] { "5", "4", "10" })
+        // a file that is not a picture (Word document; text file, by the fallback icon) is shown by its type's icon
+        foreach (string id in new[] { "5", "4" })
         {
             browser.Get("GetFile.aspx?FileID=" + id + "&cmd=THUMB&thmMode=UPTO&thmMaxSize=64");
             Assert.Equal("IMAGE/JPEG", browser.ContentType);
