@@ -79,6 +79,12 @@ public class SearchTests
             Assert.Equal(new[] { "do_description", "do_filename", "do_extension", "do_size", "do_contenttype", "do_modifieddate", "do_wpvpagecount", "do_wpvduration", "1" },
                 brief.SelectNodes("ItemFields[@Key='6']/Field/@FN").Cast<XmlAttribute>().Select(a => a.Value).Where(n => n != "do_guid" && n != "do_parentkey"));
             Assert.Equal("Repository team", brief.SelectSingleNode("ItemFields[@Key='6']/Field[@FN='1']/@FV").Value);
+            // the broker's account stays on the server
+            Assert.NotNull(brief.SelectSingleNode("SimorghInfo"));
+            Assert.Null(brief.SelectSingleNode("SimorghInfo/@SimUID|SimorghInfo/@SimPWD"));
+            // a template with the version's description but not the version
+            XmlElement versions = Search(root, string.Format(Brief, 10, SampleTerm).Replace("do_ModifiedDate,", "do_VersionDesc,"));
+            Assert.Equal("First version", versions.SelectSingleNode("ItemFields[@Key='6']/Field[@FN='do_versiondesc']/@FV").Value);
 
             XmlElement full = Search(root, string.Format(Brief, 10, SampleTerm).Replace("ResultKind=\"1\"", "ResultKind=\"0\""));
             Assert.Equal("2", full.SelectSingleNode("Item[@Id='1']/@ChildCount").Value);
@@ -240,6 +246,8 @@ public class SearchRulesTests : IClassFixture<SearchRulesFixture>
         Assert.Equal(new[] { 9 }, Find("<Term FieldName=\"Note\" Value=\"0_test picture\"/>"));
         // a keyword is a tag's word or a page-viewer label's note
         Assert.Equal(new[] { 6 }, Find("<Term FieldName=\"Tag\" Value=\"chapter\"/>"));
+        // a field without a rule of its own is compared with its value as given
+        Assert.Equal(new[] { 8 }, Find("<Term FieldName=\"URL\" Value=\"SAMPLES/docs\"/>"));
     }
 
     [Fact]

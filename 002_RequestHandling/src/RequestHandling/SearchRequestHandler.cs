@@ -166,10 +166,6 @@ namespace RequestHandling
 
                 simorghNode.Attributes.Append(xmlDocument.CreateAttribute("ServerName")).Value = 
                     TReposSession.ReposSession().SimRep.SimorghServerName;
-                simorghNode.Attributes.Append(xmlDocument.CreateAttribute("SimUID")).Value = 
-                    TReposSession.ReposSession().SimRep.SimorghBrokerUID;
-                simorghNode.Attributes.Append(xmlDocument.CreateAttribute("SimPWD")).Value = 
-                    TReposSession.ReposSession().SimRep.SimorghBrokerPWD;
                 simorghNode.Attributes.Append(xmlDocument.CreateAttribute("MainDV")).Value = 
                     TReposSession.ReposSession().SimRep.ServerPathInDb;
                 simorghNode.Attributes.Append(xmlDocument.CreateAttribute("BCURL")).Value = 

@@ -368,8 +368,8 @@ namespace RequestProcessor
 
         /// <summary>
         /// Reads the note rows into ANoteFields. Columns 3 and 4 are read only when the query
-        /// selected them, that is for requests other than BriefSearch. A NULL column keeps the
-        /// value from the previous row, because the locals are declared outside the loop.
+        /// selected them, that is for requests other than BriefSearch. A NULL column leaves the
+        /// field empty (zero).
         /// </summary>
         public void GetNotesResult(ref List<DO_NoteField> ANoteFields, int ADOKey, String ANoteQuery, Boolean IsAllNote)
         {
@@ -381,13 +381,13 @@ namespace RequestProcessor
             SqlDataReader dr = cmd.ExecuteReader();
             try
             {
-                String fName = String.Empty;
-                String feName = String.Empty;
-                String fValue = String.Empty;
-                int fOrder = 0;
-                int qKey = 0;
                 while (dr.Read())
                 {
+                    String fName = String.Empty;
+                    String feName = String.Empty;
+                    String fValue = String.Empty;
+                    int fOrder = 0;
+                    int qKey = 0;
                     if (!dr.IsDBNull(0))
                     {
                         fValue = dr.GetString(0);
@@ -829,10 +829,12 @@ namespace RequestProcessor
             }
 
             String result = m_FieldTemplateStr.Trim();
+            if (result != String.Empty)
+                result += ",";
             // These key columns are always selected, whatever the template asks for. So do_ID,
             // do_GUID, do_BrainCenterId, do_description and do_url are always present, and the
             // flags set below for them are always true.
-            result += ", do_ID, do_ParentKey,do_GUID, do_BrainCenterId, do_description, do_url";
+            result += " do_ID, do_ParentKey,do_GUID, do_BrainCenterId, do_description, do_url";
             if (m_RequestKind != (int)RequestIdentifier.BriefSearch)
             {
                 if (result.ToUpper().IndexOf("DO_CONTENTTYPE") >= 0)
@@ -861,10 +863,11 @@ namespace RequestProcessor
 
             if (result.ToUpper().IndexOf("DO_NOTES") >= 0)
             {
-                // Removes the 8 characters of "DO_NOTES" plus the one after it, which is usually
-                // the comma. Only the first match is removed, and notes are read by separate
+                // Removes "DO_NOTES" up to and including the comma after it (the key columns always
+                // follow). Only the first match is removed, and notes are read by separate
                 // queries, not by this SELECT.
-                result = result.Remove(result.ToUpper().IndexOf("DO_NOTES"),9);
+                int notesIndex = result.ToUpper().IndexOf("DO_NOTES");
+                result = result.Remove(notesIndex, result.IndexOf(',', notesIndex) - notesIndex + 1);
             }
 
             if (result.ToUpper().IndexOf("DO_NOTE_") >= 0)
@@ -900,8 +903,7 @@ namespace RequestProcessor
             }
 
             // These flags are substring tests on the final SELECT list, not exact column matches.
-            // For example "VERSIONDESC" also sets hasVersion, and "_ID" matches do_ID, cnt_ID and
-            // similar. A test needs a position above 0, so a match at the very start of the list
+            // For example "_ID" matches do_ID, cnt_ID and similar (hasVersion skips "VERSIONDESC"). A test needs a position above 0, so a match at the very start of the list
             // is missed.
             resultFields.hasId = (result.ToUpper().IndexOf("_ID") > 0);
             if (resultFields.hasId)
@@ -957,7 +959,7 @@ namespace RequestProcessor
             resultFields.hasUrl = (result.ToUpper().IndexOf("DO_URL") > 0);
             if (resultFields.hasUrl)
                 resultFields.fieldsCount += 1;
-            resultFields.hasVersion = (result.ToUpper().IndexOf("VERSION") > 0);
+            resultFields.hasVersion = (result.ToUpper().Replace("VERSIONDESC", "").IndexOf("VERSION") > 0);
             if (resultFields.hasVersion)
                 resultFields.fieldsCount += 1;
             resultFields.hasVersionDesc = (result.ToUpper().IndexOf("VERSIONDESC") > 0);

@@ -13,6 +13,8 @@ namespace RequestProcessor
         private string m_IndexPath;
         SqlCommand m_SqlCommand;
         char[] split_char = new char[] { ',' };
+        static readonly string[] sqlOperators = { "=", "<>", "!=", "<", ">", "<=", ">=", "LIKE", "NOT LIKE", "IN", "NOT IN", "IS", "IS NOT" };
+        static readonly string[] logicalOperators = { "AND", "OR" };
         int m_curSrchHolderkey = 1;
 
         private bool m_isLangFarsi = true;
@@ -142,7 +144,7 @@ namespace RequestProcessor
                 {
                     float maxLuceneScore = 1;
                     if (keyResult.Count > 0) 
-                        maxLuceneScore = keyResult[keyResult.Count - 1].Score;
+                        maxLuceneScore = keyResult[0].Score;
 
                     ApplyWPVFullTextSearchResult(keyResult, maxLuceneScore);
                     ApplyWPVLabelBookmarkSearchResult(keyResult);
@@ -263,6 +265,38 @@ namespace RequestProcessor
             if (AStr == null) return AStr;
             return AStr.Replace("'", "''");
         }//EscapeSqlString
+
+        /*
+         * a request value goes into the query as a parameter of the command; returns its name
+         */
+        string SqlParam(object AValue)
+        {
+            string name = "@p" + m_SqlCommand.Parameters.Count;
+            m_SqlCommand.Parameters.AddWithValue(name, AValue);
+            return name;
+        }//SqlParam
+
+        /*
+         * the values of a list such as "(1,2,3)" as parameters: "(@p0,@p1,@p2)"
+         */
+        string SqlParamList(string AList)
+        {
+            string names = string.Empty;
+            foreach (string s in AList.Trim().TrimStart('(').TrimEnd(')').Split(split_char))
+                names += (names == string.Empty ? "" : ",") + SqlParam(s.Trim());
+            return "(" + names + ")";
+        }//SqlParamList
+
+        /*
+         * a term's value as parameters: a list for IN, NULL for IS, else one value
+         */
+        string SqlTermValue(SearchQueryTerm ATerm)
+        {
+            string op = ATerm.Operator.Trim().ToUpper();
+            if (op.StartsWith("IS") && ATerm.Value.Trim().ToUpper() == "NULL")
+                return "NULL";
+            return op.EndsWith("IN") ? SqlParamList(ATerm.Value) : SqlParam(ATerm.Value);
+        }//SqlTermValue
 
         string SingleWordSuitableQueryStr(string AFieldName, string AStr)
         {
@@ -682,7 +716,7 @@ namespace RequestProcessor
                     if (resultFields.hasGUID)
                     {
                         ordIndex = sqlDataReader.GetOrdinal("do_GUID");
-                        if ((ordIndex >= 0) && (resultFields.hasGUID))
+                        if ((ordIndex >= 0) && (!sqlDataReader.IsDBNull(ordIndex)))
                             guid = sqlDataReader.GetString(ordIndex);
                     }
 
@@ -891,7 +925,12 @@ namespace RequestProcessor
         {
             XmlNode sortclauseNode = requestXml.SelectSingleNode("Request/SortFields");
             if ((sortclauseNode != null) && (sortclauseNode.InnerText != string.Empty))
+            {
+                // column names, each with an optional direction, are all that may be sorted by
+                if (!Regex.IsMatch(sortclauseNode.InnerText, @"^\s*[\w.]+(\s+(ASC|DESC))?\s*(,\s*[\w.]+(\s+(ASC|DESC))?\s*)*$", RegexOptions.IgnoreCase))
+                    throw new RequestException(401, "Invalid sort fields");
                 return string.Format(" ORDER BY {0} ", sortclauseNode.InnerText);
+            }
 
             // if sort result is not specified then try to locate a proper sort field by quering terms
             string orderItems = string.Empty;
@@ -964,6 +1003,7 @@ namespace RequestProcessor
         {
             if (isFeed == false)
             {
+                m_SqlCommand.Parameters.Clear();
                 string sqlJoin = string.Empty;
                 string selectStr = string.Format("SELECT {0} {1} FROM _DigitalObjects ", GetSQLTop(), " do_ID ");
                 string whereConds = GetTermWhereClause(terms, ref sqlJoin, fullTextKeyClause, publicKind);
@@ -1023,7 +1063,11 @@ namespace RequestProcessor
                                "do_Dept, do_Description, do_Tag, do_Code, do_Level, do_CreateDate, do_ModifiedDate, do_GUID, " +
                                "do_BrainCenterId, do_version, do_versiondesc, do_url, do_wpvPageCount, do_wpvDuration";
                 else
+                {
                     retValue = resultNameNode.InnerXml;
+                    if (!Regex.IsMatch(retValue, @"^\s*[\w.]+\s*(,\s*[\w.]+\s*)*$"))
+                        throw new RequestException(401, "Invalid result fields");
+                }
             }
 
             if (retValue.IndexOf("do_ID") < 0)
@@ -1087,7 +1131,7 @@ namespace RequestProcessor
             resultFields.hasUrl = retValue.ToUpper().IndexOf("DO_URL") > 0;
             if (resultFields.hasUrl) resultFields.fieldsCount++;
 
-            resultFields.hasVersion = retValue.ToUpper().IndexOf("VERSION") > 0;
+            resultFields.hasVersion = retValue.ToUpper().Replace("VERSIONDESC", "").IndexOf("VERSION") > 0;
             if (resultFields.hasVersion) resultFields.fieldsCount++;
 
             resultFields.hasVersionDesc = retValue.ToUpper().IndexOf("VERSIONDESC") > 0;
@@ -1125,7 +1169,7 @@ namespace RequestProcessor
         {
             XmlNode resultNameNode = requestXml.SelectSingleNode("Request/QueryTop");
             if (resultNameNode != null)
-                return "TOP " + resultNameNode.InnerText;
+                return "TOP (" + SqlParam(Int32.Parse(resultNameNode.InnerText)) + ")";
             return "";
 
         }//GetSQLTop
@@ -1135,6 +1179,9 @@ namespace RequestProcessor
             string effectiveSQL = "";
             foreach (SearchQueryTerm searchterm in terms)
             {
+                // operators are written into the query, so only these may come with a term
+                if ((Array.IndexOf(sqlOperators, searchterm.Operator.Trim().ToUpper()) < 0) || (Array.IndexOf(logicalOperators, searchterm.LogicalOperator.Trim().ToUpper()) < 0))
+                    throw new RequestException(401, "Invalid operator");
                 switch (searchterm.FieldName)
                 {
                     case "do_Note":
@@ -1149,7 +1196,7 @@ namespace RequestProcessor
                         }
                         else
                         {
-                            searchterm.Value = "(select distinct don_digitalobject From _digitalobjectnotes where don_text like '%" + EscapeSqlString(searchterm.Value.Substring(searchterm.Value.IndexOf("_") + 1, searchterm.Value.Length - searchterm.Value.IndexOf("_") - 1)) + "%' and don_qualifier=" + searchterm.Value.Substring(0, searchterm.Value.IndexOf("_")) + ")";
+                            searchterm.Value = "(select distinct don_digitalobject From _digitalobjectnotes where don_text like '%" + EscapeSqlString(searchterm.Value.Substring(searchterm.Value.IndexOf("_") + 1, searchterm.Value.Length - searchterm.Value.IndexOf("_") - 1)) + "%' and don_qualifier=" + SqlParam(searchterm.Value.Substring(0, searchterm.Value.IndexOf("_"))) + ")";
                             searchterm.FieldName = "do_ID";
                             searchterm.Operator = " IN ";
                             effectiveSQL = "{0} {1} {2}";
@@ -1193,12 +1240,12 @@ namespace RequestProcessor
                         effectiveSQL = "{0} {1} {2}";
                         break;
                     case "do_Level":
-                        searchterm.Value = "(select doln_ID  From _DigitalObjectsLevelName where doln_NameId In " + searchterm.Value + ")";
+                        searchterm.Value = "(select doln_ID  From _DigitalObjectsLevelName where doln_NameId In " + SqlParamList(searchterm.Value) + ")";
                         searchterm.FieldName = "do_ID";
                         effectiveSQL = "{0} {1} {2}";
                         break;
                     case "do_ID":
-                        searchterm.Value = searchterm.Value;
+                        searchterm.Value = SqlTermValue(searchterm);
                         effectiveSQL = "{0} {1} {2}";
                         break;
                     case "do_CreateDate":
@@ -1235,7 +1282,10 @@ namespace RequestProcessor
                         searchterm.Value = filterFarsiChars(searchterm.Value);
                         searchterm.Value = searchterm.Value.Replace("?", "_");
                         if (searchterm.Operator.ToUpper() == "IN")
+                        {
+                            searchterm.Value = SqlTermValue(searchterm);
                             effectiveSQL = "{0} {1} {2}";
+                        }
                         else
                         {
                             searchterm.Value = EscapeSqlString(searchterm.Value);
@@ -1274,6 +1324,7 @@ namespace RequestProcessor
                         break;
                     case "do_ContentGroups":
                         searchterm.FieldName = "do_ContentType";
+                        searchterm.Value = SqlTermValue(searchterm);
                         effectiveSQL = "{0} {1} {2}";
                         break;
                     case "do_PublicTerm":
@@ -1336,9 +1387,12 @@ namespace RequestProcessor
                         searchterm.FieldName = "do_ID";
                         searchterm.Operator = "IN";
                         searchterm.Value = "(" + fullTextKeyClause + ")";
-                        effectiveSQL = "({0} {1} {2})";
+                        effectiveSQL = string.IsNullOrEmpty(fullTextKeyClause) ? "(1=0)" : "({0} {1} {2})";
                         break;
                     default:
+                        if (!Regex.IsMatch(searchterm.FieldName, @"^[\w.]+$"))
+                            throw new RequestException(401, "Invalid field name");
+                        searchterm.Value = SqlTermValue(searchterm);
                         effectiveSQL = "{0} {1} {2}";
                         break;
                 }
@@ -1415,6 +1469,7 @@ namespace RequestProcessor
          */
         void proccessExtensionForIn(SearchQueryTerm term)
         {
+            term.Value = EscapeSqlString(term.Value);
             term.Value = term.Value.Replace("(", "");
             term.Value = term.Value.Replace(")", "");
             term.Value = term.Value.Replace(" ", "");
@@ -1469,7 +1524,7 @@ namespace RequestProcessor
             int ordIndex = -1;
 
             ordIndex = sqlDataReader.GetOrdinal("do_GUID");
-            if ((ordIndex >= 0) && (resultFields.hasGUID))
+            if ((ordIndex >= 0) && (resultFields.hasGUID) && (!sqlDataReader.IsDBNull(ordIndex)))
                 guid = sqlDataReader.GetString(ordIndex);
 
             ordIndex = sqlDataReader.GetOrdinal("do_FileName");
