@@ -35,4 +35,20 @@ public class HomePageTests
             site.Execute("update _obbera_SysInf set nsasys_AutheMode = 0; update _WebTemplate set wtp_HeaderKind = 0");
         }
     }
+
+    [Fact]
+    public void ServerAddressWrittenInLowerCaseStillAsksBasicUsersToSignIn()
+    {
+        site.Execute("update _obbera_SysInf set nsasys_ReposSrvrURL = 'http://localhost:8080/Repos/'");
+        try
+        {
+            var browser = new Browser();
+            browser.Get("");
+            Assert.EndsWith("/REPOS/WebUI/Login.aspx", browser.Location);
+        }
+        finally
+        {
+            site.Execute("update _obbera_SysInf set nsasys_ReposSrvrURL = 'http://localhost:8080/REPOS/'");
+        }
+    }
 }

@@ -36,10 +36,17 @@ public class LibraryTests
         other.LogIn("Repos", "host", 3, 702);
         Assert.True(broker.SessionID > 0);
         Assert.NotEqual(broker.SessionID, other.SessionID);
+        int closed = broker.SessionID;
 
         Assert.True(broker.LogOut());
         // the session is gone: the server's error reply reaches the caller as an exception
         Assert.Throws<Exception>(() => broker.LogOut());
+
+        // an abandoned session that is already closed does not keep the next one open
+        XPBroker.XMLBroker.AddAbandonedSessionId(closed);
+        XPBroker.XMLBroker.AddAbandonedSessionId(other.SessionID);
+        XPBroker.XMLBroker.ProcessAbandonedSessions();
+        Assert.Throws<Exception>(() => other.LogOut());
     }
 
     static string NewIndex(params string[] contents)

@@ -119,6 +119,11 @@ public class SignInTests
     [Fact]
     public void SavedPreferencesReachTheMasterPagesScript()
     {
+        // opened directly, without a referring page
+        var direct = new Browser();
+        direct.Get("WebUI/Preferences.aspx");
+        Assert.Equal(HttpStatusCode.OK, direct.Status);
+
         var browser = new Browser();
         browser.Open("");
         browser.Post("WebUI/Login.aspx", Form(browser, "__EVENTTARGET", "ctl00$lnk_preferences"));
@@ -143,6 +148,10 @@ public class SignInTests
         LogIn(browser, "reader", "reader123");
         Assert.Equal("/REPOS/WebUI/DisplayError.aspx", browser.Location);
         Assert.Contains(">You have exceeded the maximum limit of entering wrong Password.<", browser.Open(Target(browser)));
+        // the limit holds for the rest of the session
+        browser.Open("WebUI/Login.aspx");
+        LogIn(browser, "reader", "reader123");
+        Assert.Equal("/REPOS/WebUI/DisplayError.aspx", browser.Location);
     }
 
     // Request 3 logs the broker session out before the session ends: the session's end must not

@@ -196,7 +196,7 @@ public partial class WebUI_DisplayError : pelreNoEMURepos.ReposBasePage
                     defUrl = defUrl + "?Lang=" + lang;
                     if (HPURL != string.Empty)
                     {
-                        defUrl = defUrl + "&_HPURL=" + HPURL;
+                        defUrl = defUrl + "&_HPURL=" + HttpUtility.UrlEncode(HPURL);
                     }
                     if (_HideMenu)
                     {

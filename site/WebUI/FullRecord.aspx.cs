@@ -77,7 +77,7 @@ public partial class WebUI_FullRecord : pelreNoEMURepos.ReposBasePage
             ARawUrl = ARawUrl + "&";
         }
 
-        ARawUrl = ARawUrl + "_HPURL=" + ReposSession.TReposSession.ReposSession().HomePageUrl;
+        ARawUrl = ARawUrl + "_HPURL=" + HttpUtility.UrlEncode(ReposSession.TReposSession.ReposSession().HomePageUrl);
         return ARawUrl;
     }
 

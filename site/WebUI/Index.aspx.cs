@@ -44,8 +44,8 @@ public partial class Index : pelreNoEMURepos.ReposBasePage
                         _url_BrowseTree = _url_BrowseTree + "&";
                     }
                     _url_BrowseTree = _url_BrowseTree
-                                      + "_NV=" + Request.QueryString["_NV"].ToString()
-                                      + "&_NVT=" + Request.QueryString["_NVT"].ToString()
+                                      + "_NV=" + HttpUtility.UrlEncode(Request.QueryString["_NV"].ToString())
+                                      + "&_NVT=" + HttpUtility.UrlEncode(Request.QueryString["_NVT"].ToString())
                                       ;
                 }
                 Response.Redirect(_url_BrowseTree);
@@ -93,7 +93,7 @@ public partial class Index : pelreNoEMURepos.ReposBasePage
             ARawUrl = ARawUrl + "&";
         }
 
-        ARawUrl = ARawUrl + "_HPURL=" + TReposSession.ReposSession().HomePageUrl;
+        ARawUrl = ARawUrl + "_HPURL=" + HttpUtility.UrlEncode(TReposSession.ReposSession().HomePageUrl);
         return ARawUrl;
     }
 

@@ -71,8 +71,6 @@ public partial class WebUI_LogIn : pelreNoEMURepos.ReposBasePage
 
       if (session.LoginFailCount > 2)
       {
-          session.LoginFailCount = 0;
-
           if (session.langIsFarsi)
           {
               throw new System.Exception("تعداد دفعاتی که کدکاربری يا کلمه عبور نادرست وارد شده، از دفعات مجاز بيشتر می باشد.");
@@ -117,7 +115,7 @@ public partial class WebUI_LogIn : pelreNoEMURepos.ReposBasePage
 
               string defUrl = "../Default.aspx";
               defUrl = defUrl + "?Lang=" + lang;
-              defUrl = defUrl + "&_HPURL=" + HPURL;
+              defUrl = defUrl + "&_HPURL=" + HttpUtility.UrlEncode(HPURL);
 
               Response.Redirect(defUrl);
           }

@@ -35,7 +35,7 @@ public partial class WebUI_Preferences : pelreNoEMURepos.ReposBasePage
         cbContentCount.Text = _ContentCount;
         chbShowFilter.Checked = (_playFilter == "true");
 
-        pre_page.Value = Request.UrlReferrer.ToString();
+        pre_page.Value = Request.UrlReferrer != null ? Request.UrlReferrer.ToString() : "../Default.aspx";
     }
     
     protected void lnk_save_Click(object sender, EventArgs e)

@@ -80,7 +80,7 @@ public partial class WebUI_ReposMasterPageBanner : System.Web.UI.MasterPage
 
         repCss.Href = "../Common/Styles/" + GetGlobalResourceObject("resource", "SiteDir") + "/" + "DLMain.css";
         if(Request.QueryString["CurSrchid"] != null)
-            _CurSrchid = int.Parse(Request.QueryString["CurSrchid"]);
+            int.TryParse(Request.QueryString["CurSrchid"], out _CurSrchid);
 
     }
     protected void lnk_logout_Click(object sender, EventArgs e)
@@ -91,7 +91,7 @@ public partial class WebUI_ReposMasterPageBanner : System.Web.UI.MasterPage
          string homePageUrl = ReposSession.TReposSession.ReposSession().HomePageUrl;
          bool hideMenu = ReposSession.TReposSession.ReposSession().HideMenu;
          Session.Abandon();        
-         string redirectUrl = "Login.aspx?lang=" + lang + "&_HPURL=" + homePageUrl;
+         string redirectUrl = "Login.aspx?lang=" + lang + "&_HPURL=" + HttpUtility.UrlEncode(homePageUrl);
          if (hideMenu)
              redirectUrl += "&_HideMenu=1";
          Response.Redirect(redirectUrl );
@@ -141,7 +141,7 @@ public partial class WebUI_ReposMasterPageBanner : System.Web.UI.MasterPage
             ARawUrl += "?";
         else
             ARawUrl += "&";
-        ARawUrl +="_HPURL="+ReposSession.TReposSession.ReposSession().HomePageUrl;
+        ARawUrl +="_HPURL="+HttpUtility.UrlEncode(ReposSession.TReposSession.ReposSession().HomePageUrl);
         return ARawUrl;
     }
     private string GetHideMenuParam(string ARawUrl) {

@@ -28,7 +28,7 @@ public partial class WebUI_SearchFile : pelreNoEMURepos.ReposBasePage
 
     protected void tbCreateDateFrom_TextChanged(object sender, EventArgs e)
     {
-        Response.Write(((TextBox)sender).Text);
+        Response.Write(HttpUtility.HtmlEncode(((TextBox)sender).Text));
     }
     
 }

@@ -432,7 +432,7 @@ namespace ReposSession
             while (AnAnonymousPath[j] != '/')
                 j--;
 
-            AnAnonymousPath = AnAnonymousPath.Substring(j, i - j + 1);
+            AnAnonymousPath = AnAnonymousPath.Substring(j, i - j + 1).ToUpper();
             return (ACalledPath.IndexOf(AnAnonymousPath) < 0);
         }
 
@@ -567,7 +567,8 @@ namespace ReposSession
                 {
                     String AQueryString = WebApplication.Request.RawUrl;
                     int i = AQueryString.IndexOf("'|") + 2;
-                    AQueryString = AQueryString.Substring(i, AQueryString.IndexOf("|'") - i);
+                    int k = AQueryString.IndexOf("|'");
+                    AQueryString = (k < i) ? "" : AQueryString.Substring(i, k - i);
 
                     if (!String.IsNullOrEmpty(AQueryString) && IsLocalRedirectTarget(AQueryString))
                         WebApplication.Response.Redirect(AQueryString);
@@ -958,12 +959,17 @@ namespace ReposSession
             int AEqNodesCount = 0;
             if (_reqQuery.Count != other._reqQuery.Count) return false;
 
+            List<XmlNode> AMatchedNodes = new List<XmlNode>();
             foreach (XmlNode node1 in _reqQuery)
             {
                 foreach (XmlNode node2 in other._reqQuery)
                 {
-                    if (node1.OuterXml == node2.OuterXml)
+                    if (node1.OuterXml == node2.OuterXml && !AMatchedNodes.Contains(node2))
+                    {
+                        AMatchedNodes.Add(node2);
                         AEqNodesCount++;
+                        break;
+                    }
                 }
             }
             if (AEqNodesCount == other._reqQuery.Count) return true;

@@ -80,6 +80,7 @@ namespace RequestHandling
         public override void HandleRequest(HttpContext context)
         {
             string reqStr = context.Request.Form["RXML"];
+            requestXml.XmlResolver = null;
             requestXml.LoadXml(reqStr);
             XmlDocument resp = GetResponse(context);
 

@@ -76,7 +76,14 @@ namespace XPBroker
                 foreach (int id in m_AbandonedSessionIds)
                 {
                     broker.SessionID = id;
-                    broker.LogOut();
+                    try
+                    {
+                        broker.LogOut();
+                    }
+                    catch (Exception)
+                    {
+                        // the server may have ended this session already; the rest are still logged out
+                    }
                 }
 
                 // clear the list
