@@ -37,6 +37,7 @@ public class RepositoryTests : IDisposable
         file.Size = file.FileData.Length;
         int id = repository.AddFile(file);
         Assert.True(id > 10);
+        Assert.Equal(new[] { 9, 10 }, Array.ConvertAll(repository.SearchFiles("do_ParentKey = 3", false, false), f => f.FileID));
 
         repository = Open();
         TRepFile stored = repository.GetFileInfo(id, true, false, false);
@@ -48,5 +49,11 @@ public class RepositoryTests : IDisposable
 
         var missing = Assert.Throws<Exception>(() => repository.GetFileInfo(9999, false, false, false));
         Assert.Equal("ّFile Not Found.", missing.Message);
+
+        // a converter stored without a trailing separator keeps its last pair
+        new SqlCommand("update _Encapsulations set enc_Command = 'cmd=THUMB,thmMode=UPTO,thmMaxSize=64' where enc_ID = 1", repository.Connection).ExecuteNonQuery();
+        var query = new System.Collections.Specialized.NameValueCollection { { "Enc", "THUMB64" } };
+        new Encapsulator.TEncapsulator { DataAdapter = repository.DataAdapter }.GetQuery(query);
+        Assert.Equal("64", query["thmMaxSize"]);
     }
 }

@@ -71,6 +71,7 @@ public class TreeTests
         Assert.Equal(ordered, fields.Where(ordered.Contains).ToArray());
         Assert.Equal("Sample data", ((XmlElement)record.SelectSingleNode("Response/ItemFields/Field[@FN='موضوع']")).GetAttribute("FV"));
         Assert.Equal("0", ((XmlElement)record.SelectSingleNode("Response/SecurityInfo")).GetAttribute("AccessType"));
+        Assert.False(((XmlElement)record.SelectSingleNode("Response/SimorghInfo")).HasAttribute("SimPWD"));
     }
 
     [Fact]

@@ -62,6 +62,7 @@ public class ViewerTests
 
             // a word found on its page, then that page with the word marked
             Assert.Equal("600,800,0,168,103,234,126,", browser.Get("WebUI/WebPageView.aspx?f=3&ct=PDF&kw="));
+            Assert.Equal("600,800", browser.Get("WebUI/WebPageView.aspx?f=3&ct=a%20b&kw="));
             Bitmap marked = Image(browser, "WebUI/WebPageView.aspx?f=4&p=0&w=600&h=800&x=0&r=168,103,234,126");
             Color mark = marked.GetPixel(228, 106);
             Assert.True(mark.R > 200 && mark.G > 200 && mark.B < 150, mark.ToString());
@@ -120,6 +121,34 @@ public class ViewerTests
         finally
         {
             site.Execute("update _obbera_SysInf set nsasys_AutheMode = 0");
+        }
+    }
+
+    [Fact]
+    public void MediaLimitedToItsFirstSecondSendsOnlyThatSecond()
+    {
+        // readers' limited row turned to MP4s, limited to one second
+        site.Execute("update _UserProfileDetails set upd_ContentType = 7, upd_VSSecurityKind = 2, upd_VSSecurityParam = 1 where upd_ID = 2");
+        try
+        {
+            var browser = new Browser();
+            browser.Post("RequestDispatcher.ashx?ReqId=2", "RXML=" + Uri.EscapeDataString("<Request><UName>reader</UName><Pass>reader123</Pass></Request>"));
+            Assert.Contains("WAVInit(", OpenViewer(browser, 10));
+            // read to the end of the connection: nothing may follow the declared length
+            using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", 8080))
+            {
+                byte[] request = System.Text.Encoding.ASCII.GetBytes("GET /REPOS/WebUI/WebPageView.aspx?f=101 HTTP/1.0\r\nHost: 127.0.0.1:8080\r\nCookie: " + browser.Cookies.GetCookieHeader(new Uri(SiteFixture.Url)) + "\r\n\r\n");
+                client.GetStream().Write(request, 0, request.Length);
+                var answer = new MemoryStream();
+                client.GetStream().CopyTo(answer);
+                string text = System.Text.Encoding.GetEncoding(28591).GetString(answer.ToArray());
+                Assert.Equal(1000, MovieDuration(answer.ToArray()));
+                Assert.Equal(Regex.Match(text, "Content-Length: (\\d+)").Groups[1].Value, (text.Length - text.IndexOf("\r\n\r\n") - 4).ToString());
+            }
+        }
+        finally
+        {
+            site.Execute("update _UserProfileDetails set upd_ContentType = 6, upd_VSSecurityKind = 0, upd_VSSecurityParam = 0 where upd_ID = 2");
         }
     }
 }

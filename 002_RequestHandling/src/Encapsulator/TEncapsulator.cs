@@ -218,10 +218,8 @@ namespace Encapsulator
         } 
 
         /// <summary>
-        /// Parses pairs such as "a=1,b=2" into the collection. Because a pair is added only when a
-        /// separator is reached, that input yields only a=1; the final pair needs a trailing
-        /// separator, as in "a=1,b=2,". Text after the last separator with no '=' is dropped, and a
-        /// second '=' inside a value is kept as part of the value.
+        /// Parses pairs such as "a=1,b=2" or "a=1,b=2," into the collection. Text after the last
+        /// separator with no '=' is dropped, and a second '=' inside a value is kept as part of the value.
         /// </summary>
         public static void StrToNameValue(string AStr, NameValueCollection ANameValueCol, char ALit, char ASep)
         {
@@ -261,6 +259,10 @@ namespace Encapsulator
                         FName = FName + AStr[i];
                     }
                 }
+            }
+            if (toValue)
+            {
+                ANameValueCol.Add(FName, FValue);
             }
         }
 

@@ -548,7 +548,7 @@ namespace Repository
         //--------------------------------------------------------
         public static void FromFile(TRepFile ARepFile, String AFileName)
         {
-            using ( FileStream FFileStream = new FileStream(AFileName, FileMode.Open))
+            using ( FileStream FFileStream = new FileStream(AFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 ARepFile.FileName = Path.GetFileName(AFileName);
                 ARepFile.Extension = Path.GetExtension(AFileName);

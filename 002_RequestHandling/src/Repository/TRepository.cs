@@ -440,7 +440,7 @@ namespace Repository
             LCommand.Parameters[0].Value = AFileInfo.FileData;
             PrepareConn();
             LCommand.Prepare();
-            LCommand.ExecuteReader();
+            LCommand.ExecuteNonQuery();
             res = (int)LCommand.Parameters[1].Value;
             return res;
         }
@@ -947,6 +947,10 @@ namespace Repository
                     LCondText.AppendFormat("(wpvw_Word like {0} + '%') or (wpvw_Word like '% ' + {0} + '%')", LParamName);
                 }
             }
+            if (LCondText.Length == 0)
+            {
+                return string.Empty;
+            }
             FDataAdapter.SelectCommand.CommandText = "Select wpvw_PageNumber, wpvw_X0, wpvw_Y0, wpvw_X1, wpvw_Y1, wpvw_Kind, wpvw_DisplayKind, wpvw_Word"
                          + " from _WPVWordIndex where wpvw_DigitalObject="
                          + AFileId.ToString() + " and (" + LCondText + ")";
@@ -988,6 +992,10 @@ namespace Repository
                     FDataAdapter.SelectCommand.Parameters.AddWithValue(LParamName, LKeywordWord.Trim());
                     LCondText.AppendFormat("(wpvn_Note like {0} + '%') or (wpvn_Note like '% ' + {0} + '%')", LParamName);
                 }
+            }
+            if (LCondText.Length == 0)
+            {
+                return string.Empty;
             }
             FDataAdapter.SelectCommand.CommandText = "Select wpvw_PageNumber, wpvw_X0, wpvw_Y0, wpvw_X1, wpvw_Y1, wpvw_Kind, wpvw_DisplayKind, wpvw_Word"
              + " from _WPVWordIndex where (wpvw_DigitalObject="
@@ -1232,7 +1240,7 @@ namespace Repository
             LInsertCommand.CommandText = "Insert into _AccessLogs(alg_User, alg_DigitalObject, alg_Date, alg_IPAddress, "
                                         + "alg_TransferSize, alg_WasGuest, alg_Kind) Values("
                                         + AUserID.ToString() + ", " + ADigitalObject.ToString() + ", "
-                                        + DBUtils.CmdBldr.AddQouted(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss")) + ", "
+                                        + DBUtils.CmdBldr.AddQouted(ADate.ToString("yyyy/MM/dd HH:mm:ss")) + ", "
                                         + DBUtils.CmdBldr.NullIfEmpty(AnIPAddress) + ", "
                                         + ASize.ToString() + ", "
                                         + (Convert.ToUInt32(isGuest)).ToString() + ", "
@@ -1273,7 +1281,7 @@ namespace Repository
             SqlCommand LSelectCommand = FDataAdapter.SelectCommand;
 
             LSelectCommand.CommandText = "Select do_ID, do_ParentKey, do_FileName, do_Size, do_Extension, do_Description, "
-                             + "do_ModifiedDate, do_CreateDate, do_Version, do_VersionDesc, do_VersionCollection, do_ContetType, do_ContentKind, do_Dept, do_Code, do_Level, do_wpvPageCount, do_wpvDuration ";
+                             + "do_ModifiedDate, do_CreateDate, do_Version, do_VersionDesc, do_VersionCollection, do_ContentType, do_ContentKind, do_Dept, do_Code, do_Level, do_wpvPageCount, do_wpvDuration ";
             if (AGetFiles)
             {
                 if (AGetThumbOnly)
@@ -1299,8 +1307,8 @@ namespace Repository
             {
                 while (LDataReader.Read())
                 {
-                    i++;
-                    FileList = new TRepFile[i];
+                    Array.Resize(ref FileList, i + 1);
+                    FileList[i] = new TRepFile();
 
                     //ID
                     LOrdinalIndex = LDataReader.GetOrdinal("do_ID");
@@ -1421,6 +1429,7 @@ namespace Repository
                             FileList[i].FileData = (byte[])LDataReader.GetValue(LOrdinalIndex - 1);
                         }
                     }
+                    i++;
                 }
             }
             finally

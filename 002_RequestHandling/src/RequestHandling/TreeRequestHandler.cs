@@ -130,7 +130,7 @@ namespace RequestHandling
             SearchHolder holder = null;
             holder = TReposSession.ReposSession().SearchHolder.Find(holder1 => holder1.SearchKey == curHolderKey);
 
-            if (holder != null && _mode != "1")
+            if (holder != null && _mode != "1" && holder.SearchResults.KeyResults.Exists(res => res.Key == AnID))
             {
                 // Add current object key to the xml.
                 List<KeyResult> results = holder.SearchResults.KeyResults;
@@ -319,12 +319,6 @@ namespace RequestHandling
                 // Add the Simorgh Server Name
                 itemNode.Attributes.Append(xmlDocument.CreateAttribute("ServerName")).Value = TReposSession.ReposSession().SimRep.SimorghServerName;
 
-
-                // Add the Simorgh Broker UID
-                itemNode.Attributes.Append(xmlDocument.CreateAttribute("SimUID")).Value = TReposSession.ReposSession().SimRep.SimorghBrokerUID;
-
-                // Add the Simorgh Broker PWD
-                itemNode.Attributes.Append(xmlDocument.CreateAttribute("SimPWD")).Value = TReposSession.ReposSession().SimRep.SimorghBrokerPWD;
 
                 // Add the Simorgh Main Data View 
                 itemNode.Attributes.Append(xmlDocument.CreateAttribute("MainDV")).Value = TReposSession.ReposSession().SimRep.ServerPathInDb;

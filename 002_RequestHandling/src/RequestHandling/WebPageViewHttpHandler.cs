@@ -222,11 +222,14 @@ namespace RequestHandling
             try
             {
                 string Str = AnErrStr;
-                Graphics Grph = Graphics.FromImage(Bmp);
-                Grph.FillRectangle(Brushes.White, 0, 0, W, H);
-                Grph.DrawString(Str, new Font("Tahoma", 15), new SolidBrush(Color.Gray), 100, 0);
-                Grph.DrawString(Str, new Font("Tahoma", 15), new SolidBrush(Color.Gray), 100, H / 2);
-                Grph.DrawString(Str, new Font("Tahoma", 15), new SolidBrush(Color.Gray), 100, H - 30);
+                using (Graphics Grph = Graphics.FromImage(Bmp))
+                using (Font FFont = new Font("Tahoma", 15))
+                {
+                    Grph.FillRectangle(Brushes.White, 0, 0, W, H);
+                    Grph.DrawString(Str, FFont, Brushes.Gray, 100, 0);
+                    Grph.DrawString(Str, FFont, Brushes.Gray, 100, H / 2);
+                    Grph.DrawString(Str, FFont, Brushes.Gray, 100, H - 30);
+                }
                 this.ReturnImage(context, Bmp, "image/jpeg", 30, 24);
             }
             finally
@@ -370,20 +373,23 @@ namespace RequestHandling
                     r.Y = y1;
                     r.Width = x2 - x1;
                     r.Height = y2 - y1;
+                    sf.Dispose();
                     if (!string.IsNullOrEmpty(search_result[i].Word) && (search_result[i].Word[0] > 256))
                         sf = new StringFormat(StringFormatFlags.DirectionRightToLeft);
                     else
                         sf = new StringFormat();
                     r.X--;
                     r.Y--;
-                    Grph.DrawString(search_result[i].Word, FFont, new SolidBrush(Color.White), r, sf);
+                    Grph.DrawString(search_result[i].Word, FFont, Brushes.White, r, sf);
                     r.X += 2;
                     r.Y += 2;
-                    Grph.DrawString(search_result[i].Word, FFont, new SolidBrush(Color.White), r, sf);
+                    Grph.DrawString(search_result[i].Word, FFont, Brushes.White, r, sf);
                     r.X--;
                     r.Y--;
-                    Grph.DrawString(search_result[i].Word, FFont, new SolidBrush(Color.Black), r, sf);
+                    Grph.DrawString(search_result[i].Word, FFont, Brushes.Black, r, sf);
                 }
+                sf.Dispose();
+                FFont.Dispose();
 
 
             }
@@ -459,7 +465,8 @@ namespace RequestHandling
                                 r.Y = y1;
                                 r.Width = x2 - x1;
                                 r.Height = y2 - y1;
-                                Grph.FillRectangle(new SolidBrush(Color.FromArgb(160, 255, 255, 10)), r);
+                                using (SolidBrush ABrush = new SolidBrush(Color.FromArgb(160, 255, 255, 10)))
+                                    Grph.FillRectangle(ABrush, r);
                             }
                             this.ReturnImage(context, Bmp, AWPVFileInformation.ImageContentType, AWPVFileInformation.ImageQuality, AWPVFileInformation.EffectiveColorDepth);
                         }
@@ -538,19 +545,25 @@ namespace RequestHandling
                         inBytes = (int)Math.Min((long)(MP4HeaderBuilder1.NewHeaderLength - sentBytes), (long)65536);
                     }
                     BinaryReader r = new BinaryReader(File.Open(FileName, FileMode.Open, FileAccess.Read, FileShare.Read));
-
-                    r.BaseStream.Position = (long)MP4HeaderBuilder1.InputDataOffset;
-                    Int64 InBytesLeft = (Int64)MP4HeaderBuilder1.InputDataCopyLength;
-
-
-                    while (InBytesLeft > 0 && context.Response.IsClientConnected)
+                    try
                     {
-                        inBytes = r.Read(buffer, 0, 65536);
-                        context.Response.OutputStream.Write(buffer, 0, inBytes);
-                        InBytesLeft = InBytesLeft - inBytes;
-                    }
+                        r.BaseStream.Position = (long)MP4HeaderBuilder1.InputDataOffset;
+                        Int64 InBytesLeft = (Int64)MP4HeaderBuilder1.InputDataCopyLength;
 
-                    r.Close();
+
+                        while (InBytesLeft > 0 && context.Response.IsClientConnected)
+                        {
+                            inBytes = r.Read(buffer, 0, (int)Math.Min(InBytesLeft, (long)65536));
+                            if (inBytes == 0)
+                                break;
+                            context.Response.OutputStream.Write(buffer, 0, inBytes);
+                            InBytesLeft = InBytesLeft - inBytes;
+                        }
+                    }
+                    finally
+                    {
+                        r.Close();
+                    }
                 }
                 else
                 {
@@ -567,7 +580,7 @@ namespace RequestHandling
 
                 context.Response.Flush();
             }
-            catch (Exception)
+            catch (HttpException)
             {
             }
         }

@@ -3,6 +3,7 @@ using System.ServiceProcess;
 
 namespace ReposService
 {
+    [System.ComponentModel.RunInstaller(true)]
     public class ReposServiceInstaller : Installer
     {
         private ServiceProcessInstaller serviceProcessInstaller1;
@@ -12,6 +13,7 @@ namespace ReposService
         {
             serviceProcessInstaller1 = new ServiceProcessInstaller();
             serviceInstaller1 = new ServiceInstaller();
+            serviceInstaller1.ServiceName = "ReposService";
 
             Installers.Add(serviceProcessInstaller1);
             Installers.Add(serviceInstaller1);
