@@ -73,6 +73,14 @@ public class GetFileTests : IDisposable
             Assert.Equal("IMAGE/JPEG", browser.ContentType);
             Assert.Equal("64x64", JpegSize(browser.Data));
         }
+        // a width percent alone keeps the proportions of a 4x2 thumbnail
+        site.Execute("update _DigitalObjects set do_Thumbnail = X'89504E470D0A1A0A0000000D4948445200000004000000020802000000F0CAEA340000000E4944415478DA636840020CC81C009C1A0C0121EA3D320000000049454E44AE426082' where do_ID = 4");
+        try
+        {
+            browser.Get("GetFile.aspx?FileID=4&cmd=THUMB&thmXSize=50&thmMode=BYPERCENT");
+            Assert.Equal("2x1", JpegSize(browser.Data));
+        }
+        finally { site.Execute("update _DigitalObjects set do_Thumbnail = null where do_ID = 4"); }
     }
 
     [Fact]
@@ -82,11 +90,17 @@ public class GetFileTests : IDisposable
         browser.Get("GetFile.aspx?FileID=9&cmd=CONVERT&cnvExt=gif");
         Assert.Equal("image/gif", browser.ContentType);
         Assert.StartsWith("GIF8", browser.Body);
+        browser.Get("GetFile.aspx?FileID=9&cmd=CONVERT,GRAY&cnvExt=gif");
+        Assert.StartsWith("GIF8", browser.Body);
 
         // PNG is saved as JPEG by these commands, so the picture is converted to BMP first
-        browser.Get("GetFile.aspx?FileID=9&cmd=CONVERT,FLIPROTATE&cnvExt=bmp&RF=R90FN");
-        Assert.Equal("image/bmp", browser.ContentType);
-        Assert.Equal("0000FF FF0000 FFFFFF 00A000", Pixels(browser.Data));
+        // (without RF it turns by 90 degrees)
+        foreach (string rf in new[] { "&RF=R90FN", "" })
+        {
+            browser.Get("GetFile.aspx?FileID=9&cmd=CONVERT,FLIPROTATE&cnvExt=bmp" + rf);
+            Assert.Equal("image/bmp", browser.ContentType);
+            Assert.Equal("0000FF FF0000 FFFFFF 00A000", Pixels(browser.Data));
+        }
 
         browser.Get("GetFile.aspx?FileID=9&cmd=CONVERT,GRAY&cnvExt=bmp");
         Assert.Equal("4C4C4C 5E5E5E 1C1C1C FFFFFF", Pixels(browser.Data));
@@ -95,15 +109,18 @@ public class GetFileTests : IDisposable
         browser.Get("GetFile.aspx?FileID=9&cmd=CONVERT,WRITEIMAGE&cnvExt=bmp&droLeft=1&droTop=0&droSrc=0&droDBFileID=9");
         Assert.Equal("FF0000 FF0000 0000FF 0000FF", Pixels(browser.Data));
 
-        // a black 1x1 PNG from the server's disk drawn at the bottom right
-        string dot = Path.Combine(Path.GetTempPath(), "getfile-test-dot.png");
-        File.WriteAllBytes(dot, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGNgYGAAAAAEAAH2FzhVAAAAAElFTkSuQmCC"));
+        // a black 1x1 PNG from the repository's temporary folder drawn at the bottom right; the same
+        // picture elsewhere on the server's disk is refused
+        string[] dots = { "/tmp/repos/temp/getfile-test-dot.png", Path.Combine(Path.GetTempPath(), "getfile-test-dot.png") };
+        foreach (string dot in dots)
+            File.WriteAllBytes(dot, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGNgYGAAAAAEAAH2FzhVAAAAAElFTkSuQmCC"));
         try
         {
-            browser.Get("GetFile.aspx?FileID=9&cmd=CONVERT,WRITEIMAGE&cnvExt=bmp&droLeft=1&droTop=1&droSrc=0&droDBFileID=&droAddr=" + Uri.EscapeDataString(dot));
+            browser.Get("GetFile.aspx?FileID=9&cmd=CONVERT,WRITEIMAGE&cnvExt=bmp&droLeft=1&droTop=1&droSrc=0&droAddr=" + Uri.EscapeDataString(dots[0]));
             Assert.Equal("FF0000 00A000 0000FF 000000", Pixels(browser.Data));
+            Assert.Contains(Msgs.sEInvldParamImg, browser.Get("RequestDispatcher.ashx?ReqId=6&FileID=9&cmd=WRITEIMAGE&droLeft=1&droTop=1&droSrc=0&droDBFileID=&droAddr=" + Uri.EscapeDataString(dots[1])));
         }
-        finally { File.Delete(dot); }
+        finally { foreach (string dot in dots) File.Delete(dot); }
     }
 
     [Fact]
@@ -193,6 +210,8 @@ public class GetFileTests : IDisposable
             var browser = SignIn();
             Assert.Contains(Msgs.sEAccDenied, browser.Get("RequestDispatcher.ashx?ReqId=6&FileID=7"));
             Assert.StartsWith("Sample Word document.", browser.Get("RequestDispatcher.ashx?ReqId=6&FileID=5"));
+            // nor drawn into a picture
+            Assert.Contains(Msgs.sEAccDenied, browser.Get("RequestDispatcher.ashx?ReqId=6&FileID=9&cmd=WRITEIMAGE&droLeft=0&droTop=0&droSrc=0&droDBFileID=7"));
 
             // access level 0: nothing
             site.Execute("update _UserProfiles set upr_Access = 0 where upr_ID = 4");

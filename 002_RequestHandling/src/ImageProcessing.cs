@@ -213,6 +213,8 @@ public class ImageProcessing
         System.Drawing.Imaging.EncoderParameters myEncoderParameters = new System.Drawing.Imaging.EncoderParameters(1);
         myEncoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, 2L);
         ABitmap.Save(ImageStream, myImageCodecInfo, myEncoderParameters);
+        if (AnOutputColorDepth == 1 || AnOutputColorDepth == 8)
+            ABitmap.Dispose();
         return ImageStream;
     }
     /// <summary>
@@ -247,8 +249,6 @@ public class ImageProcessing
         uint ncols = (uint)1 << bpp;
         bmi.biClrUsed = ncols;
         bmi.biClrImportant = ncols;
-        bmi.biClrUsed = 216;
-        bmi.biClrImportant = 216;
 
         // Six levels per channel give 6*6*6 = 216 palette entries.
         int[] thresholds = new int[] { 0, 51, 102, 153, 204, 255 };
@@ -262,6 +262,8 @@ public class ImageProcessing
         else
         {
             // 216 positions in the colour cube
+            bmi.biClrUsed = 216;
+            bmi.biClrImportant = 216;
             for (int i = 0; i < 216; i++)
                 bmi.cols[i] = MAKERGB(thresholds[i / 36], thresholds[(i / 6) % 6], thresholds[i % 6]);
         }

@@ -2,12 +2,12 @@ using System;
 using System.Runtime.InteropServices;  
 
 /// <summary>
-/// Declarations for logon and impersonation in Windows. Without SetLastError, GetLastError may not
-/// return the error from these calls.
+/// Declarations for logon and impersonation in Windows. LogonUser is declared with SetLastError, so
+/// the runtime keeps its error code for the caller (Marshal.GetLastWin32Error).
 /// </summary>
 public static class Win32Imports
 {
-    [DllImport("advapi32.dll")]
+    [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool LogonUser(String userName,
             String domain, String password, int logonType, int logonProvider, out IntPtr token);
     [DllImport("advapi32.dll")]

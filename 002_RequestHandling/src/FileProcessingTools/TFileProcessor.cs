@@ -40,7 +40,7 @@ namespace FileProcessingTools
             }
         }
         //----------------------------------------------------
-        private static void CheckInsideBase(String APath, String ARelName)
+        internal static void CheckInsideBase(String APath, String ARelName)
         {
             // Appending "_" before GetDirectoryName keeps the last folder when APath ends in a
             // separator. For example "C:\Files\" becomes "C:\Files\_", whose directory is
@@ -172,6 +172,7 @@ namespace FileProcessingTools
                 FXSize = maxSize;
             else
                 FYSize = maxSize;
+            FImage.Dispose();
             // ByPercent is false, so maxSize is taken as pixels.
             Thumbnail(ARepFile, FXSize, FYSize, false);
         }
@@ -198,14 +199,6 @@ namespace FileProcessingTools
             }
             try
             {
-                // اگر يکي از محور ها صفر بود محداسبه محور ديگر بر اساس نسبت اندازه هاي اصلي تصوير
-                if ((AXSize == 0) || (AYSize == 0))
-                {
-                    Thumbnail__GetOtherSizeByRatio(
-                                                FImage,
-                                                ref AXSize,
-                                                ref AYSize);
-                }
                 // اگر خواسته شده باشد که اندازه تصوير بصورت درصد تعيين شود
                 if (ByPercent)
                 {
@@ -214,8 +207,17 @@ namespace FileProcessingTools
                                         ref AXSize,
                                         ref AYSize);
                 }
+                // اگر يکي از محور ها صفر بود محداسبه محور ديگر بر اساس نسبت اندازه هاي اصلي تصوير
+                if ((AXSize == 0) || (AYSize == 0))
+                {
+                    Thumbnail__GetOtherSizeByRatio(
+                                                FImage,
+                                                ref AXSize,
+                                                ref AYSize);
+                }
                 // اندازه دلخواه را بدست مي آوريم
-                FImage = FImage.GetThumbnailImage(AXSize, AYSize, new System.Drawing.Image.GetThumbnailImageAbort(DumCallBack), IntPtr.Zero);
+                using (System.Drawing.Image vSource = FImage)
+                    FImage = vSource.GetThumbnailImage(AXSize, AYSize, new System.Drawing.Image.GetThumbnailImageAbort(DumCallBack), IntPtr.Zero);
                 // تصوير را در قالب JPEG در استريم قرار مي دهيم
                 using (MemoryStream TheStream = new MemoryStream())
                 {
@@ -296,6 +298,8 @@ namespace FileProcessingTools
                 finally
                 {
                     AToBeWritenImge = null;
+                    toBeWritenImg.Dispose();
+                    blockGraphics.Dispose();
                 }
 
                 // Re-encoded in the format mapped from the file's own extension. Unlisted
@@ -334,6 +338,7 @@ namespace FileProcessingTools
                 finally
                 {
                     toBeWritenImg.Dispose();
+                    blockGraphics.Dispose();
                 }
 
                 img.Save((Stream)TheStream, ExtensionToImageFormat(ARepFile.Extension));
@@ -456,7 +461,10 @@ namespace FileProcessingTools
         public static void GrayeScale(TRepFile ARepFile)
         {
             using (MemoryStream TheStream = new MemoryStream())
-            using (Bitmap img = System.Drawing.Image.FromStream(RepFileStream(ARepFile)) as Bitmap)
+            using (Image vImage = System.Drawing.Image.FromStream(RepFileStream(ARepFile)))
+            // SetPixel cannot write an indexed (palette) picture such as a GIF, so such a picture is
+            // copied into a 32-bit bitmap first.
+            using (Bitmap img = (vImage.PixelFormat & PixelFormat.Indexed) != 0 ? new Bitmap(vImage) : vImage as Bitmap)
             {
                 for (int x = 0; x < img.Width; x++)
                 {

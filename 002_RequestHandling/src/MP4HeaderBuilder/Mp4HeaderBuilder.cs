@@ -183,6 +183,7 @@ namespace MP4HeaderBuilder
                 if( FLastErrorCode == 0)
                 {
                     FIsNewHeaderBuilt = false;
+                    FNewHeaderLength = 0;
                     return true;
                 }
                 else

@@ -36,6 +36,9 @@ namespace OfficeProcessors
         private Document Doc;
         private ApplicationClass WordApp;
         private String TempFile;
+        private Exception CreateDocError;
+        // Taken on the request's thread: CreateDoc runs where the session cannot be reached.
+        private ReposSession.TReposSession UserSession = ReposSession.TReposSession.ReposSession();
 
         public static Boolean Synchronized
         {
@@ -152,7 +155,8 @@ namespace OfficeProcessors
             MutexSecurity mutexSecurity = new MutexSecurity();
             mutexSecurity.AddAccessRule(mutexAccessRight);
 
-            mutex = new Mutex(false, WordMutexName, out createdNew, mutexSecurity);
+            if (mutex == null)
+                mutex = new Mutex(false, WordMutexName, out createdNew, mutexSecurity);
             try
             {
                 // An abandoned mutex still passes ownership to this thread, so the exception is
@@ -174,8 +178,8 @@ namespace OfficeProcessors
         }
 
         /// <summary>
-        /// Word is started on a separate thread so that a hung start can be timed out. CreateDoc
-        /// signals SyncEvent only on success, so any failure there also ends as this timeout.
+        /// Word is started on a separate thread so that a hung start can be timed out. A failure in
+        /// CreateDoc signals SyncEvent too and is thrown here again.
         /// </summary>
         private void PrepareDoc()
         {
@@ -186,11 +190,12 @@ namespace OfficeProcessors
                 createDocThread.Abort();
                 throw new Exception("Timed Out");
             }
+            if (CreateDocError != null)
+                throw CreateDocError;
         }
 
         /// <summary>
-        /// All exceptions are swallowed at the end. The caller learns of a failure only because
-        /// SyncEvent is never set.
+        /// Any exception is kept in CreateDocError for PrepareDoc, and SyncEvent is set either way.
         /// </summary>
         private void CreateDoc()
         {
@@ -204,7 +209,7 @@ namespace OfficeProcessors
                 }
                 catch
                 {
-                    if (ReposSession.TReposSession.ReposSession().langIsFarsi)
+                    if (UserSession.langIsFarsi)
                         throw new Exception("برای استفاده از امکان برش صفحات فايلهای Doc نياز به نصب MSWord 2003 مي باشد.");
                     else
                         throw new Exception("To cut document pages, you need to install MSWORD 2003.");
@@ -242,15 +247,19 @@ namespace OfficeProcessors
                 }
                 catch (Exception e)
                 {
-                    if (ReposSession.TReposSession.ReposSession().langIsFarsi)
-                        throw new Exception("خطا حين باز کردن فايل Microsoft Word. '{0}'", e);
+                    if (UserSession.langIsFarsi)
+                        throw new Exception(String.Format("خطا حين باز کردن فايل Microsoft Word. '{0}'", e.Message), e);
                     else
-                        throw new Exception("Error while opening Microsoft Word. '{0}'", e);
+                        throw new Exception(String.Format("Error while opening Microsoft Word. '{0}'", e.Message), e);
                 }
                 // This is reached only after Word has started and the document has opened.
                 SyncEvent.Set();
             }
-            catch { }
+            catch (Exception e)
+            {
+                CreateDocError = e;
+                SyncEvent.Set();
+            }
         }
 
         /// <summary>
@@ -264,8 +273,8 @@ namespace OfficeProcessors
             {
                 Doc.Close(ref t, ref t, ref t);
                 if (Marshal.IsComObject(Doc)) Marshal.ReleaseComObject(Doc);
-                DeleteDoc();
             }
+            DeleteDoc();
             if (WordApp != null)
             {
                 WordApp.Quit(ref t, ref t, ref t);
@@ -302,8 +311,9 @@ namespace OfficeProcessors
         }
 
         /// <summary>
-        /// Takes the range from the start of AStartPage to the start of page AnEndPage+1. For
-        /// example, pages 2 to 3 run from the start of page 2 up to the start of page 4.
+        /// Takes the range from the start of AStartPage to the start of page AnEndPage+1, or to the
+        /// end of the document when AnEndPage is its last page. For example, pages 2 to 3 run from
+        /// the start of page 2 up to the start of page 4.
         /// </summary>
         private void SplitByPage(Int32 AStartPage, Int32 AnEndPage)
         {
@@ -312,7 +322,7 @@ namespace OfficeProcessors
             Document newDoc;
             Range newDocRange;
             Object t;
-            newDoc = WordApp.Documents.Add(ref missing, ref missing, ref missing, false);
+            newDoc = null;
             try
             {
                 newDocRange = Doc.Content;
@@ -323,7 +333,16 @@ namespace OfficeProcessors
                 newDocRange.Start = WordApp.Selection.GoTo(ref missing, ref pageDirection, ref t, ref name).Start;
                 t = AnEndPage + 1;
                 newDocRange.End = WordApp.Selection.GoTo(ref missing, ref pageDirection, ref t, ref name).Start;
+                // Past the last page GoTo stops at the start of the last page, so an end page that
+                // is the last page runs to the end of the document.
+                t = AnEndPage;
+                if (newDocRange.End <= WordApp.Selection.GoTo(ref missing, ref pageDirection, ref t, ref name).Start)
+                    newDocRange.End = Doc.Content.End;
 
+                // The blank document is added only after the pages are found, since it becomes the
+                // active document that the selection moves in.
+                missing = Missing.Value;
+                newDoc = WordApp.Documents.Add(ref missing, ref missing, ref missing, false);
                 // Copies the range with its formatting into the new blank document.
                 newDoc.Content.FormattedText = newDocRange;
                 // The split copy is saved under a ~SPLT~ name in the temporary folder and deleted
@@ -361,7 +380,7 @@ namespace OfficeProcessors
             }
             finally
             {
-                if (Marshal.IsComObject(newDoc)) Marshal.ReleaseComObject(newDoc);
+                if ((newDoc != null) && Marshal.IsComObject(newDoc)) Marshal.ReleaseComObject(newDoc);
             }
         }
 
@@ -376,9 +395,14 @@ namespace OfficeProcessors
             try
             {
                 Range newDocRange = Doc.Content;
-                // For units that ContentUnitCount does not handle, the count is -1. The move is
-                // then ACountFromStart+1.
+                // For units that ContentUnitCount does not handle, the count is -1. The range is
+                // then collapsed to its start and its end moved forward by ACountFromStart.
                 Object t = ACountFromStart - ContentUnitCount(newDocRange, AUnit);
+                if (ContentUnitCount(newDocRange, AUnit) < 0)
+                {
+                    newDocRange.End = newDocRange.Start;
+                    t = ACountFromStart;
+                }
                 missing = AUnit;
                 newDocRange.MoveEnd(ref missing, ref t);
 

@@ -247,6 +247,7 @@ namespace RequestAnalyzer
         {
             int     vThumbXSize, vThumbYSize;
             bool    vThumbByPercent = false;
+            bool    vThumbMaking = false;
             
             try
             {
@@ -261,7 +262,9 @@ namespace RequestAnalyzer
                                 foreach (String jj in FQueryString.GetValues("thmMaxSize"))
                                 {
                                     int vMaxSize = Convert.ToInt32(jj);
+                                    vThumbMaking = true;
                                     TFileProcessor.ThumpnailUpTo(CurrentFile, vMaxSize);
+                                    vThumbMaking = false;
                                 }
                                 return ;
                             }
@@ -279,6 +282,9 @@ namespace RequestAnalyzer
             }
             catch
             {
+                // A failure of the thumbnail itself keeps its own message.
+                if (vThumbMaking)
+                    throw;
                 throw new Exception("پارامتر مناسبي براي ايجاد تصوير تغيير اندازه يافته پيدا نشد.");
             }
             TFileProcessor.Thumbnail(CurrentFile, vThumbXSize, vThumbYSize, vThumbByPercent);
@@ -288,7 +294,7 @@ namespace RequestAnalyzer
         {
             String  vCncExt = FQueryString.Get("cnvExt");
 
-            if (vCncExt.Length > 0)
+            if (!String.IsNullOrEmpty(vCncExt))
                 vCncExt = vCncExt.ToUpper();
             else
                 throw new Exception(ReposSession.TReposSession.ReposSession().langIsFarsi ? "پسوندي براي تبديل معرفي نشده است." : "Invalid extension for convert.");
@@ -304,7 +310,7 @@ namespace RequestAnalyzer
             RotateFlipType vRFType;
             String         vRF = FQueryString.Get("RF");
 
-            if (vRF.Length > 0)
+            if (!String.IsNullOrEmpty(vRF))
                 vRF = vRF.ToUpper();
             else
                 vRF = "R90FN";
@@ -434,8 +440,15 @@ namespace RequestAnalyzer
                 vSrcMode = Convert.ToInt32(FQueryString.Get("droSrc"));
                 vDBFileIDStr = FQueryString.Get("droDBFileID");
 
-                if (vDBFileIDStr.Length < 1)
-                    vDiskFile = FQueryString.Get("droAddr");
+                if (String.IsNullOrEmpty(vDBFileIDStr))
+                {
+                    vDiskFile = HttpUtility.UrlDecode(FQueryString.Get("droAddr"));
+                    // Only a picture kept in the repository's temporary folder is drawn.
+                    String vTempFolder = ReposSession.TReposSession.ReposSession().SimRep.TempFolder;
+                    if (!vDiskFile.StartsWith(vTempFolder, StringComparison.OrdinalIgnoreCase))
+                        throw new UnauthorizedAccessException();
+                    TFileProcessor.CheckInsideBase(vTempFolder, vDiskFile.Substring(vTempFolder.Length));
+                }
                 else
                     vDBFileID = Convert.ToInt32(vDBFileIDStr);
             }
@@ -446,12 +459,16 @@ namespace RequestAnalyzer
 
             if (vDBFileID > 0)
             {
+                // The drawn file takes the same access check as the requested one; a file the user
+                // may see only in the page viewer is not drawn in full either.
+                UserAccManager.CheckFileAccessbiltiy(vDBFileID);
+                if (UserAccManager.ExtraQueryString.Count > 0)
+                    throw new Exception(ReposSession.TReposSession.ReposSession().langIsFarsi ? RepositoryWebConsts.Msgs.sAccDenied : RepositoryWebConsts.Msgs.sEAccDenied);
                 TRepFile vTmpRepFile = ReposSession.TReposSession.ReposSession().SimRep.GetFileInfo(vDBFileID, true, false, ReposSession.TReposSession.ReposSession().langIsFarsi);
                 TFileProcessor.WriteImage(CurrentFile, vTmpRepFile, vLeft, vTop, vSrcMode);
             }
             else
             {
-                vDiskFile = HttpUtility.UrlDecode(vDiskFile);
                 TFileProcessor.WriteImage(CurrentFile, vDiskFile, vLeft, vTop);
             }
         }
