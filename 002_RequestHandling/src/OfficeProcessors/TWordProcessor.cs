@@ -397,8 +397,9 @@ namespace OfficeProcessors
                 Range newDocRange = Doc.Content;
                 // For units that ContentUnitCount does not handle, the count is -1. The range is
                 // then collapsed to its start and its end moved forward by ACountFromStart.
-                Object t = ACountFromStart - ContentUnitCount(newDocRange, AUnit);
-                if (ContentUnitCount(newDocRange, AUnit) < 0)
+                Int32 vUnitCount = ContentUnitCount(newDocRange, AUnit);
+                Object t = ACountFromStart - vUnitCount;
+                if (vUnitCount < 0)
                 {
                     newDocRange.End = newDocRange.Start;
                     t = ACountFromStart;
