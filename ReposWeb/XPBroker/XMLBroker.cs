@@ -113,10 +113,10 @@ namespace XPBroker
                     throw new Exception("TReposSrv is null");
                 }
                 
-                object obj = Activator.CreateInstance(type);
-                if (obj is IAppServer)
+                object server = Activator.CreateInstance(type);
+                if (server is IAppServer)
                 {
-                    app = obj as IAppServer;
+                    app = server as IAppServer;
                 }
                 else
                 {
@@ -133,11 +133,11 @@ namespace XPBroker
         public void XMLRequest(int ReqNo, DOMDocument XMLDOM, ref int ErrNo, ref string ErrStr)
         {
             if(ReqNo > 0) // Request Number. There are 2 different kinds:
-                ((IXMLDOMDocument2)XMLDOM).documentElement.setAttribute("ReqNo", ReqNo); // Different from 0 if this is a predefined request
-            ((IXMLDOMDocument2)XMLDOM).documentElement.setAttribute("_Sid", SessionID); // the Session I, sent to all requests
+                XMLDOM.documentElement.setAttribute("ReqNo", ReqNo); // Different from 0 if this is a predefined request
+            XMLDOM.documentElement.setAttribute("_Sid", SessionID); // the Session I, sent to all requests
 
             // the request
-            object Res = DataRequest(((IXMLDOMDocument2)XMLDOM).xml);
+            object Res = DataRequest(XMLDOM.xml);
             // now do we have a reply?
             try
             {
@@ -152,10 +152,10 @@ namespace XPBroker
             
             // Analyze the reply
             // format as String
-            ((IXMLDOMDocument2)XMLDOM).loadXML(Res.ToString());
+            XMLDOM.loadXML(Res.ToString());
 
             // Look for en Error in the XML document
-            IXMLDOMParseError parserError = ((IXMLDOMDocument2)XMLDOM).parseError;
+            IXMLDOMParseError parserError = XMLDOM.parseError;
             if (parserError.errorCode != 0)
             {
 
@@ -164,16 +164,16 @@ namespace XPBroker
                 return;
             }
 
-            ErrNo = Convert.ToInt32(((IXMLDOMDocument2)XMLDOM).documentElement.getAttribute("ErrNo"));
-            ErrStr = ((IXMLDOMDocument2)XMLDOM).documentElement.getAttribute("ErrStr").ToString();
+            ErrNo = Convert.ToInt32(XMLDOM.documentElement.getAttribute("ErrNo"));
+            ErrStr = XMLDOM.documentElement.getAttribute("ErrStr").ToString();
         }
 
         // XML objects Initialization
         public static DOMDocument InitReqXML()
         {
             DOMDocument XMLDOM = new DOMDocumentClass();
-            ((IXMLDOMDocument2)XMLDOM).resolveExternals = false;
-            ((IXMLDOMDocument2)XMLDOM).loadXML("<_RQST/>");
+            XMLDOM.resolveExternals = false;
+            XMLDOM.loadXML("<_RQST/>");
             return XMLDOM;
         }
 
@@ -203,28 +203,28 @@ namespace XPBroker
         public bool LogIn(string ADBName, string AMachineName, int AProgID, int AProgVer)
         {
             DOMDocument XMLDOM = InitReqXML();
-            IXMLDOMElement _RQST = ((IXMLDOMDocument2)XMLDOM).documentElement;
+            IXMLDOMElement _RQST = XMLDOM.documentElement;
 
             _RQST.setAttribute("Id", AProgID);
             _RQST.setAttribute("Ver", AProgVer);
             _RQST.setAttribute("CMN", AMachineName);
             _RQST.setAttribute("DBN", ADBName);
 
-            IXMLDOMElement SWS = ((IXMLDOMDocument2)XMLDOM).createElement("SWS");
+            IXMLDOMElement SWS = XMLDOM.createElement("SWS");
             SWS.setAttribute("Aux1", 32);
 
-            IXMLDOMElement SW = ((IXMLDOMDocument2)XMLDOM).createElement("SW");
+            IXMLDOMElement SW = XMLDOM.createElement("SW");
             SW.setAttribute("Idx", 0);
             SW.setAttribute("AppKind", 0);
             SW.setAttribute("Ctrl", 2);
             SWS.appendChild(SW);
 
-            ((IXMLDOMDocument2)XMLDOM).documentElement.appendChild(SWS);
+            XMLDOM.documentElement.appendChild(SWS);
 
             DoXMLRequest(9, XMLDOM);
 
             int SWSAux1;
-            IXMLDOMElement xmldomSws = ((IXMLDOMDocument2)XMLDOM).documentElement.selectSingleNode("SWS") as IXMLDOMElement;
+            IXMLDOMElement xmldomSws = XMLDOM.documentElement.selectSingleNode("SWS") as IXMLDOMElement;
             if (xmldomSws == null)
             {
                 SWSAux1 = 0;
@@ -240,7 +240,7 @@ namespace XPBroker
             if (SWSAux1 == 0)  // No user Info. Not OK
                 this.SessionID = -1;
             else
-                this.SessionID = Convert.ToInt32(((IXMLDOMDocument2)XMLDOM).documentElement.getAttribute("Sid")); // Session ID
+                this.SessionID = Convert.ToInt32(XMLDOM.documentElement.getAttribute("Sid")); // Session ID
 
             return true;
         }
@@ -249,7 +249,7 @@ namespace XPBroker
         public bool LogOut()
         {
             DOMDocument XMLDOM = InitReqXML();
-            IXMLDOMElement _RQST = ((IXMLDOMDocument2)XMLDOM).documentElement;
+            IXMLDOMElement _RQST = XMLDOM.documentElement;
             _RQST.setAttribute("Sid", SessionID);
 
             DoXMLRequest(10, XMLDOM);
