@@ -304,7 +304,7 @@ namespace ReposSession
         {
             byte[] buffer = new byte[4];
             rnd.GetBytes(buffer);
-            return ((int)(BitConverter.ToUInt32(buffer, 0) % 999) + 1).ToString();
+            return (BitConverter.ToUInt32(buffer, 0) % 999 + 1).ToString();
         }
 
         /// <param name="ASession">Should be in the form of HttpContext.Current.Session</param>
@@ -344,12 +344,12 @@ namespace ReposSession
                 {
                     Broker = XMLBroker.GuestBroker;
                     if (Broker.SessionID == 0)
-                        Broker.LogIn(SqlConn.Database, System.Environment.MachineName, 3, 702);
+                        Broker.LogIn(SqlConn.Database, System.Environment.MachineName, ApplicationConsts._RepositoryXpApplicationId, ApplicationConsts._RepositoryXpApplicationVersion);
                 }
                 else
                 {
                     Broker = new XMLBroker();
-                    Broker.LogIn(SqlConn.Database, System.Environment.MachineName, 3, 702);
+                    Broker.LogIn(SqlConn.Database, System.Environment.MachineName, ApplicationConsts._RepositoryXpApplicationId, ApplicationConsts._RepositoryXpApplicationVersion);
                 }
             }
             finally
@@ -845,7 +845,7 @@ namespace ReposSession
         {
             if (!String.IsNullOrEmpty(AFile.FileContentUrl))
             {
-                SimRep.LogAccess(UserId, AFile.FileID, DateTime.Now, WebApplication.Request.UserHostAddress, AFile.Size, ReposSession().IsGuest, 0);
+                SimRep.LogAccess(UserId, AFile.FileID, DateTime.Now, WebApplication.Request.UserHostAddress, AFile.Size, ReposSession().IsGuest, LogKindConsts.DownloadFile);
 
                 WebApplication.Response.Redirect(AFile.FileContentUrl);
                 return;
@@ -878,7 +878,7 @@ namespace ReposSession
             WebApplication.Response.OutputStream.Write(AFile.FileData, 0, AFile.Size);
 
             int ALogKind;
-            if (ASendThumb) ALogKind = 1; else ALogKind = 0;
+            if (ASendThumb) ALogKind = LogKindConsts.DownloadThumbnail; else ALogKind = LogKindConsts.DownloadFile;
 
             SimRep.LogAccess(UserId, AFile.FileID, DateTime.Now, WebApplication.Request.UserHostAddress, AFile.Size, ReposSession().IsGuest, ALogKind);
         }
