@@ -13,25 +13,25 @@ namespace Encapsulator
     {
         #region Properties
 
-        System.Data.SqlClient.SqlDataAdapter FFDataAdapter;
+        System.Data.SqlClient.SqlDataAdapter FDataAdapter;
         public System.Data.SqlClient.SqlDataAdapter DataAdapter
         {
-            get { return FFDataAdapter; }
-            set { FFDataAdapter = value; }
+            get { return FDataAdapter; }
+            set { FDataAdapter = value; }
         }
 
-        System.Data.DataSet FFEncDataSet;
+        System.Data.DataSet FEncDataSet;
         public System.Data.DataSet EncDataSet
         {
-            get { return FFEncDataSet; }
-            set { FFEncDataSet = value; }
+            get { return FEncDataSet; }
+            set { FEncDataSet = value; }
         }
 
-        SqlConnection FFConnection;
+        SqlConnection FConnection;
         public SqlConnection Connection
         {
-            get { return FFConnection; }
-            set { FFConnection = value; }
+            get { return FConnection; }
+            set { FConnection = value; }
         }
 
         #endregion

@@ -142,8 +142,7 @@ namespace Repository
         {
             get
             {
-                Boolean FResult = ((this.FFileData != null) && (this.FFileData.Length > 0));
-                return FResult;
+                return ((this.FFileData != null) && (this.FFileData.Length > 0));
             }
         }
         //---------
@@ -151,8 +150,7 @@ namespace Repository
         {
             get
             {
-                Boolean FResult = ((this.FThumbnailData != null) && (this.FThumbnailData.Length > 0));
-                return FResult;
+                return ((this.FThumbnailData != null) && (this.FThumbnailData.Length > 0));
             }
         }
         //---------

@@ -405,8 +405,6 @@ namespace Repository
 
         public int AddFile(TRepFile AFileInfo)
         {
-            int res;
-
             String LCommandText = "Insert Into _DigitalObjects (do_ParentKey, do_FileName, do_Size, do_Extension, "
                 + "do_Description, "
                 + "do_Bin, do_ModifiedDate, do_CreateDate, do_Version, "
@@ -434,15 +432,14 @@ namespace Repository
             LCommand.CommandText = LCommandText;
             LCommand.Parameters.Clear();
             LCommand.Parameters.Add("@FileData", SqlDbType.Image, AFileInfo.Size);
-            SqlParameter LNewUserIDParam = LCommand.Parameters.Add("@Res", SqlDbType.Int, 4);
-            LNewUserIDParam.Direction = ParameterDirection.Output;
+            SqlParameter LNewFileIDParam = LCommand.Parameters.Add("@Res", SqlDbType.Int, 4);
+            LNewFileIDParam.Direction = ParameterDirection.Output;
             
             LCommand.Parameters[0].Value = AFileInfo.FileData;
             PrepareConn();
             LCommand.Prepare();
             LCommand.ExecuteNonQuery();
-            res = (int)LCommand.Parameters[1].Value;
-            return res;
+            return (int)LCommand.Parameters[1].Value;
         }
 
         /// <summary>
@@ -1248,8 +1245,7 @@ namespace Repository
             LInsertCommand.Parameters.Clear();
             PrepareConn();
             LInsertCommand.Prepare();
-            int ret = LInsertCommand.ExecuteNonQuery();
-            return (ret == 1);
+            return (LInsertCommand.ExecuteNonQuery() == 1);
         }
 
         /// <summary>
