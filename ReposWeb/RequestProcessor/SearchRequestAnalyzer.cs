@@ -545,7 +545,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             QueryResult itm;
@@ -824,7 +824,7 @@ namespace RequestProcessor
             {
                 if (!IsColumnName(fld.Trim()))
                 {
-                    throw new RequestException(401, "Invalid field template");
+                    throw new RequestException(RequestErrorIds.InvalidSQLQuery, "Invalid field template");
                 }
             }
 

@@ -207,7 +207,7 @@ namespace RequestProcessor
             catch (Exception e)
             {
                 if (!(e is RequestException))
-                    e = new RequestException(500, e.Message);
+                    e = new RequestException(RequestErrorIds.LuceneError, e.Message);
                 throw e;
             }
             finally
@@ -367,7 +367,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
@@ -447,7 +447,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
@@ -497,7 +497,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
@@ -533,7 +533,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
             /*
              *  all results must have thier score
@@ -650,13 +650,13 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
             {
                 if (sqlDataReader.HasRows == false)
-                    throw new RequestException(101, "System Error. Database and Lucene results does not match.");
+                    throw new RequestException(RequestErrorIds.LuceneAndDbDoNotMatch, "System Error. Database and Lucene results does not match.");
 
                 while (sqlDataReader.Read())
                 {
@@ -875,7 +875,7 @@ namespace RequestProcessor
                     }
 
                     if ((!IncludeNullGUID) && (guid == null))
-                        throw new RequestException(101, "System Error. Database and Lucene results does not match.");
+                        throw new RequestException(RequestErrorIds.LuceneAndDbDoNotMatch, "System Error. Database and Lucene results does not match.");
 
                     item = new QueryResult(key, 1);
                     item.Key = key;
@@ -928,7 +928,7 @@ namespace RequestProcessor
             {
                 // column names, each with an optional direction, are all that may be sorted by
                 if (!Regex.IsMatch(sortclauseNode.InnerText, @"^\s*[\w.]+(\s+(ASC|DESC))?\s*(,\s*[\w.]+(\s+(ASC|DESC))?\s*)*$", RegexOptions.IgnoreCase))
-                    throw new RequestException(401, "Invalid sort fields");
+                    throw new RequestException(RequestErrorIds.InvalidSQLQuery, "Invalid sort fields");
                 return string.Format(" ORDER BY {0} ", sortclauseNode.InnerText);
             }
 
@@ -1066,7 +1066,7 @@ namespace RequestProcessor
                 {
                     retValue = resultNameNode.InnerXml;
                     if (!Regex.IsMatch(retValue, @"^\s*[\w.]+\s*(,\s*[\w.]+\s*)*$"))
-                        throw new RequestException(401, "Invalid result fields");
+                        throw new RequestException(RequestErrorIds.InvalidSQLQuery, "Invalid result fields");
                 }
             }
 
@@ -1181,7 +1181,7 @@ namespace RequestProcessor
             {
                 // operators are written into the query, so only these may come with a term
                 if ((Array.IndexOf(sqlOperators, searchterm.Operator.Trim().ToUpper()) < 0) || (Array.IndexOf(logicalOperators, searchterm.LogicalOperator.Trim().ToUpper()) < 0))
-                    throw new RequestException(401, "Invalid operator");
+                    throw new RequestException(RequestErrorIds.InvalidSQLQuery, "Invalid operator");
                 switch (searchterm.FieldName)
                 {
                     case "do_Note":
@@ -1391,7 +1391,7 @@ namespace RequestProcessor
                         break;
                     default:
                         if (!Regex.IsMatch(searchterm.FieldName, @"^[\w.]+$"))
-                            throw new RequestException(401, "Invalid field name");
+                            throw new RequestException(RequestErrorIds.InvalidSQLQuery, "Invalid field name");
                         searchterm.Value = SqlTermValue(searchterm);
                         effectiveSQL = "{0} {1} {2}";
                         break;
@@ -1432,7 +1432,7 @@ namespace RequestProcessor
                 contentNodes = requestXml.SelectNodes("Request/Term[@FieldName='PublicTerm']");
 
             if (contentNodes.Count > 1)
-                throw new RequestException(501, "More than one 'Content' term found in request query.");
+                throw new RequestException(RequestErrorIds.TooManyContentTerms, "More than one 'Content' term found in request query.");
 
             if (contentNodes.Count > 0)
             {
@@ -1442,7 +1442,7 @@ namespace RequestProcessor
                 }
                 catch (Exception e)
                 {
-                    RequestException.GenerateRequestException(502, e.Message);
+                    RequestException.GenerateRequestException(RequestErrorIds.SerchXMLError, e.Message);
                 }
             }
             return retValue;
@@ -1580,7 +1580,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
@@ -1616,7 +1616,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
@@ -1645,7 +1645,7 @@ namespace RequestProcessor
                 }
                 catch (Exception e)
                 {
-                    throw new RequestException(401, e.Message);
+                    throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
                 }
 
                 try
