@@ -1050,7 +1050,7 @@ namespace RequestProcessor
             if (BriefFieldFromTemplate != string.Empty)
             {
                 srchAnalyzer.FieldTemplateStr = BriefFieldFromTemplate;
-                srchAnalyzer.RequestKind = 1;
+                srchAnalyzer.RequestKind = (int)SearchRequestAnalyzer.RequestIdentifier.BriefSearch;
                 retValue = srchAnalyzer.GetSQLResultFieldNamesFromWebTemplate(ref AJoinStr);
             }
             else
