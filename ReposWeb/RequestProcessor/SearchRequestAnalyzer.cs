@@ -149,7 +149,6 @@ namespace RequestProcessor
         {
             List<ResItem> result = new List<ResItem>();
 
-            String[] resultFields = m_FieldTemplateStr.Split(split_char);
             if (this.resultFields.hasFileName)
             {
                 result.Add(new ResItem("do_filename", itm.FileName, GetFieldsOrderFromTemplate("do_filename", -1, false)));
@@ -516,7 +515,7 @@ namespace RequestProcessor
             {
                 if (((ANoteQualifier == 0) && (str_arr[i].Trim().ToUpper() == "DO_NOTES")) 
                     || (ANoteQualifier > 0) && (str_arr[i].Trim().ToUpper() == "DO_NOTE_" + ANoteQualifier + "_") 
-                    || ((ANoteQualifier > 0) && ((str_arr[i].Trim().ToUpper() == "DO_NOTES") && (IsAllNote==((Boolean)true)))) 
+                    || ((ANoteQualifier > 0) && ((str_arr[i].Trim().ToUpper() == "DO_NOTES") && IsAllNote)) 
                     || (AFieldName.Trim().ToUpper() == str_arr[i].Trim().ToUpper())
                     )
                 {

@@ -226,7 +226,6 @@ namespace RequestProcessor
         bool DoApplyLuceneSearchResult(List<KeyResult> keyResult)
         {
             // if query term for Lucene search can not found in request, then luceneSearch is omiited
-            string indexPath = IndexPath;
             SearchQueryTerm CQTerm = GetContentQueryTerm();
             if (CQTerm == null)
                 return false;
@@ -677,7 +676,6 @@ namespace RequestProcessor
                     int ordIndex = -1;
                     DateTime createDate = DateTime.Now;
                     DateTime modifiedDate = DateTime.Now;
-                    string true_guid = "";
                     string levelName = "";
                     string levelEngName = "";
                     string BrainCenterId = "";
