@@ -93,11 +93,11 @@ namespace RequestProcessor
                 strSQL = strSQL + " WHERE " + whereClause;
             }
 
-            List<QueryResult> list2 = new List<QueryResult>();
+            List<QueryResult> searchResult = new List<QueryResult>();
 
-            executeSqlCommand(ref list2, ref strSQL);
+            executeSqlCommand(ref searchResult, ref strSQL);
 
-            CreateXmlResult(xmlDoc, list2);
+            CreateXmlResult(xmlDoc, searchResult);
         }
 
         /// <summary>

@@ -609,22 +609,22 @@ namespace RequestProcessor
         void FeedSearchResult(bool includeNullGUIDs, List<QueryResult> searchResult)
         {
             int i = 0;
-            int ii = 0;
+            int remaining = 0;
             string sqlQueryByKey = string.Empty;
 
             //start from untill output size is reached or keyResult.Count has been reached
             i = StratIndex;
-            Int32.TryParse(requestXml.DocumentElement.GetAttribute("Count"), out ii);
+            Int32.TryParse(requestXml.DocumentElement.GetAttribute("Count"), out remaining);
 
-            if (ii == 0) ii = Int32.MaxValue;
+            if (remaining == 0) remaining = Int32.MaxValue;
 
             List<SearchQueryTerm> queryTerms = GetSQLQueryTerms();
-            for (; (i < DigObjKeys.Count) && (ii > 0); i++)
+            for (; (i < DigObjKeys.Count) && (remaining > 0); i++)
             {
                 if (includeNullGUIDs)
                 {
                     searchResult.Add(new QueryResult(DigObjKeys[i].Key, DigObjKeys[i].Score));
-                    ii--;
+                    remaining--;
                 }
                 else
                 {
@@ -632,7 +632,7 @@ namespace RequestProcessor
                     key.Add(new KeyResult(DigObjKeys[i].Key, 1));
                     sqlQueryByKey = GetSelectSQL(queryTerms, MakeKeyClause(key), true, DigObjKeys[i].Key, -1);
                     ExecuteAndFeedResult(ref sqlQueryByKey, searchResult, includeNullGUIDs);
-                    ii--;
+                    remaining--;
                 }
             }
         }//FeedSearchResult
@@ -1165,9 +1165,9 @@ namespace RequestProcessor
         }//GetSQLResultFieldNames
         string GetSQLTop()
         {
-            XmlNode resultNameNode = requestXml.SelectSingleNode("Request/QueryTop");
-            if (resultNameNode != null)
-                return "TOP (" + SqlParam(Int32.Parse(resultNameNode.InnerText)) + ")";
+            XmlNode queryTopNode = requestXml.SelectSingleNode("Request/QueryTop");
+            if (queryTopNode != null)
+                return "TOP (" + SqlParam(Int32.Parse(queryTopNode.InnerText)) + ")";
             return "";
 
         }//GetSQLTop
@@ -1549,17 +1549,17 @@ namespace RequestProcessor
             if ((ordIndex >= 0) && (!sqlDataReader.IsDBNull(ordIndex)))
                 level = sqlDataReader.GetInt32(ordIndex);
 
-            XmlNode temp = anItemNode.AppendChild(anItemNode.OwnerDocument.CreateElement(ANodeName));
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("GUID")).Value = guid;
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("FileName")).Value = filename;
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Extension")).Value = extension;
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Size")).Value = size.ToString();
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Description")).Value = description;
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Code")).Value = code;
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Level")).Value = level.ToString();
+            XmlNode doNode = anItemNode.AppendChild(anItemNode.OwnerDocument.CreateElement(ANodeName));
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("GUID")).Value = guid;
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("FileName")).Value = filename;
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Extension")).Value = extension;
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Size")).Value = size.ToString();
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Description")).Value = description;
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Code")).Value = code;
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Level")).Value = level.ToString();
 
             if (AChildCount > 0)
-                temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("ChildCount")).Value = AChildCount.ToString();
+                doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("ChildCount")).Value = AChildCount.ToString();
 
         }//ExtractAndSaveSingleDO
 
@@ -1720,90 +1720,90 @@ namespace RequestProcessor
                 }
                 else
                 {
-                    XmlNode temp2 = xmlDoc.DocumentElement.AppendChild(xmlDoc.CreateElement("Item"));
+                    XmlNode itemNode = xmlDoc.DocumentElement.AppendChild(xmlDoc.CreateElement("Item"));
                     if (resultFields.hasId)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Id")).Value = item.Key.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Id")).Value = item.Key.ToString();
 
                     if (resultFields.hasGUID)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("GUID")).Value = item.Guid.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("GUID")).Value = item.Guid.ToString();
 
-                    temp2.Attributes.Append(xmlDoc.CreateAttribute("Score")).Value = item.Score.ToString();
+                    itemNode.Attributes.Append(xmlDoc.CreateAttribute("Score")).Value = item.Score.ToString();
 
                     if (resultFields.hasFileName)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("FileName")).Value = item.FileName;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("FileName")).Value = item.FileName;
 
                     if (resultFields.hasExtension)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Extension")).Value = item.Extension;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Extension")).Value = item.Extension;
 
                     if (resultFields.hasSize)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Size")).Value = item.Size.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Size")).Value = item.Size.ToString();
 
                     if (resultFields.hasDescription)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Description")).Value = item.Description;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Description")).Value = item.Description;
                     if (resultFields.hasContentKind)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("ContentKind")).Value = item.ContentKind.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("ContentKind")).Value = item.ContentKind.ToString();
 
                     if (resultFields.hasContentType)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("ContentType")).Value = item.ContentType.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("ContentType")).Value = item.ContentType.ToString();
 
                     if (resultFields.hasDept)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Dept")).Value = item.Dept.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Dept")).Value = item.Dept.ToString();
 
                     if (resultFields.hasTag)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Tag")).Value = item.Tag;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Tag")).Value = item.Tag;
 
                     if (resultFields.hasCode)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Code")).Value = item.Code;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Code")).Value = item.Code;
 
                     if (resultFields.hasLevel)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Level")).Value = item.Level.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Level")).Value = item.Level.ToString();
 
                     if (getParentList)
-                        QueryAndSaveParentDOList(item.ParentKey, temp2);
+                        QueryAndSaveParentDOList(item.ParentKey, itemNode);
 
                     if (getChildList)
-                        QueryAndSaveChildDOList(item.Key, temp2, getChildCount);
+                        QueryAndSaveChildDOList(item.Key, itemNode, getChildCount);
 
                     if (getChildCount)
-                        QueryAndSaveChildDOCount(item.Key, temp2);
+                        QueryAndSaveChildDOCount(item.Key, itemNode);
 
                     if (!IsLangFarsi)
                     {
                         if (resultFields.hasCreateDate)
-                            temp2.Attributes.Append(xmlDoc.CreateAttribute("CreateDate")).Value = item.CreateDate.ToString();
+                            itemNode.Attributes.Append(xmlDoc.CreateAttribute("CreateDate")).Value = item.CreateDate.ToString();
 
                         if (resultFields.hasModifiedDate)
-                            temp2.Attributes.Append(xmlDoc.CreateAttribute("ModifiedDate")).Value = item.ModifiedDate.ToString();
+                            itemNode.Attributes.Append(xmlDoc.CreateAttribute("ModifiedDate")).Value = item.ModifiedDate.ToString();
                     }
                     else
                     {
                         PersianCalendar pc = new PersianCalendar();
                         if (resultFields.hasCreateDate)
-                            temp2.Attributes.Append(xmlDoc.CreateAttribute("CreateDate")).Value = pc.GetYear(item.CreateDate) + "/" + pc.GetMonth(item.CreateDate) + "/" + pc.GetDayOfMonth(item.CreateDate);
+                            itemNode.Attributes.Append(xmlDoc.CreateAttribute("CreateDate")).Value = pc.GetYear(item.CreateDate) + "/" + pc.GetMonth(item.CreateDate) + "/" + pc.GetDayOfMonth(item.CreateDate);
 
                         if (resultFields.hasModifiedDate)
-                            temp2.Attributes.Append(xmlDoc.CreateAttribute("ModifiedDate")).Value = pc.GetYear(item.ModifiedDate) + "/" + pc.GetMonth(item.ModifiedDate) + "/" + pc.GetDayOfMonth(item.ModifiedDate);
+                            itemNode.Attributes.Append(xmlDoc.CreateAttribute("ModifiedDate")).Value = pc.GetYear(item.ModifiedDate) + "/" + pc.GetMonth(item.ModifiedDate) + "/" + pc.GetDayOfMonth(item.ModifiedDate);
                     }
                     if (resultFields.hasLevelName)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("LevelName")).Value = item.LevelName;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("LevelName")).Value = item.LevelName;
 
                     if (resultFields.hasLevelEngName)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("LevelEngName")).Value = item.LevelEngName;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("LevelEngName")).Value = item.LevelEngName;
 
                     if (resultFields.hasBrainCenterId)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("BrainCenterId")).Value = item.BrainCenterId;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("BrainCenterId")).Value = item.BrainCenterId;
 
                     if (resultFields.hasVersion)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Version")).Value = item.Version;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Version")).Value = item.Version;
 
                     if (resultFields.hasVersionDesc)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("VersionDesc")).Value = item.VersionDesc;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("VersionDesc")).Value = item.VersionDesc;
 
                     if (resultFields.hasProcessDesc)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("ProcessDesc")).Value = srchAnalyzer.GetParentNodes(item.Key);
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("ProcessDesc")).Value = srchAnalyzer.GetParentNodes(item.Key);
 
                     if (resultFields.hasUrl)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("URL")).Value = item.Url;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("URL")).Value = item.Url;
 
                     if (resultFields.hasNote)
                     {
@@ -1813,9 +1813,9 @@ namespace RequestProcessor
                         {
                             if (!string.IsNullOrEmpty(noteField[j].FValue))
                             {
-                                XmlNode itemFieldNode = temp2.AppendChild(xmlDoc.CreateElement("Note"));
-                                itemFieldNode.Attributes.Append(xmlDoc.CreateAttribute("QID")).Value = noteField[j].QualifierKey.ToString();
-                                itemFieldNode.Attributes.Append(xmlDoc.CreateAttribute("QV")).Value = noteField[j].FValue;
+                                XmlNode noteNode = itemNode.AppendChild(xmlDoc.CreateElement("Note"));
+                                noteNode.Attributes.Append(xmlDoc.CreateAttribute("QID")).Value = noteField[j].QualifierKey.ToString();
+                                noteNode.Attributes.Append(xmlDoc.CreateAttribute("QV")).Value = noteField[j].FValue;
                             }
                         }
                     }
