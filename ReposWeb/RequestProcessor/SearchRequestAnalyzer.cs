@@ -902,8 +902,8 @@ namespace RequestProcessor
             }
 
             // These flags are substring tests on the final SELECT list, not exact column matches.
-            // For example "_ID" matches do_ID, cnt_ID and similar (hasVersion skips "VERSIONDESC"). A test needs a position above 0, so a match at the very start of the list
-            // is missed.
+            // For example "_ID" matches do_ID, cnt_ID and similar (hasVersion skips "VERSIONDESC").
+            // A test needs a position above 0, so a match at the very start of the list is missed.
             resultFields.hasId = (result.ToUpper().IndexOf("_ID") > 0);
             if (resultFields.hasId)
                 resultFields.fieldsCount += 1;
