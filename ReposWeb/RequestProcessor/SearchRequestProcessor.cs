@@ -243,9 +243,8 @@ namespace RequestProcessor
             hitEnum.Reset();
             while (hitEnum.MoveNext())
             {
-                Lucene.Net.Index.IndexReader ir = searcher.IndexReader;
                 Lucene.Net.Search.ScoreDoc hit = (Lucene.Net.Search.ScoreDoc)hitEnum.Current;
-                Lucene.Net.Documents.Document d = ir.Document(hit.Doc);
+                Lucene.Net.Documents.Document d = searcher.IndexReader.Document(hit.Doc);
                 keyResult.Add(new KeyResult(int.Parse(d.Get("Key")), hit.Score * scoreNorm));
             }
             searcher.IndexReader.Dispose();
