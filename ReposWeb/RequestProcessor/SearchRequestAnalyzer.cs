@@ -93,11 +93,11 @@ namespace RequestProcessor
                 strSQL = strSQL + " WHERE " + whereClause;
             }
 
-            List<QueryResult> list2 = new List<QueryResult>();
+            List<QueryResult> searchResult = new List<QueryResult>();
 
-            executeSqlCommand(ref list2, ref strSQL);
+            executeSqlCommand(ref searchResult, ref strSQL);
 
-            CreateXmlResult(xmlDoc, list2);
+            CreateXmlResult(xmlDoc, searchResult);
         }
 
         /// <summary>
@@ -149,7 +149,6 @@ namespace RequestProcessor
         {
             List<ResItem> result = new List<ResItem>();
 
-            String[] resultFields = m_FieldTemplateStr.Split(split_char);
             if (this.resultFields.hasFileName)
             {
                 result.Add(new ResItem("do_filename", itm.FileName, GetFieldsOrderFromTemplate("do_filename", -1, false)));
@@ -516,7 +515,7 @@ namespace RequestProcessor
             {
                 if (((ANoteQualifier == 0) && (str_arr[i].Trim().ToUpper() == "DO_NOTES")) 
                     || (ANoteQualifier > 0) && (str_arr[i].Trim().ToUpper() == "DO_NOTE_" + ANoteQualifier + "_") 
-                    || ((ANoteQualifier > 0) && ((str_arr[i].Trim().ToUpper() == "DO_NOTES") && (IsAllNote==((Boolean)true)))) 
+                    || ((ANoteQualifier > 0) && ((str_arr[i].Trim().ToUpper() == "DO_NOTES") && IsAllNote)) 
                     || (AFieldName.Trim().ToUpper() == str_arr[i].Trim().ToUpper())
                     )
                 {
@@ -545,7 +544,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             QueryResult itm;
@@ -824,7 +823,7 @@ namespace RequestProcessor
             {
                 if (!IsColumnName(fld.Trim()))
                 {
-                    throw new RequestException(401, "Invalid field template");
+                    throw new RequestException(RequestErrorIds.InvalidSQLQuery, "Invalid field template");
                 }
             }
 
@@ -903,8 +902,8 @@ namespace RequestProcessor
             }
 
             // These flags are substring tests on the final SELECT list, not exact column matches.
-            // For example "_ID" matches do_ID, cnt_ID and similar (hasVersion skips "VERSIONDESC"). A test needs a position above 0, so a match at the very start of the list
-            // is missed.
+            // For example "_ID" matches do_ID, cnt_ID and similar (hasVersion skips "VERSIONDESC").
+            // A test needs a position above 0, so a match at the very start of the list is missed.
             resultFields.hasId = (result.ToUpper().IndexOf("_ID") > 0);
             if (resultFields.hasId)
                 resultFields.fieldsCount += 1;

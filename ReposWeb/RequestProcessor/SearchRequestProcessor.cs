@@ -207,7 +207,7 @@ namespace RequestProcessor
             catch (Exception e)
             {
                 if (!(e is RequestException))
-                    e = new RequestException(500, e.Message);
+                    e = new RequestException(RequestErrorIds.LuceneError, e.Message);
                 throw e;
             }
             finally
@@ -226,7 +226,6 @@ namespace RequestProcessor
         bool DoApplyLuceneSearchResult(List<KeyResult> keyResult)
         {
             // if query term for Lucene search can not found in request, then luceneSearch is omiited
-            string indexPath = IndexPath;
             SearchQueryTerm CQTerm = GetContentQueryTerm();
             if (CQTerm == null)
                 return false;
@@ -244,9 +243,8 @@ namespace RequestProcessor
             hitEnum.Reset();
             while (hitEnum.MoveNext())
             {
-                Lucene.Net.Index.IndexReader ir = searcher.IndexReader;
                 Lucene.Net.Search.ScoreDoc hit = (Lucene.Net.Search.ScoreDoc)hitEnum.Current;
-                Lucene.Net.Documents.Document d = ir.Document(hit.Doc);
+                Lucene.Net.Documents.Document d = searcher.IndexReader.Document(hit.Doc);
                 keyResult.Add(new KeyResult(int.Parse(d.Get("Key")), hit.Score * scoreNorm));
             }
             searcher.IndexReader.Dispose();
@@ -367,7 +365,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
@@ -447,7 +445,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
@@ -497,7 +495,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
@@ -533,7 +531,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
             /*
              *  all results must have thier score
@@ -610,22 +608,22 @@ namespace RequestProcessor
         void FeedSearchResult(bool includeNullGUIDs, List<QueryResult> searchResult)
         {
             int i = 0;
-            int ii = 0;
+            int remaining = 0;
             string sqlQueryByKey = string.Empty;
 
             //start from untill output size is reached or keyResult.Count has been reached
             i = StratIndex;
-            Int32.TryParse(requestXml.DocumentElement.GetAttribute("Count"), out ii);
+            Int32.TryParse(requestXml.DocumentElement.GetAttribute("Count"), out remaining);
 
-            if (ii == 0) ii = Int32.MaxValue;
+            if (remaining == 0) remaining = Int32.MaxValue;
 
             List<SearchQueryTerm> queryTerms = GetSQLQueryTerms();
-            for (; (i < DigObjKeys.Count) && (ii > 0); i++)
+            for (; (i < DigObjKeys.Count) && (remaining > 0); i++)
             {
                 if (includeNullGUIDs)
                 {
                     searchResult.Add(new QueryResult(DigObjKeys[i].Key, DigObjKeys[i].Score));
-                    ii--;
+                    remaining--;
                 }
                 else
                 {
@@ -633,7 +631,7 @@ namespace RequestProcessor
                     key.Add(new KeyResult(DigObjKeys[i].Key, 1));
                     sqlQueryByKey = GetSelectSQL(queryTerms, MakeKeyClause(key), true, DigObjKeys[i].Key, -1);
                     ExecuteAndFeedResult(ref sqlQueryByKey, searchResult, includeNullGUIDs);
-                    ii--;
+                    remaining--;
                 }
             }
         }//FeedSearchResult
@@ -650,13 +648,13 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
             {
                 if (sqlDataReader.HasRows == false)
-                    throw new RequestException(101, "System Error. Database and Lucene results does not match.");
+                    throw new RequestException(RequestErrorIds.LuceneAndDbDoNotMatch, "System Error. Database and Lucene results does not match.");
 
                 while (sqlDataReader.Read())
                 {
@@ -677,7 +675,6 @@ namespace RequestProcessor
                     int ordIndex = -1;
                     DateTime createDate = DateTime.Now;
                     DateTime modifiedDate = DateTime.Now;
-                    string true_guid = "";
                     string levelName = "";
                     string levelEngName = "";
                     string BrainCenterId = "";
@@ -875,7 +872,7 @@ namespace RequestProcessor
                     }
 
                     if ((!IncludeNullGUID) && (guid == null))
-                        throw new RequestException(101, "System Error. Database and Lucene results does not match.");
+                        throw new RequestException(RequestErrorIds.LuceneAndDbDoNotMatch, "System Error. Database and Lucene results does not match.");
 
                     item = new QueryResult(key, 1);
                     item.Key = key;
@@ -928,7 +925,7 @@ namespace RequestProcessor
             {
                 // column names, each with an optional direction, are all that may be sorted by
                 if (!Regex.IsMatch(sortclauseNode.InnerText, @"^\s*[\w.]+(\s+(ASC|DESC))?\s*(,\s*[\w.]+(\s+(ASC|DESC))?\s*)*$", RegexOptions.IgnoreCase))
-                    throw new RequestException(401, "Invalid sort fields");
+                    throw new RequestException(RequestErrorIds.InvalidSQLQuery, "Invalid sort fields");
                 return string.Format(" ORDER BY {0} ", sortclauseNode.InnerText);
             }
 
@@ -1050,7 +1047,7 @@ namespace RequestProcessor
             if (BriefFieldFromTemplate != string.Empty)
             {
                 srchAnalyzer.FieldTemplateStr = BriefFieldFromTemplate;
-                srchAnalyzer.RequestKind = 1;
+                srchAnalyzer.RequestKind = (int)SearchRequestAnalyzer.RequestIdentifier.BriefSearch;
                 retValue = srchAnalyzer.GetSQLResultFieldNamesFromWebTemplate(ref AJoinStr);
             }
             else
@@ -1066,7 +1063,7 @@ namespace RequestProcessor
                 {
                     retValue = resultNameNode.InnerXml;
                     if (!Regex.IsMatch(retValue, @"^\s*[\w.]+\s*(,\s*[\w.]+\s*)*$"))
-                        throw new RequestException(401, "Invalid result fields");
+                        throw new RequestException(RequestErrorIds.InvalidSQLQuery, "Invalid result fields");
                 }
             }
 
@@ -1167,9 +1164,9 @@ namespace RequestProcessor
         }//GetSQLResultFieldNames
         string GetSQLTop()
         {
-            XmlNode resultNameNode = requestXml.SelectSingleNode("Request/QueryTop");
-            if (resultNameNode != null)
-                return "TOP (" + SqlParam(Int32.Parse(resultNameNode.InnerText)) + ")";
+            XmlNode queryTopNode = requestXml.SelectSingleNode("Request/QueryTop");
+            if (queryTopNode != null)
+                return "TOP (" + SqlParam(Int32.Parse(queryTopNode.InnerText)) + ")";
             return "";
 
         }//GetSQLTop
@@ -1181,7 +1178,7 @@ namespace RequestProcessor
             {
                 // operators are written into the query, so only these may come with a term
                 if ((Array.IndexOf(sqlOperators, searchterm.Operator.Trim().ToUpper()) < 0) || (Array.IndexOf(logicalOperators, searchterm.LogicalOperator.Trim().ToUpper()) < 0))
-                    throw new RequestException(401, "Invalid operator");
+                    throw new RequestException(RequestErrorIds.InvalidSQLQuery, "Invalid operator");
                 switch (searchterm.FieldName)
                 {
                     case "do_Note":
@@ -1391,7 +1388,7 @@ namespace RequestProcessor
                         break;
                     default:
                         if (!Regex.IsMatch(searchterm.FieldName, @"^[\w.]+$"))
-                            throw new RequestException(401, "Invalid field name");
+                            throw new RequestException(RequestErrorIds.InvalidSQLQuery, "Invalid field name");
                         searchterm.Value = SqlTermValue(searchterm);
                         effectiveSQL = "{0} {1} {2}";
                         break;
@@ -1432,7 +1429,7 @@ namespace RequestProcessor
                 contentNodes = requestXml.SelectNodes("Request/Term[@FieldName='PublicTerm']");
 
             if (contentNodes.Count > 1)
-                throw new RequestException(501, "More than one 'Content' term found in request query.");
+                throw new RequestException(RequestErrorIds.TooManyContentTerms, "More than one 'Content' term found in request query.");
 
             if (contentNodes.Count > 0)
             {
@@ -1442,7 +1439,7 @@ namespace RequestProcessor
                 }
                 catch (Exception e)
                 {
-                    RequestException.GenerateRequestException(502, e.Message);
+                    RequestException.GenerateRequestException(RequestErrorIds.SerchXMLError, e.Message);
                 }
             }
             return retValue;
@@ -1551,17 +1548,17 @@ namespace RequestProcessor
             if ((ordIndex >= 0) && (!sqlDataReader.IsDBNull(ordIndex)))
                 level = sqlDataReader.GetInt32(ordIndex);
 
-            XmlNode temp = anItemNode.AppendChild(anItemNode.OwnerDocument.CreateElement(ANodeName));
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("GUID")).Value = guid;
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("FileName")).Value = filename;
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Extension")).Value = extension;
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Size")).Value = size.ToString();
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Description")).Value = description;
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Code")).Value = code;
-            temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Level")).Value = level.ToString();
+            XmlNode doNode = anItemNode.AppendChild(anItemNode.OwnerDocument.CreateElement(ANodeName));
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("GUID")).Value = guid;
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("FileName")).Value = filename;
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Extension")).Value = extension;
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Size")).Value = size.ToString();
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Description")).Value = description;
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Code")).Value = code;
+            doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("Level")).Value = level.ToString();
 
             if (AChildCount > 0)
-                temp.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("ChildCount")).Value = AChildCount.ToString();
+                doNode.Attributes.Append(anItemNode.OwnerDocument.CreateAttribute("ChildCount")).Value = AChildCount.ToString();
 
         }//ExtractAndSaveSingleDO
 
@@ -1580,7 +1577,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
@@ -1616,7 +1613,7 @@ namespace RequestProcessor
             }
             catch (Exception e)
             {
-                throw new RequestException(401, e.Message);
+                throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
             }
 
             try
@@ -1645,7 +1642,7 @@ namespace RequestProcessor
                 }
                 catch (Exception e)
                 {
-                    throw new RequestException(401, e.Message);
+                    throw new RequestException(RequestErrorIds.InvalidSQLQuery, e.Message);
                 }
 
                 try
@@ -1722,90 +1719,90 @@ namespace RequestProcessor
                 }
                 else
                 {
-                    XmlNode temp2 = xmlDoc.DocumentElement.AppendChild(xmlDoc.CreateElement("Item"));
+                    XmlNode itemNode = xmlDoc.DocumentElement.AppendChild(xmlDoc.CreateElement("Item"));
                     if (resultFields.hasId)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Id")).Value = item.Key.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Id")).Value = item.Key.ToString();
 
                     if (resultFields.hasGUID)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("GUID")).Value = item.Guid.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("GUID")).Value = item.Guid.ToString();
 
-                    temp2.Attributes.Append(xmlDoc.CreateAttribute("Score")).Value = item.Score.ToString();
+                    itemNode.Attributes.Append(xmlDoc.CreateAttribute("Score")).Value = item.Score.ToString();
 
                     if (resultFields.hasFileName)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("FileName")).Value = item.FileName;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("FileName")).Value = item.FileName;
 
                     if (resultFields.hasExtension)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Extension")).Value = item.Extension;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Extension")).Value = item.Extension;
 
                     if (resultFields.hasSize)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Size")).Value = item.Size.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Size")).Value = item.Size.ToString();
 
                     if (resultFields.hasDescription)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Description")).Value = item.Description;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Description")).Value = item.Description;
                     if (resultFields.hasContentKind)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("ContentKind")).Value = item.ContentKind.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("ContentKind")).Value = item.ContentKind.ToString();
 
                     if (resultFields.hasContentType)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("ContentType")).Value = item.ContentType.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("ContentType")).Value = item.ContentType.ToString();
 
                     if (resultFields.hasDept)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Dept")).Value = item.Dept.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Dept")).Value = item.Dept.ToString();
 
                     if (resultFields.hasTag)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Tag")).Value = item.Tag;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Tag")).Value = item.Tag;
 
                     if (resultFields.hasCode)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Code")).Value = item.Code;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Code")).Value = item.Code;
 
                     if (resultFields.hasLevel)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Level")).Value = item.Level.ToString();
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Level")).Value = item.Level.ToString();
 
                     if (getParentList)
-                        QueryAndSaveParentDOList(item.ParentKey, temp2);
+                        QueryAndSaveParentDOList(item.ParentKey, itemNode);
 
                     if (getChildList)
-                        QueryAndSaveChildDOList(item.Key, temp2, getChildCount);
+                        QueryAndSaveChildDOList(item.Key, itemNode, getChildCount);
 
                     if (getChildCount)
-                        QueryAndSaveChildDOCount(item.Key, temp2);
+                        QueryAndSaveChildDOCount(item.Key, itemNode);
 
                     if (!IsLangFarsi)
                     {
                         if (resultFields.hasCreateDate)
-                            temp2.Attributes.Append(xmlDoc.CreateAttribute("CreateDate")).Value = item.CreateDate.ToString();
+                            itemNode.Attributes.Append(xmlDoc.CreateAttribute("CreateDate")).Value = item.CreateDate.ToString();
 
                         if (resultFields.hasModifiedDate)
-                            temp2.Attributes.Append(xmlDoc.CreateAttribute("ModifiedDate")).Value = item.ModifiedDate.ToString();
+                            itemNode.Attributes.Append(xmlDoc.CreateAttribute("ModifiedDate")).Value = item.ModifiedDate.ToString();
                     }
                     else
                     {
                         PersianCalendar pc = new PersianCalendar();
                         if (resultFields.hasCreateDate)
-                            temp2.Attributes.Append(xmlDoc.CreateAttribute("CreateDate")).Value = pc.GetYear(item.CreateDate) + "/" + pc.GetMonth(item.CreateDate) + "/" + pc.GetDayOfMonth(item.CreateDate);
+                            itemNode.Attributes.Append(xmlDoc.CreateAttribute("CreateDate")).Value = pc.GetYear(item.CreateDate) + "/" + pc.GetMonth(item.CreateDate) + "/" + pc.GetDayOfMonth(item.CreateDate);
 
                         if (resultFields.hasModifiedDate)
-                            temp2.Attributes.Append(xmlDoc.CreateAttribute("ModifiedDate")).Value = pc.GetYear(item.ModifiedDate) + "/" + pc.GetMonth(item.ModifiedDate) + "/" + pc.GetDayOfMonth(item.ModifiedDate);
+                            itemNode.Attributes.Append(xmlDoc.CreateAttribute("ModifiedDate")).Value = pc.GetYear(item.ModifiedDate) + "/" + pc.GetMonth(item.ModifiedDate) + "/" + pc.GetDayOfMonth(item.ModifiedDate);
                     }
                     if (resultFields.hasLevelName)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("LevelName")).Value = item.LevelName;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("LevelName")).Value = item.LevelName;
 
                     if (resultFields.hasLevelEngName)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("LevelEngName")).Value = item.LevelEngName;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("LevelEngName")).Value = item.LevelEngName;
 
                     if (resultFields.hasBrainCenterId)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("BrainCenterId")).Value = item.BrainCenterId;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("BrainCenterId")).Value = item.BrainCenterId;
 
                     if (resultFields.hasVersion)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("Version")).Value = item.Version;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("Version")).Value = item.Version;
 
                     if (resultFields.hasVersionDesc)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("VersionDesc")).Value = item.VersionDesc;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("VersionDesc")).Value = item.VersionDesc;
 
                     if (resultFields.hasProcessDesc)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("ProcessDesc")).Value = srchAnalyzer.GetParentNodes(item.Key);
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("ProcessDesc")).Value = srchAnalyzer.GetParentNodes(item.Key);
 
                     if (resultFields.hasUrl)
-                        temp2.Attributes.Append(xmlDoc.CreateAttribute("URL")).Value = item.Url;
+                        itemNode.Attributes.Append(xmlDoc.CreateAttribute("URL")).Value = item.Url;
 
                     if (resultFields.hasNote)
                     {
@@ -1815,9 +1812,9 @@ namespace RequestProcessor
                         {
                             if (!string.IsNullOrEmpty(noteField[j].FValue))
                             {
-                                XmlNode itemFieldNode = temp2.AppendChild(xmlDoc.CreateElement("Note"));
-                                itemFieldNode.Attributes.Append(xmlDoc.CreateAttribute("QID")).Value = noteField[j].QualifierKey.ToString();
-                                itemFieldNode.Attributes.Append(xmlDoc.CreateAttribute("QV")).Value = noteField[j].FValue;
+                                XmlNode noteNode = itemNode.AppendChild(xmlDoc.CreateElement("Note"));
+                                noteNode.Attributes.Append(xmlDoc.CreateAttribute("QID")).Value = noteField[j].QualifierKey.ToString();
+                                noteNode.Attributes.Append(xmlDoc.CreateAttribute("QV")).Value = noteField[j].FValue;
                             }
                         }
                     }
