@@ -461,7 +461,7 @@ namespace RequestHandling
             }
             catch (System.Exception E)
             {
-                RequestException.GenerateRequestException(102, E.Message);
+                RequestException.GenerateRequestException(RequestErrorIds.BaseParamsCouldNotBeRetrieved, E.Message);
             }
         }
     }

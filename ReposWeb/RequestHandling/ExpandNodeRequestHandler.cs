@@ -16,7 +16,7 @@ namespace RequestHandling
         {
             TReposSession Repos = TReposSession.ReposSession();
             if (!Repos.UserCanSearchFromWeb)
-                throw new RequestProcessor.RequestException(302, "User does not have search permision.");
+                throw new RequestProcessor.RequestException(RequestErrorIds.UserNotValidForSearch, "User does not have search permision.");
 
             int nodeKey = 0;
             Int32.TryParse(context.Request.QueryString["_NV"], out nodeKey);

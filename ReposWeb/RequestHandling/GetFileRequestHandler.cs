@@ -18,7 +18,7 @@ namespace RequestHandling
             }
             catch (Exception ex)
             {
-                RequestProcessor.RequestException.GenerateRequestException(201, ex.Message);
+                RequestProcessor.RequestException.GenerateRequestException(RequestErrorIds.ErrorInRetrievingFile, ex.Message);
             }
         }
     }

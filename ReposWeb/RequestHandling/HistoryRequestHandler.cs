@@ -67,7 +67,7 @@ namespace RequestHandling
         {
             if (!TReposSession.ReposSession().UserCanSearchFromWeb)
             {
-                throw new RequestException(302, "User does not have search permision.");
+                throw new RequestException(RequestErrorIds.UserNotValidForSearch, "User does not have search permision.");
             }
         }
     }

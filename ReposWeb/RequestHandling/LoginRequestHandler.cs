@@ -62,7 +62,7 @@ namespace RequestHandling
             {
                 if (blockedIP)
                 {
-                    RequestProcessor.RequestException.GenerateRequestException(304, "Your access to system from this location (IP) is restricted.");
+                    RequestProcessor.RequestException.GenerateRequestException(RequestErrorIds.IPAddressIsRestricted, "Your access to system from this location (IP) is restricted.");
                 }
                 else if (authSucc)
                 {
@@ -70,7 +70,7 @@ namespace RequestHandling
                 }
                 else
                 {
-                    RequestProcessor.RequestException.GenerateRequestException(303, "Invalid usename or password");
+                    RequestProcessor.RequestException.GenerateRequestException(RequestErrorIds.InvalidUserNameOrPassword, "Invalid usename or password");
                 }
             }
             

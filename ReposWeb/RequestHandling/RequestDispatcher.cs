@@ -17,23 +17,23 @@ namespace RequestHandling
 
         protected override RequestHandler GetRequestHandler(int ReqID)
         {
-            switch (ReqID)
+            switch ((RequestID)ReqID)
             {
-                case 5:
+                case RequestID.SearchRequest:
                     return new SearchRequestHandler();
-                case 4:
+                case RequestID.BaseParamsRequest:
                     return new BaseParamsRequestHandler();
-                case 2:
+                case RequestID.LoginRequest:
                     return new LoginRequestHandler();
-                case 3:
+                case RequestID.LogoutRequest:
                     return new LogoutRequestHandler();
-                case 6:
+                case RequestID.GetFileRequest:
                     return new GetFileRequestHandler();
-                case 7:
+                case RequestID.FullRecordRequest:
                     return new TreeRequestHandler();
-                case 8:
+                case RequestID.ExpandNodeRequest:
                     return new ExpandNodeRequestHandler();
-                case 9:
+                case RequestID.GetSearchHistory:
                     return new HistoryRequestHandler();
                 default:
                     return base.GetRequestHandler(ReqID);
@@ -43,7 +43,7 @@ namespace RequestHandling
         protected void CheckSessionValidity(HttpContext context)
         {
             // Login (ReqId 2) is exempt because it is the request that establishes the session.
-            if (GetRequestID(context) == 2)
+            if (GetRequestID(context) == (int)RequestID.LoginRequest)
             {
                 return;
             }
@@ -76,7 +76,7 @@ namespace RequestHandling
                 catch (Exception ex)
                 {
                     // A failed session check becomes error 301, which skips the handler entirely.
-                    RequestProcessor.RequestException.GenerateRequestException(301, ex.Message);
+                    RequestProcessor.RequestException.GenerateRequestException(RequestErrorIds.InvalidSession, ex.Message);
                 }
                 base.ProcessRequest(context);
             }
@@ -89,7 +89,7 @@ namespace RequestHandling
                 }
                 else
                 {
-                    strError = string.Format(strError, 200, HttpUtility.HtmlEncode(e.Message));
+                    strError = string.Format(strError, RequestErrorIds.GeneralError, HttpUtility.HtmlEncode(e.Message));
                 }
                 context.Response.Write(strError);
             }

@@ -143,7 +143,7 @@ namespace RequestHandling
         private void CheckCanSearch()
         {
             if (!TReposSession.ReposSession().UserCanSearchFromWeb)
-                throw new RequestProcessor.RequestException(302, "User does not have search permision.");
+                throw new RequestProcessor.RequestException(RequestErrorIds.UserNotValidForSearch, "User does not have search permision.");
         }
 
         private void GetSimorghBrokerInfo(XmlDocument xmlDocument)

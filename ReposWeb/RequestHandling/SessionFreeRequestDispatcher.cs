@@ -15,9 +15,9 @@ namespace RequestHandling
 
         protected override RequestHandler GetRequestHandler(int ReqID)
         {
-            switch (ReqID)
+            switch ((RequestID)ReqID)
             {
-                case 1:
+                case RequestID.AuthModeRequest:
                     return new AuthModeRequestHandler();
                 default:
                     return base.GetRequestHandler(ReqID);
