@@ -15,9 +15,9 @@ namespace RequestHandling
         public override void HandleRequest(HttpContext context)
         {
             int nStart;
-            XmlDocument xmlDataResponse = new XmlDocument();
-            xmlDataResponse.XmlResolver = null;
-            XmlDocument xmlTemp = new XmlDocument();
+            XmlDocument xmlRequest = new XmlDocument();
+            xmlRequest.XmlResolver = null;
+            XmlDocument xmlResponse = new XmlDocument();
 
             TReposSession Repos = TReposSession.ReposSession();
             SearchHolder curSearchHolder = null;
@@ -47,7 +47,7 @@ namespace RequestHandling
             {
                 //load request xml
                 string requestString = context.Request.Form["RXML"];
-                xmlDataResponse.LoadXml(requestString);
+                xmlRequest.LoadXml(requestString);
 
                 curSearchHolder = new SearchHolder();
                 if (Repos.SearchHolder.Count == 0)
@@ -55,12 +55,12 @@ namespace RequestHandling
                 else
                     curSearchHolder.SearchKey = Repos.SearchHolder[Repos.SearchHolder.Count - 1].SearchKey + 1;
 
-                curSearchHolder.SearchQuerys.ReqXMLText = xmlDataResponse.OuterXml;
-                if (!String.IsNullOrEmpty(xmlDataResponse.DocumentElement.GetAttribute("Start")))
-                    curSearchHolder.SearchQuerys.StartIndex = Int32.Parse(xmlDataResponse.DocumentElement.GetAttribute("Start"));
+                curSearchHolder.SearchQuerys.ReqXMLText = xmlRequest.OuterXml;
+                if (!String.IsNullOrEmpty(xmlRequest.DocumentElement.GetAttribute("Start")))
+                    curSearchHolder.SearchQuerys.StartIndex = Int32.Parse(xmlRequest.DocumentElement.GetAttribute("Start"));
                 else
                     curSearchHolder.SearchQuerys.StartIndex = 0;
-                curSearchHolder.SearchQuerys.ReqQuery = xmlDataResponse.GetElementsByTagName("Term");
+                curSearchHolder.SearchQuerys.ReqQuery = xmlRequest.GetElementsByTagName("Term");
 
                 Repos.SearchHolder.Add(curSearchHolder);
                 curHolderKey = curSearchHolder.SearchKey;
@@ -69,14 +69,14 @@ namespace RequestHandling
                 curSearchHolder.SearchQuerys.StartIndex = nStart;
 
             //Searching for client request
-            DoSearch(ref xmlTemp, curHolderKey);
+            DoSearch(ref xmlResponse, curHolderKey);
 
-            GetSimorghBrokerInfo(xmlTemp);
+            GetSimorghBrokerInfo(xmlResponse);
 
             //Send response
             context.Response.ContentType = "text/xml";
             context.Response.Charset = "utf-8";
-            context.Response.Write(xmlTemp.OuterXml);
+            context.Response.Write(xmlResponse.OuterXml);
         }
 
         private void DoSearch(ref XmlDocument responseXml, int curSearchHolderKey)

@@ -339,7 +339,7 @@ namespace RequestHandling
         {
             TUserAccessManager userAccManager = TReposSession.ReposSession().SimRequestAnalyzer.UserAccManager;
             int encryptF = 0;
-            TAccTypes accType = userAccManager.RequestFileAccess(AContentType, AContentKind, ADept, Convert.ToInt32(ADOId), out encryptF);
+            TAccTypes accType = userAccManager.RequestFileAccess(AContentType, AContentKind, ADept, ADOId, out encryptF);
 
             XmlNode securityNode = xmlDocument.DocumentElement.AppendChild(xmlDocument.CreateElement("SecurityInfo"));
             securityNode.Attributes.Append(xmlDocument.CreateAttribute("AccessType")).Value = ((int)accType).ToString();
