@@ -25,7 +25,7 @@ namespace RequestHandling
             get { return true; }
         }
 
-        private void swapints(byte[] AnArray, int i, int j)
+        private void SwapBytes(byte[] AnArray, int i, int j)
         {
             if (AnArray[i] != AnArray[j])
             {
@@ -54,22 +54,20 @@ namespace RequestHandling
             for (i = 0; i < 256; i++)
             {
                 j = (j + s[i] + k[i]) % 256;
-                swapints(s, i, j);
+                SwapBytes(s, i, j);
             }
             i = j = 0;
             for (Int32 x = 0; x < bytes.GetLength(0); x++)
             {
                 i = (i + 1) % 256;
                 j = (j + s[i]) % 256;
-                swapints(s, i, j);
+                SwapBytes(s, i, j);
                 temp = (s[i] + s[j]) % 256;
                 bytes[x] ^= s[temp];
             }
         }
         public void ProcessRequest(HttpContext context)
         {
-            string st;
-            st = context.Request.RawUrl;
             string AFileId;
             AFileId = context.Request["FileId"];
 
@@ -201,14 +199,14 @@ namespace RequestHandling
             {
                 ReposSession.TReposSession.ReposSession().SimRep.LogAccess(ReposSession.TReposSession.ReposSession().UserId, Convert.ToInt32(AFileId),
                 DateTime.Now, ReposSession.TReposSession.ReposSession().WebApplication.Request.UserHostAddress, 0,
-                ReposSession.TReposSession.ReposSession().IsGuest, 4);
+                ReposSession.TReposSession.ReposSession().IsGuest, LogKindConsts.WebStreamView);
                 ReposSession.TReposSession.ReposSession().WebApplication.Response.Redirect("~/WebUI/WebAVViewr.aspx");
             }
             else
             {
                 ReposSession.TReposSession.ReposSession().SimRep.LogAccess(ReposSession.TReposSession.ReposSession().UserId, Convert.ToInt32(AFileId),
                 DateTime.Now, ReposSession.TReposSession.ReposSession().WebApplication.Request.UserHostAddress, 0,
-                ReposSession.TReposSession.ReposSession().IsGuest, 3);
+                ReposSession.TReposSession.ReposSession().IsGuest, LogKindConsts.WebPageView);
                 ReposSession.TReposSession.ReposSession().WebApplication.Response.Redirect("~/WebUI/WebPageViewer.aspx");
             }
         }
@@ -221,14 +219,13 @@ namespace RequestHandling
 
             try
             {
-                string Str = AnErrStr;
                 using (Graphics Grph = Graphics.FromImage(Bmp))
                 using (Font FFont = new Font("Tahoma", 15))
                 {
                     Grph.FillRectangle(Brushes.White, 0, 0, W, H);
-                    Grph.DrawString(Str, FFont, Brushes.Gray, 100, 0);
-                    Grph.DrawString(Str, FFont, Brushes.Gray, 100, H / 2);
-                    Grph.DrawString(Str, FFont, Brushes.Gray, 100, H - 30);
+                    Grph.DrawString(AnErrStr, FFont, Brushes.Gray, 100, 0);
+                    Grph.DrawString(AnErrStr, FFont, Brushes.Gray, 100, H / 2);
+                    Grph.DrawString(AnErrStr, FFont, Brushes.Gray, 100, H - 30);
                 }
                 this.ReturnImage(context, Bmp, "image/jpeg", 30, 24);
             }
@@ -238,12 +235,12 @@ namespace RequestHandling
             }
         }
 
-        private void ExtractTransferAPage(HttpContext context, int APageNumber, int ARequestedPageWidth, int ASegmentH, int ASegmentX)
+        private void ExtractTransferAPage(HttpContext context, int APageNumber, int ARequestedPageWidth, int AStartHeight, int ASegmentHeight)
         {
             float OutRatio=0;
             int OutItemStatus = -1;
             int OutOffset=0;
-            IntPtr AnythingBuffer=IntPtr.Zero;
+            IntPtr OutImageBuffer=IntPtr.Zero;
             int OutWidth,  OutHeight;
 
             WPVFileInformation AWPVFileInformation = ReposSession.TReposSession.ReposSession().WPVFileInfo;
@@ -263,7 +260,7 @@ namespace RequestHandling
             byte[] key = System.Text.Encoding.ASCII.GetBytes("<PAGE_VIEW_KEY>");
             RC4(ref ByteIn, key);
             OutItemStatus = OBBERAOpenDocument.DKGetAPageWebView(ByteIn, AWPVFileInformation.FileName.Length, APageNumber,
-              ARequestedPageWidth, ASegmentH, ASegmentX, out AnythingBuffer, out OutWidth, out OutHeight, out OutRatio, out OutOffset);
+              ARequestedPageWidth, AStartHeight, ASegmentHeight, out OutImageBuffer, out OutWidth, out OutHeight, out OutRatio, out OutOffset);
             if (OutItemStatus >= 0)
             {
                 AWPVFileInformation.Ratio = OutRatio;
@@ -274,7 +271,7 @@ namespace RequestHandling
                     try
                     {
                         Byte[] tBuff = new Byte[OutWidth * OutItemStatus * OutHeight];
-                        Marshal.Copy(AnythingBuffer, tBuff, 0, OutWidth * OutHeight * OutItemStatus);
+                        Marshal.Copy(OutImageBuffer, tBuff, 0, OutWidth * OutHeight * OutItemStatus);
 
                         for (int i = 0; i < OutHeight; i++)
                             for (int j = 0; j < OutWidth * OutItemStatus; j += OutItemStatus)
@@ -294,7 +291,7 @@ namespace RequestHandling
                     }
                     finally
                     {
-                        OBBERAOpenDocument.DKFreeMem(AnythingBuffer);
+                        OBBERAOpenDocument.DKFreeMem(OutImageBuffer);
                         Bmp.Dispose();
                     }
                 }
@@ -342,9 +339,9 @@ namespace RequestHandling
         {
             if (string.IsNullOrEmpty(text)) return text;
             // replace Persian digits with Latin digits
-            for (int n = (int)Convert.ToChar(1776); n < (int)Convert.ToChar(1786); ++n)
+            for (int n = 1776; n < 1786; ++n)
             {
-                text = text.Replace(Convert.ToChar(n), Convert.ToChar(n - 1776 + (int)Convert.ToChar('0')));
+                text = text.Replace(Convert.ToChar(n), Convert.ToChar(n - 1776 + '0'));
             }
             return text.Replace(Convert.ToChar(1705), Convert.ToChar(1603)).Replace(Convert.ToChar(1740), Convert.ToChar(1610));
         }
@@ -352,7 +349,7 @@ namespace RequestHandling
         private void AddLabelsToPage(int AFileId, int APageNumber, Bitmap APage, int APageWidth, int AnOffset)
         {
             List<WPVLabel> search_result = ReposSession.TReposSession.ReposSession().SimRep.SearchWPVLabels(AFileId, APageNumber,
-                6, 2);
+                WPVLabel.WPVLabelKind_ManualLabelMask | WPVLabel.WPVLabelKind_BookMarkMask, WPVLabel.WPVLabelDisplayKind_HardPrintMask);
 
             Graphics Grph = Graphics.FromImage(APage);
             try
@@ -405,7 +402,7 @@ namespace RequestHandling
             float OutRatio = 0;
             int OutItemStatus = -1;
             int OutOffset = 0;
-            IntPtr AnythingBuffer = IntPtr.Zero;
+            IntPtr OutImageBuffer = IntPtr.Zero;
             int OutWidth, OutHeight;
 
             WPVFileInformation AWPVFileInformation = ReposSession.TReposSession.ReposSession().WPVFileInfo;
@@ -423,7 +420,7 @@ namespace RequestHandling
             byte[] key = System.Text.Encoding.ASCII.GetBytes("<PAGE_VIEW_KEY>");
             RC4(ref ByteIn, key);
             OutItemStatus = OBBERAOpenDocument.DKGetAPageWebView(ByteIn, AWPVFileInformation.FileName.Length, APageNumber,
-              ARequestedPageWidth, AStartHeight, ASegmentHeight, out AnythingBuffer, out OutWidth, out OutHeight, out OutRatio, out OutOffset);
+              ARequestedPageWidth, AStartHeight, ASegmentHeight, out OutImageBuffer, out OutWidth, out OutHeight, out OutRatio, out OutOffset);
             if (OutItemStatus >= 0)
             {
                 AWPVFileInformation.Ratio = OutRatio;
@@ -434,7 +431,7 @@ namespace RequestHandling
                     try
                     {
                         Byte[] tBuff = new Byte[OutWidth * OutItemStatus * OutHeight];
-                        Marshal.Copy(AnythingBuffer, tBuff, 0, OutWidth * OutHeight * OutItemStatus);
+                        Marshal.Copy(OutImageBuffer, tBuff, 0, OutWidth * OutHeight * OutItemStatus);
 
                         for (int i = 0; i < OutHeight; i++)
                             for (int j = 0; j < OutWidth * OutItemStatus; j += OutItemStatus)
@@ -477,7 +474,7 @@ namespace RequestHandling
                     }
                     finally
                     {
-                        OBBERAOpenDocument.DKFreeMem(AnythingBuffer);
+                        OBBERAOpenDocument.DKFreeMem(OutImageBuffer);
                         Bmp.Dispose();
                     }
                 }
@@ -490,7 +487,7 @@ namespace RequestHandling
 
                 long AContentLength = 0;
 
-                MP4HeaderBuilder.Mp4HeaderBuilder MP4HeaderBuilder1 = new MP4HeaderBuilder.Mp4HeaderBuilder();
+                MP4HeaderBuilder.Mp4HeaderBuilder headerBuilder = new MP4HeaderBuilder.Mp4HeaderBuilder();
                 string start;
 
                 WPVFileInformation AWPVFileInformation = ReposSession.TReposSession.ReposSession().WPVFileInfo;
@@ -502,7 +499,7 @@ namespace RequestHandling
 
                 Byte[] buffer = new Byte[65536];
                 System.IO.FileInfo fi = new System.IO.FileInfo(FileName);
-                AContentLength = Convert.ToInt64(fi.Length);
+                AContentLength = fi.Length;
 
                 context.Response.Clear();
                 context.Response.Cache.SetExpires(DateTime.Now.AddHours(1));
@@ -514,46 +511,46 @@ namespace RequestHandling
                 if (!string.IsNullOrEmpty(start))
                     start_time = (int)Math.Round(Double.Parse(start.Trim()));
 
-                int ta = 0;
+                int endTime = 0;
                 if (AWPVFileInformation.VideoSecurityKind == 0)
-                    ta = -1;
+                    endTime = MP4HeaderBuilder.MP4HB_Constants.MP4HB_TO_THE_END_OF_FILE;
                 else
                     if (AWPVFileInformation.VideoSecurityKind == 1)
-                        ta = (AWPVFileInformation.Duration * AWPVFileInformation.VideoSecurityParam) / 100;
+                        endTime = (AWPVFileInformation.Duration * AWPVFileInformation.VideoSecurityParam) / 100;
                     else
                         if (AWPVFileInformation.VideoSecurityKind == 2)
-                            ta = AWPVFileInformation.VideoSecurityParam;
+                            endTime = AWPVFileInformation.VideoSecurityParam;
                         else
-                            ta = start_time;
+                            endTime = start_time;
                 byte[] ByteIn = System.Text.Encoding.ASCII.GetBytes(FileName);
                 byte[] key = System.Text.Encoding.ASCII.GetBytes("<MEDIA_KEY>");
                 RC4(ref ByteIn, key);
-                bool ok = MP4HeaderBuilder1.BuildMp4Header(ByteIn, FileName.Length, start_time, ta);
+                bool ok = headerBuilder.BuildMp4Header(ByteIn, FileName.Length, start_time, endTime);
 
                 if (ok)
                 {
-                    AContentLength = MP4HeaderBuilder1.NewHeaderLength + MP4HeaderBuilder1.InputDataCopyLength;
+                    AContentLength = headerBuilder.NewHeaderLength + headerBuilder.InputDataCopyLength;
                     context.Response.AppendHeader("Content-Length", AContentLength.ToString());
-                    byte[] NewHeaderBuffer = MP4HeaderBuilder1.ManagedNewHeaderBuffer;
-                    int inBytes = (int)Math.Min((long)MP4HeaderBuilder1.NewHeaderLength, (long)65536);
+                    byte[] NewHeaderBuffer = headerBuilder.ManagedNewHeaderBuffer;
+                    int inBytes = Math.Min(headerBuilder.NewHeaderLength, 65536);
                     int sentBytes = 0;
 
-                    while (sentBytes < MP4HeaderBuilder1.NewHeaderLength && context.Response.IsClientConnected)
+                    while (sentBytes < headerBuilder.NewHeaderLength && context.Response.IsClientConnected)
                     {
-                        context.Response.OutputStream.Write(NewHeaderBuffer, (int)sentBytes, inBytes);
+                        context.Response.OutputStream.Write(NewHeaderBuffer, sentBytes, inBytes);
                         sentBytes = sentBytes + inBytes;
-                        inBytes = (int)Math.Min((long)(MP4HeaderBuilder1.NewHeaderLength - sentBytes), (long)65536);
+                        inBytes = Math.Min(headerBuilder.NewHeaderLength - sentBytes, 65536);
                     }
                     BinaryReader r = new BinaryReader(File.Open(FileName, FileMode.Open, FileAccess.Read, FileShare.Read));
                     try
                     {
-                        r.BaseStream.Position = (long)MP4HeaderBuilder1.InputDataOffset;
-                        Int64 InBytesLeft = (Int64)MP4HeaderBuilder1.InputDataCopyLength;
+                        r.BaseStream.Position = headerBuilder.InputDataOffset;
+                        Int64 InBytesLeft = headerBuilder.InputDataCopyLength;
 
 
                         while (InBytesLeft > 0 && context.Response.IsClientConnected)
                         {
-                            inBytes = r.Read(buffer, 0, (int)Math.Min(InBytesLeft, (long)65536));
+                            inBytes = r.Read(buffer, 0, (int)Math.Min(InBytesLeft, 65536));
                             if (inBytes == 0)
                                 break;
                             context.Response.OutputStream.Write(buffer, 0, inBytes);
@@ -571,7 +568,7 @@ namespace RequestHandling
                 }
                 try
                 {
-                    MP4HeaderBuilder1.CleanUpBuffers();
+                    headerBuilder.CleanUpBuffers();
                 }
                 catch (Exception ex1)
                 {
