@@ -127,24 +127,24 @@ namespace MP4HeaderBuilder
 
             if (IsNewHeaderBuilt == true)
             {
-                FLastErrorCode = 32; // MP4HBWC_HEADER_ALREADY_BUILT
+                FLastErrorCode = MP4HB_Constants.MP4HBWC_HEADER_ALREADY_BUILT;
                 return false;
             }
             // Only the stored length is checked here. A set name with length 0 still fails with
             // 17.
             if (InputFileNameLen == 0)
             {
-                FLastErrorCode = 17; // MP4HB_NO_INPUT_FILE
+                FLastErrorCode = MP4HB_Constants.MP4HB_NO_INPUT_FILE;
                 return false;
             }
             if (StartSec == EndSec)
             {
-                FLastErrorCode = 34; //MP4HBWC_EMPTY_TIME_SLUT;
+                FLastErrorCode = MP4HB_Constants.MP4HBWC_EMPTY_TIME_SLUT;
                 return false;
             }
-            if ((EndSec != -1) && (StartSec > EndSec))
+            if ((EndSec != MP4HB_Constants.MP4HB_TO_THE_END_OF_FILE) && (StartSec > EndSec))
             {
-                FLastErrorCode = 35; //MP4HBWC_INVALID_START_TIME;
+                FLastErrorCode = MP4HB_Constants.MP4HBWC_INVALID_START_TIME;
                 return false;
             }
             // On success the native call fills the header buffer, its length, and the offset and
@@ -191,7 +191,7 @@ namespace MP4HeaderBuilder
             }
             else
             {
-                FLastErrorCode = 36; // MP4HBWC_NO_BUFFER_TO_FREE;
+                FLastErrorCode = MP4HB_Constants.MP4HBWC_NO_BUFFER_TO_FREE;
                 return false;
             }
         }
