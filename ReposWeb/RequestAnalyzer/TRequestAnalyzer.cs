@@ -50,7 +50,7 @@ namespace RequestAnalyzer
                 {
                     if (vCommands[ii] == ',')
                     {
-                        vResult.Add(GetRepositoryCommands__GetCmd(vStrCmd));
+                        vResult.Add(GetCommand(vStrCmd));
                         vStrCmd = "";
                     }
                     else
@@ -176,7 +176,7 @@ namespace RequestAnalyzer
             FCurrentFile = ReposSession.TReposSession.ReposSession().SimRep.GetFileInfo(FileID, true, AGetThumbOnly, ReposSession.TReposSession.ReposSession().langIsFarsi);
         }
 
-        public TRepositoryCommands GetRepositoryCommands__GetCmd(string AStrCmd)
+        public TRepositoryCommands GetCommand(string AStrCmd)
         {
             switch (AStrCmd)
             {
@@ -254,14 +254,14 @@ namespace RequestAnalyzer
                 String[]    vThmModes = FQueryString.GetValues("thmMode");
                 if (vThmModes != null)
                 {
-                    foreach (String ii in FQueryString.GetValues("thmMode"))
-                        if (!String.IsNullOrEmpty(ii))
+                    foreach (String vThmMode in vThmModes)
+                        if (!String.IsNullOrEmpty(vThmMode))
                         {
-                            if (ii.ToUpper() == "UPTO")
+                            if (vThmMode.ToUpper() == "UPTO")
                             {
-                                foreach (String jj in FQueryString.GetValues("thmMaxSize"))
+                                foreach (String vMaxSizeStr in FQueryString.GetValues("thmMaxSize"))
                                 {
-                                    int vMaxSize = Convert.ToInt32(jj);
+                                    int vMaxSize = Convert.ToInt32(vMaxSizeStr);
                                     vThumbMaking = true;
                                     TFileProcessor.ThumpnailUpTo(CurrentFile, vMaxSize);
                                     vThumbMaking = false;
@@ -269,7 +269,7 @@ namespace RequestAnalyzer
                                 return ;
                             }
                             else
-                                vThumbByPercent = ii.ToUpper() == "BYPERCENT";
+                                vThumbByPercent = vThmMode.ToUpper() == "BYPERCENT";
                         }
                 }
                 String  vSizeStr = FQueryString.Get("thmXSize");
