@@ -59,16 +59,16 @@ namespace FileProcessingTools
         {
             // Copies the whole stream from the start, whatever its current position. Callers rely
             // on this after Save has left the position at the end.
-            Byte[] __Result = new Byte[AMemoryStream.Length];
+            Byte[] FResult = new Byte[AMemoryStream.Length];
             AMemoryStream.Position = 0;
-            AMemoryStream.Read(__Result, 0, (Int32)AMemoryStream.Length);
-            return __Result;
+            AMemoryStream.Read(FResult, 0, (Int32)AMemoryStream.Length);
+            return FResult;
         }
         //--------------------------------------------------------
         /// <summary>
         /// اندازه تصوير بصورت درصد تعيين مي شود
         /// </summary>
-        private static void Thumbnail__SetPercents(System.Drawing.Image AnImage, ref Int32 AXSize, ref Int32 AYSize)
+        private static void SetPercentSizes(System.Drawing.Image AnImage, ref Int32 AXSize, ref Int32 AYSize)
         {
             // AXSize and AYSize come in as percentages and go out as pixels. For example, 25 on an
             // 800 px wide image gives 200.
@@ -79,7 +79,7 @@ namespace FileProcessingTools
         /// <summary>
         /// محاسبه محور ديگر بر اساس نسبت اندازه هاي اصلي تصوير
         /// </summary>
-        private static void Thumbnail__GetOtherSizeByRatio(System.Drawing.Image AnImage, ref Int32 AXSize, ref Int32 AYSize)
+        private static void GetOtherSizeByRatio(System.Drawing.Image AnImage, ref Int32 AXSize, ref Int32 AYSize)
         {
             // Width/Height as a decimal, so no integer truncation. For example, 800x600 gives
             // 1.3333.
@@ -202,7 +202,7 @@ namespace FileProcessingTools
                 // اگر خواسته شده باشد که اندازه تصوير بصورت درصد تعيين شود
                 if (ByPercent)
                 {
-                    Thumbnail__SetPercents(
+                    SetPercentSizes(
                                         FImage,
                                         ref AXSize,
                                         ref AYSize);
@@ -210,7 +210,7 @@ namespace FileProcessingTools
                 // اگر يکي از محور ها صفر بود محداسبه محور ديگر بر اساس نسبت اندازه هاي اصلي تصوير
                 if ((AXSize == 0) || (AYSize == 0))
                 {
-                    Thumbnail__GetOtherSizeByRatio(
+                    GetOtherSizeByRatio(
                                                 FImage,
                                                 ref AXSize,
                                                 ref AYSize);
@@ -223,7 +223,7 @@ namespace FileProcessingTools
                 {
                     // Always stored as JPEG, whatever Extension says. FileData and Size are
                     // overwritten with the thumbnail, not ThumbnailData.
-                    FImage.Save((Stream)TheStream, ImageFormat.Jpeg);
+                    FImage.Save(TheStream, ImageFormat.Jpeg);
                     // استريم در فيلد مربوط به داده ها قرار داده مي شود
                     ARepFile.FileData = TFileProcessor.StreamToFileData(TheStream);
                     // اندازه جديد فايل
@@ -304,7 +304,7 @@ namespace FileProcessingTools
 
                 // Re-encoded in the format mapped from the file's own extension. Unlisted
                 // extensions become JPEG bytes under the old extension.
-                img.Save((Stream)TheStream, ExtensionToImageFormat(ARepFile.Extension));
+                img.Save(TheStream, ExtensionToImageFormat(ARepFile.Extension));
                 // استريم در فيلد مربوط به داده ها قرار داده مي شود
                 ARepFile.FileData = TFileProcessor.StreamToFileData(TheStream);
                 // اندازه جديد فايل
@@ -341,7 +341,7 @@ namespace FileProcessingTools
                     blockGraphics.Dispose();
                 }
 
-                img.Save((Stream)TheStream, ExtensionToImageFormat(ARepFile.Extension));
+                img.Save(TheStream, ExtensionToImageFormat(ARepFile.Extension));
                 // استريم در فيلد مربوط به داده ها قرار داده مي شود
                 ARepFile.FileData = TFileProcessor.StreamToFileData(TheStream);
                 // اندازه جديد فايل
@@ -354,7 +354,7 @@ namespace FileProcessingTools
             using (Image img = System.Drawing.Image.FromStream(RepFileStream(ARepFile)))
             using (MemoryStream TheStream = new MemoryStream())
             {
-                img.Save((Stream)TheStream, ExtensionToImageFormat(ANewExtension));
+                img.Save(TheStream, ExtensionToImageFormat(ANewExtension));
                 // استريم در فيلد مربوط به داده ها قرار داده مي شود
                 ARepFile.FileData = TFileProcessor.StreamToFileData(TheStream);
                 // اندازه جديد فايل
@@ -370,8 +370,7 @@ namespace FileProcessingTools
         public static Boolean DumCallBack()
         {
             // GetThumbnailImage requires an abort callback, and returning false means never abort.
-            Boolean __Result = false;
-            return __Result;
+            return false;
         }
         //--------------------------------------------------------
         public static ImageFormat ExtensionToImageFormat(String AnExt)
@@ -478,7 +477,7 @@ namespace FileProcessingTools
                         img.SetPixel(x, y, pxl);
                     }
                 }
-                img.Save((Stream)TheStream, ExtensionToImageFormat(ARepFile.Extension));
+                img.Save(TheStream, ExtensionToImageFormat(ARepFile.Extension));
                 // استريم در فيلد مربوط به داده ها قرار داده مي شود
                 ARepFile.FileData = TFileProcessor.StreamToFileData(TheStream);
                 // اندازه جديد فايل
@@ -489,14 +488,12 @@ namespace FileProcessingTools
         public static MemoryStream RepFileStream(TRepFile ARepFile)
         {
             // Wraps FileData without copying, so a null FileData throws here.
-            MemoryStream __Result = new MemoryStream(ARepFile.FileData);
-            return __Result;
+            return new MemoryStream(ARepFile.FileData);
         }
         //--------------------------------------------------------
         public static MemoryStream ThumbnailStream(TRepFile ARepFile)
         {
-            MemoryStream __Result = new MemoryStream(ARepFile.ThumbnailData);
-            return __Result;
+            return new MemoryStream(ARepFile.ThumbnailData);
         }
         //--------------------------------------------------------
         public static void ResizeFile(TRepFile ARepFile, Int32 ACopyFrom, Int32 ACopyLength)
@@ -541,7 +538,7 @@ namespace FileProcessingTools
                 TheImage.RotateFlip(ARotateFilpType);
                 using (MemoryStream TheStream = new MemoryStream())
                 {
-                    TheImage.Save((Stream)TheStream, ExtensionToImageFormat(ARepFile.Extension));
+                    TheImage.Save(TheStream, ExtensionToImageFormat(ARepFile.Extension));
                     ARepFile.FileData = TFileProcessor.StreamToFileData(TheStream);
                     ARepFile.Size = (Int32)TheStream.Length;
                     // The old thumbnail no longer matches the rotated image and is cleared.
