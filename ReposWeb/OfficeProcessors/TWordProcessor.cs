@@ -225,7 +225,7 @@ namespace OfficeProcessors
                 TFileProcessor.SaveToFile(RepFile, ReposTempFolder);
                 try
                 {
-                    Object MacroEnabled = true;
+                    Object NoEncodingDialog = true;
                     // The document is opened read-only, with conversions confirmed.
                     Doc = WordApp.Documents.Open(
                                 ref TheFile,          // FileName
@@ -242,7 +242,7 @@ namespace OfficeProcessors
                                 ref missing,          // Visible
                                 ref missing,          // OpenAndRepair
                                 ref missing,          // DocumentDirection
-                                ref MacroEnabled,     // NoEncodingDialog
+                                ref NoEncodingDialog, // NoEncodingDialog
                                 ref missing);         // XMLTransform
                 }
                 catch (Exception e)
