@@ -339,7 +339,7 @@ namespace RequestHandling
         {
             TUserAccessManager userAccManager = TReposSession.ReposSession().SimRequestAnalyzer.UserAccManager;
             int encryptF = 0;
-            TAccTypes accType = userAccManager.RequestFileAccess(AContentType, AContentKind, ADept, Convert.ToInt32(ADOId), out encryptF);
+            TAccTypes accType = userAccManager.RequestFileAccess(AContentType, AContentKind, ADept, ADOId, out encryptF);
 
             XmlNode securityNode = xmlDocument.DocumentElement.AppendChild(xmlDocument.CreateElement("SecurityInfo"));
             securityNode.Attributes.Append(xmlDocument.CreateAttribute("AccessType")).Value = ((int)accType).ToString();
@@ -352,7 +352,7 @@ namespace RequestHandling
         private void CheckCanSearch()
         {
             if (!TReposSession.ReposSession().UserCanSearchFromWeb)
-                throw new RequestException(302, "User does not have search permision.");
+                throw new RequestException(RequestErrorIds.UserNotValidForSearch, "User does not have search permision.");
         }
     }
 }
