@@ -53,10 +53,10 @@ namespace ReposService
                 errorMessage, System.Diagnostics.EventLogEntryType.Error, 0);
         }
 
-        private void LogInformation(string errorMessage)
+        private void LogInformation(string message)
         {
             System.Diagnostics.EventLog.WriteEntry("ReposService",
-                errorMessage, System.Diagnostics.EventLogEntryType.Information, 0);
+                message, System.Diagnostics.EventLogEntryType.Information, 0);
         }
 
         private void PrepareDatabaseConectionString()

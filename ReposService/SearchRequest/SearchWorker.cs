@@ -84,7 +84,7 @@ namespace SearchRequest
             {
                 throw new Exception("Invalid XML request.");
             }
-            byte[] OutBuffer;
+            byte[] requestBytes;
             using (System.IO.MemoryStream received = new System.IO.MemoryStream())
             {
                 byte[] chunkBuffer = new byte[Math.Min(MsgLen, 8192)];
@@ -103,9 +103,9 @@ namespace SearchRequest
                 {
                     throw new Exception("Invalid XML request.");
                 }
-                OutBuffer = received.ToArray();
+                requestBytes = received.ToArray();
             }
-            char[] charRecv = Encoding.Unicode.GetChars(OutBuffer, 0, MsgLen);
+            char[] charRecv = Encoding.Unicode.GetChars(requestBytes, 0, MsgLen);
             StringBuilder ResultBuilder = new StringBuilder();
             ResultBuilder.Append(charRecv);
             XmlDocument inXmlDoc = new XmlDocument();
@@ -119,9 +119,9 @@ namespace SearchRequest
             System.Net.Sockets.NetworkStream NetStrm = m_TcpClient.GetStream();
             System.IO.BinaryWriter writer = new System.IO.BinaryWriter(NetStrm);
             string strOut = replyXml.InnerXml;
-            byte[] utf8Bytes = System.Text.Encoding.Unicode.GetBytes(strOut);
-            writer.Write(utf8Bytes.Length);
-            writer.Write(utf8Bytes);
+            byte[] replyBytes = System.Text.Encoding.Unicode.GetBytes(strOut);
+            writer.Write(replyBytes.Length);
+            writer.Write(replyBytes);
         }
     }
 }
