@@ -115,8 +115,7 @@ namespace ASP
           // The flag is cleared before redirecting because Response.Redirect ends the request, and
           // the Login.aspx request must not redirect again.
           Container.IsLogingIn = false; //only one time at a time is allowed
-          var url = "~/WebUI/Login.aspx";
-          Response.Redirect(url);
+          Response.Redirect("~/WebUI/Login.aspx");
         }
       }
     }
@@ -124,14 +123,14 @@ namespace ASP
     void InitURLParams()
     {
       if (!string.IsNullOrEmpty(Request.QueryString["_HPURL"]))
-        ReposSession.TReposSession.ReposSession().HomePageUrl = Request.QueryString["_HPURL"].ToString();
+        ReposSession.TReposSession.ReposSession().HomePageUrl = Request.QueryString["_HPURL"];
 
       // Any lang value other than "fa", in any casing, switches the session to English.
       if (!string.IsNullOrEmpty(Request.QueryString["lang"]))
         ReposSession.TReposSession.ReposSession().langIsFarsi = (Request.QueryString["lang"].ToUpper() == "FA");
 
       if (!string.IsNullOrEmpty(Request.QueryString["_HideMenu"]))
-        ReposSession.TReposSession.ReposSession().HideMenu = (Request.QueryString["_HideMenu"].ToString() == "1");
+        ReposSession.TReposSession.ReposSession().HideMenu = (Request.QueryString["_HideMenu"] == "1");
     }
 
     void Application_EndRequest(Object sender, EventArgs e)
