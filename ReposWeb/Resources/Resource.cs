@@ -696,8 +696,7 @@ namespace Resources {
         }
         
         /// <summary>
-        /// No summary text was generated for this key; it is looked up exactly like the other
-        /// captions and gives null if the entry is absent.
+        ///   Looks up a localized string similar to تنظیمات در همین مرورگر نگهداری می شوند..
         /// </summary>
         public static string lblPrefNote {
             get {
@@ -875,8 +874,7 @@ namespace Resources {
         }
         
         /// <summary>
-        /// No summary text was generated for this key, so its stored value cannot be read here; it
-        /// is looked up the same way as every other entry in the table.
+        ///   Looks up a localized string similar to Default.
         /// </summary>
         public static string SiteDir {
             get {
@@ -885,8 +883,7 @@ namespace Resources {
         }
         
         /// <summary>
-        /// No summary text was generated for this key either; like the rest, it is looked up
-        /// through the same culture-aware call.
+        ///   Looks up a localized string similar to مخزن اسناد دیجیتال.
         /// </summary>
         public static string Title {
             get {
