@@ -87,7 +87,7 @@ public class Common_Controls_WebAVViewr : System.Web.UI.UserControl
         FDOThumbURL = "GetFile.aspx?FileId=" + TReposSession.ReposSession().WPVFileInfo.FileID.ToString() + "&cmd=Thumb&thmMaxSize=100&thmMode=UPTO";
         FUserName = TReposSession.ReposSession().UserName;
 
-        // Only an access level exactly equal to Read gets the download link; any other TAccTypes
+        // Only an access level exactly equal to atAllow gets the download link; any other TAccTypes
         // value hides it.
         if (TReposSession.ReposSession().WPVFileInfo.UserAcc == TAccTypes.atAllow)
         {
@@ -124,10 +124,10 @@ public class Common_Controls_WebAVViewr : System.Web.UI.UserControl
     /// </summary>
     protected void btnChangeUserClick(object sender, System.EventArgs e)
     {
-        bool blnIsFirstTime = false;
-        string blnErrorMessage = string.Empty;
+        bool serverIsDown = false;
+        string serverIsDownMsg = string.Empty;
         bool isInvalidIP = false;
-        if (TReposSession.ReposSession().BasicAuthenticate(edUserName.Text, edPassword.Text, ref blnIsFirstTime, ref blnErrorMessage, ref isInvalidIP))
+        if (TReposSession.ReposSession().BasicAuthenticate(edUserName.Text, edPassword.Text, ref serverIsDown, ref serverIsDownMsg, ref isInvalidIP))
         {
             TReposSession.ReposSession().ResetSigniture();
             Response.Redirect("WebPageView.aspx?FileId=" + HiddenFileID.Value);

@@ -128,7 +128,7 @@ public class Common_Controls_WebPageViewer : System.Web.UI.UserControl
             KeywordSearchIL.Value = TReposSession.ReposSession().WPVFileInfo.KeywordQuery;
         }
 
-        // Only an access level exactly equal to Read gets the download link; any other value hides
+        // Only an access level exactly equal to atAllow gets the download link; any other value hides
         // it.
         if (TReposSession.ReposSession().WPVFileInfo.UserAcc == TAccTypes.atAllow)
         {
@@ -182,13 +182,13 @@ public class Common_Controls_WebPageViewer : System.Web.UI.UserControl
     protected void btnChangeUserClick(object sender, System.EventArgs e) 
     {
         BookmarkDiv.Visible = false;
-        bool blnIsFirstTime = false;
-        string blnErrorMessage = string.Empty;
+        bool serverIsDown = false;
+        string serverIsDownMsg = string.Empty;
         bool isInvalidIP = false;
-        if (TReposSession.ReposSession().BasicAuthenticate(edUserName.Text, edPassword.Text, ref blnIsFirstTime, ref blnErrorMessage, ref isInvalidIP))
+        if (TReposSession.ReposSession().BasicAuthenticate(edUserName.Text, edPassword.Text, ref serverIsDown, ref serverIsDownMsg, ref isInvalidIP))
         {
             TReposSession.ReposSession().ResetSigniture();
-            Response.Redirect("WebPageView.aspx?FileId=" + HiddenFileID.Value + "");
+            Response.Redirect("WebPageView.aspx?FileId=" + HiddenFileID.Value);
         }
         else
         {
