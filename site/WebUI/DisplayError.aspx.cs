@@ -14,31 +14,31 @@ public partial class WebUI_DisplayError : pelreNoEMURepos.ReposBasePage
     {
         switch (errId)
         {
-            case 100:
+            case RequestErrorIds.SystemError:
                 return "خطای سيستماتيک عمومی";
-            case 101:
+            case RequestErrorIds.LuceneAndDbDoNotMatch:
                 return "اطلاعات موجود در پايگاه اطلاعات با واژه\u200Cنامه همحوانی ندارد.";
-            case 102:
+            case RequestErrorIds.BaseParamsCouldNotBeRetrieved:
                 return "اشکال در دريافت اطلاعات پايه";
 
-            case 200:
+            case RequestErrorIds.GeneralError:
                 return "خطای عمومی";
 
-            case 301:
+            case RequestErrorIds.InvalidSession:
                 return "اتصال کاربر به سيستم قطع گرديده است.";
-            case 302:
+            case RequestErrorIds.UserNotValidForSearch:
                 return "کاربر اختيار جستجو در سيستم را ندارد.";
-            case 303:
+            case RequestErrorIds.InvalidUserNameOrPassword:
                 return "کد کاربری يا کلمه عبور معتبر نيست.";
 
             case 400:
                 return "بروز خطا در پايگاه\u200Cداده";
 
-            case 500:
+            case RequestErrorIds.LuceneError:
                 return "خطا در هنگام کار با واژه\u200Cنامه";
-            case 501:
+            case RequestErrorIds.TooManyContentTerms:
                 return "خطا در درخواست جستجو در واژه\u200Cنامه، بيش از يک عبارت جستجوي متني درج گرديده است.";
-            case 502:
+            case RequestErrorIds.SerchXMLError:
                 return "ساختار XML جستجو معتبر نمی\u200Cباشد.";
             case 503:
                 return "هيچ موردی برای جستجو انتخاب نشده است.";
@@ -52,27 +52,27 @@ public partial class WebUI_DisplayError : pelreNoEMURepos.ReposBasePage
     {
         switch (errId)
         {
-            case 100:
+            case RequestErrorIds.SystemError:
                 return "System General Error.";
-            case 101:
+            case RequestErrorIds.LuceneAndDbDoNotMatch:
                 return "Index Data do not match with DB.";
-            case 102:
+            case RequestErrorIds.BaseParamsCouldNotBeRetrieved:
                 return "Base Parameters could not be loaded.";
-            case 200:
+            case RequestErrorIds.GeneralError:
                 return "General Error.";
-            case 301:
+            case RequestErrorIds.InvalidSession:
                 return "User Session has expired.";
-            case 302:
+            case RequestErrorIds.UserNotValidForSearch:
                 return "User search is restricted.";
-            case 303:
+            case RequestErrorIds.InvalidUserNameOrPassword:
                 return "Invalid username or password.";
             case 400:
                 return "DB Error.";
-            case 500:
+            case RequestErrorIds.LuceneError:
                 return "Indexer Error.";
-            case 501:
+            case RequestErrorIds.TooManyContentTerms:
                 return "More than one Content tag found in the Indexer.";
-            case 502:
+            case RequestErrorIds.SerchXMLError:
                 return "Invalid Search Index structure.";
             case 503:
                 return "No search parameter.";
