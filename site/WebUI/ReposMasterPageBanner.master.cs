@@ -36,8 +36,8 @@ public partial class WebUI_ReposMasterPageBanner : System.Web.UI.MasterPage
         {
             briefFields = ReposSession.TReposSession.ReposSession().SimRep.BriefFields;
             briefDesc = ReposSession.TReposSession.ReposSession().SimRep.BriefDescKind.ToString();
-            ReposSession.TReposSession SSS = ReposSession.TReposSession.ReposSession();
-            if (SSS.langIsFarsi)
+            ReposSession.TReposSession session = ReposSession.TReposSession.ReposSession();
+            if (session.langIsFarsi)
                 replacefilter.replaceList.Add("LANGUAGE", " Doc_Resource.Lang=1;");
             else
                 replacefilter.replaceList.Add("LANGUAGE", " Doc_Resource.Lang=0;");
@@ -51,7 +51,7 @@ public partial class WebUI_ReposMasterPageBanner : System.Web.UI.MasterPage
 
 
            
-            if (SSS.SimRep.CenterBanner == null)
+            if (session.SimRep.CenterBanner == null)
             {
                 banner_tr.Visible = false;
             }

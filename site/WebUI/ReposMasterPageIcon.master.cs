@@ -36,8 +36,8 @@ public partial class WebUI_ReposMasterPageIcon : System.Web.UI.MasterPage
         {
             briefFields = ReposSession.TReposSession.ReposSession().SimRep.BriefFields;
             briefDesc = ReposSession.TReposSession.ReposSession().SimRep.BriefDescKind.ToString();
-            ReposSession.TReposSession SSS = ReposSession.TReposSession.ReposSession();
-            if (SSS.langIsFarsi)
+            ReposSession.TReposSession session = ReposSession.TReposSession.ReposSession();
+            if (session.langIsFarsi)
                 replacefilter.replaceList.Add("LANGUAGE", " Doc_Resource.Lang=1;");
             else
                 replacefilter.replaceList.Add("LANGUAGE", " Doc_Resource.Lang=0;");
@@ -50,16 +50,16 @@ public partial class WebUI_ReposMasterPageIcon : System.Web.UI.MasterPage
             }
 
 
-            if (SSS.langIsFarsi)
+            if (session.langIsFarsi)
             {
-                title_td.InnerText = SSS.SimRep.CenterName;
+                title_td.InnerText = session.SimRep.CenterName;
             }
             else
             {
-                title_td.InnerText = SSS.SimRep.CenterEName;
+                title_td.InnerText = session.SimRep.CenterEName;
             }
            
-            if (SSS.SimRep.CenterIcon == null)
+            if (session.SimRep.CenterIcon == null)
             {
                 icon_td.Visible = false;
                 NoIcon_td.Visible = true;
