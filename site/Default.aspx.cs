@@ -14,8 +14,7 @@ public partial class _Default : System.Web.UI.Page
     protected void Page_Load(object sender, EventArgs e)
     {
         // Relative path, resolved against this page's folder.
-        string url = "WebUI/Index.aspx";
-        Response.Redirect(url);
+        Response.Redirect("WebUI/Index.aspx");
 
     }
 }
